@@ -1,0 +1,10 @@
+namespace SysaLor.App;
+
+/// <summary>
+/// Free is 0, so an unset or default Tier reads as Free.
+/// </summary>
+public enum Tier
+{
+	Free = 0,
+	Pro = 1,
+}
