@@ -4,6 +4,9 @@ namespace DeckordHelper;
 
 static class Autostart
 {
+    /// <summary>The Run value is the helper's own name: DeckordHelper, or LaunchifyHelper where this file is linked.</summary>
+    static readonly string RunValue = typeof(Autostart).Assembly.GetName().Name!;
+
     public static bool IsEnabled()
     {
         if (HubHosting.Hosted)
@@ -14,7 +17,7 @@ static class Autostart
         {
             using var key = Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Run", false);
-            return (key?.GetValue("DeckordHelper") as string) is { Length: > 0 };
+            return (key?.GetValue(RunValue) as string) is { Length: > 0 };
         }
         catch
         {
@@ -37,11 +40,11 @@ static class Autostart
                 ?? Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
             if (enabled)
             {
-                key.SetValue("DeckordHelper", "\"" + Environment.ProcessPath + "\"");
+                key.SetValue(RunValue, "\"" + Environment.ProcessPath + "\"");
             }
             else
             {
-                key.DeleteValue("DeckordHelper", throwOnMissingValue: false);
+                key.DeleteValue(RunValue, throwOnMissingValue: false);
             }
             Log.Write("Start with Windows: " + (enabled ? "on" : "off"));
             return true;

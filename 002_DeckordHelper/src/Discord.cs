@@ -32,6 +32,12 @@ internal static class Discord
     private static readonly Dictionary<string, TaskCompletionSource<JsonObject?>> Pending = new();
     private static readonly HttpClient Http = new();
 
+    /// <summary>The OAuth2 token endpoint. SOLVARO_DISCORD_BASE points it at a stand-in, taken only
+    /// for a loopback address with a port.</summary>
+    private static readonly string TokenUrl =
+        (Environment.GetEnvironmentVariable("SOLVARO_DISCORD_BASE") is { } b && b.StartsWith("http://127.0.0.1:", StringComparison.Ordinal)
+            ? b.TrimEnd('/') : "https://discord.com") + "/api/oauth2/token";
+
     /// <summary>User ids currently speaking in our channel.</summary>
     private static readonly HashSet<string> Speaking = new();
     private static string? _subscribedChannelId;
@@ -43,7 +49,7 @@ internal static class Discord
     public static readonly HashSet<string> EventAllowed = new();
 
     /// <summary>Channel events the host needs regardless of what plugins want.</summary>
-    private static readonly string[] ChannelEvents = { "VOICE_STATE_CREATE", "VOICE_STATE_UPDATE", "VOICE_STATE_DELETE" };
+    private static readonly string[] ChannelEvents = { "VOICE_STATE_CREATE", "VOICE_STATE_UPDATE", "VOICE_STATE_DELETE", "SPEAKING_START", "SPEAKING_STOP" };
 
     // Connection machinery. Phase tracks where we are in the
     // connect -> authorize -> connected lifecycle so Deckord can show it.
@@ -587,7 +593,7 @@ internal static class Discord
                 ["code"] = code!,
                 ["redirect_uri"] = "http://localhost:57116",
             });
-            var resp = await Http.PostAsync("https://discord.com/api/oauth2/token", form);
+            var resp = await Http.PostAsync(TokenUrl, form);
             var body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode) throw new Exception($"HTTP {(int)resp.StatusCode}: {body}");
             var doc = JsonNode.Parse(body) as JsonObject;
@@ -631,7 +637,7 @@ internal static class Discord
                 ["grant_type"] = "refresh_token",
                 ["refresh_token"] = refreshToken,
             });
-            var resp = await Http.PostAsync("https://discord.com/api/oauth2/token", form);
+            var resp = await Http.PostAsync(TokenUrl, form);
             var body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
             {
@@ -668,10 +674,10 @@ internal static class Discord
             GrantedScopes = granted.Select(s => s?.ToString() ?? "")
                 .Where(s => s != "").ToArray();
         }
-        Log.Write($"Authenticated as {User?["username"]?.GetValue<string>() ?? "?"} — scopes: {string.Join(" ", GrantedScopes!)}");
+        Log.Write($"Authenticated as {User?["username"]?.GetValue<string>() ?? "?"} — scopes: {string.Join(" ", GrantedScopes ?? [])}");
         // Missing scopes are only logged. Camera and stream stay unavailable (cameraOk/streamOk)
         // until a re-authorization grants them.
-        var missing = Scopes.Where(s => !GrantedScopes!.Contains(s)).ToArray();
+        var missing = Scopes.Where(s => GrantedScopes?.Contains(s) != true).ToArray();
         if (missing.Length > 0)
             Log.Write("Token lacks scopes (re-authorize to add): " + string.Join(" ", missing));
     }

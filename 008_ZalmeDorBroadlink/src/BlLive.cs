@@ -675,8 +675,11 @@ public class BlLive
             }
 
             case "learn.cancel":
-                // Only cancels. The learning run reports its own state when it unwinds.
-                _learnCts?.Cancel();
+                // Only cancels. The learning run reports its own state when it unwinds: idle, since
+                // the slot no longer holds its token (a run still in the slot timed out).
+                var cancel = _learnCts;
+                _learnCts = null;
+                cancel?.Cancel();
                 return (true, "", null);
 
             case "learn.test":

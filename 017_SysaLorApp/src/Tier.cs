@@ -6,5 +6,6 @@ namespace SysaLor.App;
 public enum Tier
 {
 	Free = 0,
-	Pro = 1,
+	Light = 1,
+	Pro = 2,
 }

@@ -53,7 +53,7 @@ public sealed class Bridge
 
         var modules = new JsonArray();
         // Matches pending updates to module ids regardless of case.
-        var updatesPending = host.PendingUpdates().ToDictionary(p => p.id, p => p.version, StringComparer.OrdinalIgnoreCase);
+        var updatesPending = host.PendingUpdates().ToDictionary(p => p.Id, p => p.Version, StringComparer.OrdinalIgnoreCase);
         foreach (var m in host.All)
         {
             var info = m.Info;

@@ -420,7 +420,7 @@ public sealed class BrowserMediaModule : IHubModule, ILegacyHelper
             var (remote, _, _) = ReadRemote();
 
             if (remote && !FirewallDone)
-                actions.Add(new ModuleAction("firewall", "Allow Multi-PC through the firewall", "shield-alert", IsPrimary: true));
+                actions.Add(new ModuleAction("firewall", "Allow Multi-PC through the firewall", "shield-alert", Primary: true));
 
             actions.Add(remote
                 ? new ModuleAction("multipc-off", "Turn off Multi-PC", "monitor")

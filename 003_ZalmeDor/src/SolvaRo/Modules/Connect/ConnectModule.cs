@@ -115,29 +115,29 @@ public abstract class ConnectModule : HubModule
         switch (status)
         {
             case "ready":
-                SetStatus(ModuleState.Ready, ConnectedAs(account!));
+                SetStatus(ModuleState.Running, ConnectedAs(account!));
                 break;
 
             case "pending":
                 var code = account?["code"];
                 // With a device code this reads, for example, "Enter ABCD-1234 at
                 // example.com/device".
-                SetStatus(ModuleState.Starting, code?["userCode"]?.GetValue<string>() is { Length: > 0 } c
+                SetStatus(ModuleState.Idle, code?["userCode"]?.GetValue<string>() is { Length: > 0 } c
                     ? "Enter " + c + " at " + Host(code["uri"]?.GetValue<string>())
                     : "Waiting for you to approve in " + Provider.Name);
                 break;
 
             case "expired":
-                SetStatus(ModuleState.Failed, account?["message"]?.GetValue<string>() is { Length: > 0 } m
+                SetStatus(ModuleState.Error, account?["message"]?.GetValue<string>() is { Length: > 0 } m
                     ? m : Provider.Name + " signed you out. Connect again.");
                 break;
 
             case "unavailable":
-                SetStatus(ModuleState.Starting, Provider.Name + " sign-in comes in an update");
+                SetStatus(ModuleState.Idle, Provider.Name + " sign-in comes in an update");
                 break;
 
             default:
-                SetStatus(ModuleState.Starting, account?["message"]?.GetValue<string>() is { Length: > 0 } msg
+                SetStatus(ModuleState.Idle, account?["message"]?.GetValue<string>() is { Length: > 0 } msg
                     ? msg : "Not connected");
                 break;
         }
@@ -226,6 +226,11 @@ public abstract class ConnectModule : HubModule
             case "disconnect":
                 await accounts.Disconnect(P);
                 await Reply(true);
+                break;
+
+            // An open naming a link is the host's own (a page in its service), not the sign-in page.
+            case "open" when Str(msg, "url") is not null:
+                await OnModuleMessageAsync(client, what, msg, (o, m, e) => Reply(o, m, e));
                 break;
 
             case "open":
@@ -317,7 +322,7 @@ public abstract class ConnectModule : HubModule
                         actions.Add(new("connect", "Connect again", "plug", Primary: true));
                     if (account!["manageUrl"]?.GetValue<string>() is { Length: > 0 } manage && manage.StartsWith("https://"))
                         actions.Add(new("manage", "Manage on " + Provider.Name, "external-link"));
-                    actions.Add(new("disconnect", "Disconnect", "log-out", Destructive: true));
+                    actions.Add(new("disconnect", "Disconnect", "log-out", Danger: true));
                     break;
 
                 case "pending":
@@ -349,7 +354,7 @@ public abstract class ConnectModule : HubModule
                 // On failure the status shows the manager's message until the next change repaints
                 // it.
                 var (ok, message, _) = await accounts.Connect(P, openBrowser: true, null, null);
-                if (!ok) SetStatus(ModuleState.Failed, message!);
+                if (!ok) SetStatus(ModuleState.Error, message!);
                 break;
             case "open":
                 if (SignInPage() is { } page) accounts.OpenBrowser(page);

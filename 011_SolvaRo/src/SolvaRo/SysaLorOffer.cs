@@ -1,0 +1,42 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+using SolvaRo.Core;
+
+namespace SolvaRo;
+
+/// <summary>The hub's offer of the SysaLor (Spacedash) app, shown until dismissed.</summary>
+public sealed class SysaLorOffer
+{
+    private static readonly string[] Names = ["SysaLor", "Spacedash"];
+
+    public JsonNode ToJson()
+    {
+        var running = Running() is not null;
+        return new JsonObject
+        {
+            ["dismissed"] = Settings.Current.SysaLorDismissed,
+            ["installed"] = running,
+            ["running"] = running,
+        };
+    }
+
+    /// <summary>No installer source is named in this copy, so this only says so.</summary>
+    public Task InstallAsync()
+    {
+        Log.Write("sysalor: no installer is available in this copy");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>True when the app is already open; false leaves the user to open it.</summary>
+    public bool Open() => Running() is not null;
+
+    public void Dismiss() => Settings.Update(s => s.SysaLorDismissed = true);
+
+    private static Process? Running()
+    {
+        foreach (var n in Names)
+            try { if (Process.GetProcessesByName(n).FirstOrDefault() is { } p) return p; }
+            catch { }
+        return null;
+    }
+}
