@@ -192,7 +192,9 @@ internal sealed class GvLan : IDisposable
                 await Send(new IPEndPoint(only, ScanPort), msg);
                 return;
             }
-            await Send(new IPEndPoint(Group, ScanPort), msg);
+            // Sent apart, so a group the network can't reach still lets the extra address be asked.
+            try { await Send(new IPEndPoint(Group, ScanPort), msg); }
+            catch (Exception e) { _log($"LAN scan: {e.Message}"); }
             if (ExtraScan is not null) await Send(new IPEndPoint(ExtraScan, ScanPort), msg);
         }
         catch (Exception e) { _log($"LAN scan: {e.Message}"); }

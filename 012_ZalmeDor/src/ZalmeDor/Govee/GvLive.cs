@@ -123,6 +123,8 @@ public class GvLive
         Directory.CreateDirectory(_dir);
         // An empty key means remove it. A missing file or a failed delete is ignored.
         if (key.Length == 0) { try { File.Delete(_keyFile); } catch { } return; }
+        // Off Windows there is no DPAPI: the key is kept in memory only, until the hub stops.
+        if (!OperatingSystem.IsWindows()) { _log("the API key can't be stored on this system; it lasts until SolvaRo stops."); return; }
         var tmp = _keyFile + ".tmp";
         File.WriteAllBytes(tmp, ProtectedData.Protect(Encoding.UTF8.GetBytes(key), Entropy, DataProtectionScope.CurrentUser));
         File.Move(tmp, _keyFile, overwrite: true);
@@ -722,7 +724,7 @@ public class GvLive
                         return (false, "Paste the API key Govee emailed you.", null);
                     // A rejected key throws here, before the old key is touched.
                     await _cloud.Devices(k);
-                    lock (_gate) { _key = k; SaveKey(k); }
+                    lock (_gate) { SaveKey(k); _key = k; }
                     // A new key forces a fresh listing at once.
                     _listedAt = DateTimeOffset.MinValue; _cloudStatus = "ok"; _cloudMsg = "";
                     await List();
@@ -1037,8 +1039,12 @@ public class GvLive
 
     private IPAddress? LanIp(string id)
     {
+        IPAddress? found;
         lock (_gate)
-            return LanLive(id) && IPAddress.TryParse(Str(Dev(id)?["ip"]), out var ip) ? ip : null;
+            found = LanLive(id) && IPAddress.TryParse(Str(Dev(id)?["ip"]), out var ip) ? ip : null;
+        // The watch loop stops the LAN side when it ends; a light still counted live needs it back.
+        if (found is not null) _lan.Start();
+        return found;
     }
 
     // ---- transports ----------------------------------------------------

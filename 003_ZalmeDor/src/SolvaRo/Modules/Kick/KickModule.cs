@@ -113,7 +113,7 @@ public sealed class KickModule : ConnectModule
         // Repeated snapshots with unchanged text don't call SetStatus again.
         if (text == _shown) return;
         _shown = text;
-        SetStatus(status == "error" ? ModuleState.Faulted : ModuleState.Running, text);
+        SetStatus(status == "error" ? ModuleState.Error : ModuleState.Running, text);
     }
 
     protected override Task OnClientReadyAsync(HubClient client) => client.SendAsync(new JsonObject

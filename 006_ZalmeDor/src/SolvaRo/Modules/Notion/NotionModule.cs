@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using ZalmeDor.Connect;
 using ZalmeDor.Notion;
 using SolvaRo.Modules.Connect;
-using SolvaRo.Net;
 
 namespace SolvaRo.Modules.Notion;
 
@@ -85,7 +84,7 @@ public sealed class NotionModule : ConnectModule
         // SetStatus runs only when the words change, and only the text is compared.
         if (text == _shown) return;
         _shown = text;
-        SetStatus(status == "error" ? ModuleState.Error : ModuleState.Connected, text);
+        SetStatus(status == "error" ? ModuleState.Error : ModuleState.Running, text);
     }
 
     private string _shown = "";

@@ -21,7 +21,7 @@ namespace SolvaRo.Modules.Games;
 ///   { type: "games.prefs",    ... }                    favorites, categories, hidden
 ///   { type: "games.result",   req?, ok, error?, dryRun? }
 ///
-/// GET /gameshelf/art/{gameKey}/{appid}                artwork, cached under the data dir.
+/// GET /m/games/art/{token}/{kind}                     artwork, cached under the data dir.
 public sealed class GamesModule : HubModule
 {
     public override ModuleInfo Info { get; } = new()
@@ -327,7 +327,7 @@ public sealed class GamesModule : HubModule
         var file = await art.ResolveAsync(parts[1], parts[2]);
         if (file is null) { await request.RespondTextAsync("Not found", 404); return; }
         // 24 * 3600 = 86400 s, so widgets may keep the art for one day.
-        await request.RespondFileAsync(file, maxAgeSeconds: 24 * 3600);
+        await request.RespondFileAsync(file, cacheSeconds: 24 * 3600);
     }
 
     // ---- Details and actions ----------------------------------------------------------------
@@ -571,7 +571,7 @@ public sealed class GamesModule : HubModule
         string? extra;
         if (_library is not { Ready: true })
         {
-            state = ModuleState.Working;
+            state = ModuleState.Running;
             detail = "Looking for games";
             extra = null;
         }

@@ -81,11 +81,23 @@ namespace SolvaRo.Modules.Govee
         protected override Task OnStartAsync()
         {
             _live = new GvLive(Context.DataDir, msg => Context.Log(msg));
+            // The overrides are taken only for loopback, the way the Stripe module takes its base.
+            var base0 = System.Environment.GetEnvironmentVariable("SOLVARO_GOVEE_BASE");
+            if (!string.IsNullOrEmpty(base0) && base0.StartsWith("http://127.0.0.1:", System.StringComparison.Ordinal))
+            {
+                _live.CloudBase = base0.TrimEnd('/');
+                Context.Log($"using the stand-in Govee cloud at {_live.CloudBase}");
+            }
+            if (System.Net.IPAddress.TryParse(System.Environment.GetEnvironmentVariable("SOLVARO_GOVEE_LAN"), out var lan) && System.Net.IPAddress.IsLoopback(lan))
+            {
+                _live.LanExtraScan = lan;
+                Context.Log($"also scanning the stand-in lights at {lan}");
+            }
             _live.Changed += OnChanged;
             // The first Paint runs after 2 s, then every 5 s, so the status follows the devices
             // even when no Changed event arrives.
             _timer = new Timer(_ => Paint(), null, 2000, 5000);
-            SetStatus(ModuleState.Connecting, "Waiting for a widget", null);
+            SetStatus(ModuleState.Idle, "Waiting for a widget", null);
             return Task.CompletedTask;
         }
 
@@ -123,9 +135,9 @@ namespace SolvaRo.Modules.Govee
                 if (key == _shown) return;
                 _shown = key;
                 if (list.Count == 0)
-                    SetStatus(ModuleState.Connecting, status == "scanning" ? "Looking for Govee lights" : "No Govee lights found yet", null);
+                    SetStatus(ModuleState.Idle, status == "scanning" ? "Looking for Govee lights" : "No Govee lights found yet", null);
                 else
-                    SetStatus(online > 0 ? ModuleState.Online : ModuleState.Connecting,
+                    SetStatus(online > 0 ? ModuleState.Running : ModuleState.Idle,
                         $"{online} of {list.Count} Govee device{(list.Count == 1 ? "" : "s")} online", null);
             }
             catch (System.Exception ex) { Context.Log("paint: " + ex.Message); }

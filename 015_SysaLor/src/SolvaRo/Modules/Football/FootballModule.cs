@@ -98,7 +98,7 @@ public sealed class FootballModule : HubModule
         _watch.Start();
 
         // The Football pieces ship with the app, so running is Ready.
-        SetStatus(ModuleState.Ready, "Ready");
+        SetStatus(ModuleState.Running, "Ready");
         return Task.CompletedTask;
     }
 
@@ -217,7 +217,7 @@ public sealed class FootballModule : HubModule
                 reply = await FbOps.Run(_feed, _cache, op, obj);
                 reply["ok"] = true;
                 // A good read clears the Error status that Down set.
-                if (Status.State != ModuleState.Ready) SetStatus(ModuleState.Ready, "Ready"); // the feed answers after all
+                if (Status.State != ModuleState.Running) SetStatus(ModuleState.Running, "Ready"); // the feed answers after all
             }
         }
         catch (ArgumentException)   { reply = Answer(false, "Unknown football request."); }

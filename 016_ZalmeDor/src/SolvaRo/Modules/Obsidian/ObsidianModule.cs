@@ -37,7 +37,7 @@ public sealed class ObsidianModule : HubModule
         // First paint after 1.5 s, then every 10 s besides the ones from Changed. Paint returns
         // early when nothing it shows has changed.
         _timer = new System.Threading.Timer(_ => Paint(), null, 1500, 10_000);
-        SetStatus(ModuleState.Waiting, "Waiting for a widget");
+        SetStatus(ModuleState.Idle, "Waiting for a widget");
         return Task.CompletedTask;
     }
 
@@ -88,10 +88,10 @@ public sealed class ObsidianModule : HubModule
             // Order matters. Error shows only when every chosen vault is missing; a mix falls
             // through to the counts. Example: one chosen vault "Work" with 120 notes shows "Work ·
             // 120 notes" as Active. Two chosen with no notes show "2 vaults" as Waiting.
-            if (vaults.Count == 0) SetStatus(ModuleState.Waiting, "No Obsidian vaults found yet");
-            else if (chosen.Count == 0) SetStatus(ModuleState.Waiting, "Pick a vault in the widget");
+            if (vaults.Count == 0) SetStatus(ModuleState.Idle, "No Obsidian vaults found yet");
+            else if (chosen.Count == 0) SetStatus(ModuleState.Idle, "Pick a vault in the widget");
             else if (chosen.All(v => B(v["missing"]))) SetStatus(ModuleState.Error, "The vault's folder moved or was deleted: pick it again in the widget");
-            else SetStatus(notes > 0 ? ModuleState.Active : ModuleState.Waiting,
+            else SetStatus(notes > 0 ? ModuleState.Running : ModuleState.Idle,
                 chosen.Count == 1 ? $"{S(chosen[0]["name"])}{(notes > 0 ? $" · {notes} notes" : "")}" : $"{chosen.Count} vaults{(notes > 0 ? $" · {notes} notes" : "")}");
         }
         catch (Exception e) { Context.Log("paint: " + e.Message); }

@@ -134,12 +134,12 @@ public sealed class HomeAssistantModule : HubModule
         string key = a?["status"]?.GetValue<string>() + "|" + s + "|" + name;
         if (key == _shown) return;
         _shown = key;
-        if (a?["status"]?.GetValue<string>() == "pending") { SetStatus(ModuleState.Waiting, "Waiting for you to approve in the browser"); return; }
-        if (a?["status"]?.GetValue<string>() != "ready") { SetStatus(ModuleState.Waiting, "Connect Home Assistant from the widget"); return; }
+        if (a?["status"]?.GetValue<string>() == "pending") { SetStatus(ModuleState.Idle, "Waiting for you to approve in the browser"); return; }
+        if (a?["status"]?.GetValue<string>() != "ready") { SetStatus(ModuleState.Idle, "Connect Home Assistant from the widget"); return; }
         if (s == "on") { SetStatus(ModuleState.Running, "Connected to " + name); return; }
         if (s is "unreachable" or "auth") { SetStatus(ModuleState.Error, l?["message"]?.GetValue<string>() ?? "Home Assistant isn't reachable"); return; }
         // a is ready here because of the check above, so a["user"] needs no null check on a.
-        SetStatus(ModuleState.Waiting, "Connected to " + (a["user"]?["name"]?.GetValue<string>() ?? "Home Assistant") + ", waiting for a widget");
+        SetStatus(ModuleState.Idle, "Connected to " + (a["user"]?["name"]?.GetValue<string>() ?? "Home Assistant") + ", waiting for a widget");
     }
 
     private void OnSend(JsonObject m)
@@ -212,12 +212,16 @@ public sealed class HomeAssistantModule : HubModule
             case "homeassistant.camera":
             case "homeassistant.list":
             case "homeassistant.call":
+            case "homeassistant.service":
                 // A preview may read cameras and lists but may not send calls.
-                if (type == "homeassistant.call" && client.ViaDeveloperMode) { await Respond(false, "A browser preview can't control Home Assistant."); break; }
+                if (type is "homeassistant.call" or "homeassistant.service" && client.ViaDeveloperMode) { await Respond(false, "A browser preview can't control Home Assistant."); break; }
                 // Drops the 14-character "homeassistant." prefix, so "homeassistant.call" becomes
                 // "call".
                 var (cok, cmsg, cextra) = await live.Command(type[14..], msg);
                 await Respond(cok, cmsg, cextra);
+                break;
+            default:
+                if (type.StartsWith("homeassistant.")) await Respond(false, "Unknown request.");
                 break;
         }
 
