@@ -42,6 +42,8 @@ internal static class Displays
     /// <summary>Monitors in the order Windows enumerates them.</summary>
     public static List<Display> List()
     {
+        // Off Windows there is no user32: one stand-in display, so the jobs can run on a stand-in.
+        if (!OperatingSystem.IsWindows()) return [new Display(@"\\.\DISPLAY1", "", "", "", 0, 0, 1920, 1080, true)];
         // Names are gathered before enumerating and keyed by GDI device name, so each monitor can
         // look up its own. A monitor missing from the map gets an empty name.
         var names = FriendlyNames();

@@ -48,6 +48,9 @@ internal sealed class WeInstall
     public static WeInstall Locate(Action<string> log)
     {
         var libs = new List<string>();
+        // A developer copy may name a stand-in install folder; it is its own workshop library too.
+        if (SolvaRo.Core.Paths.DevEnv("SOLVARO_WE_DIR") is { } devDir && Find(devDir) is { } devExe)
+            return new(Path.GetDirectoryName(devExe), devExe, [Path.GetFullPath(devDir)]);
         void Add(string p)
         {
             try
@@ -246,11 +249,11 @@ internal sealed class WeConfig
         string want = "";
         try
         {
-            if (JsonNode.Parse(File.ReadAllText(item.ProjectFile)) is JsonObject pj
+            if (JsonNode.Parse(File.ReadAllText(item.ProjectFile), documentOptions: WeLibrary.Loose) is JsonObject pj
                 && pj["general"]?["properties"] is JsonObject defs)
                 merged = (JsonObject)defs.DeepClone();
             if (User(we)?["wproperties"] is not JsonObject wp) return merged;
-            want = Path.GetFullPath(item.Dir).TrimEnd('\\');
+            want = Path.GetFullPath(item.Dir).TrimEnd('\\', Path.DirectorySeparatorChar);
             if (wp.FirstOrDefault(e => Same(e.Key)).Value is JsonObject entry
                 && entry.OrderBy(m => m.Key, StringComparer.Ordinal).Select(m => m.Value).OfType<JsonObject>().FirstOrDefault() is JsonObject bag)
                 foreach (var (key, val) in bag)
@@ -272,7 +275,7 @@ internal sealed class WeConfig
         {
             // The key names a file inside the wallpaper folder and uses '/'. Its directory is
             // compared with the item's folder.
-            try { return string.Equals(Path.GetDirectoryName(Path.GetFullPath(key.Replace('/', '\\')))?.TrimEnd('\\'), want, StringComparison.OrdinalIgnoreCase); }
+            try { return string.Equals(Path.GetDirectoryName(Path.GetFullPath(key.Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar)))?.TrimEnd('\\', Path.DirectorySeparatorChar), want, StringComparison.OrdinalIgnoreCase); }
             catch { return false; }
         }
     }

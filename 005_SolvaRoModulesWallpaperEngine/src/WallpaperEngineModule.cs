@@ -61,15 +61,18 @@ public sealed class WallpaperEngineModule : HubModule
         _we = WeInstall.Locate(Context.Log);
         _displays = Displays.List();
         _running = WeInstall.Running;
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaysChanged;
+        if (OperatingSystem.IsWindows())
+        {
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaysChanged;
+        }
 
         if (!_we.Installed)
         {
             // The detail line says what to do about it.
-            SetStatus(ModuleState.Disabled, "Wallpaper Engine isn't installed", "Install it from Steam, then turn this module off and on.");
+            SetStatus(ModuleState.Idle, "Wallpaper Engine isn't installed", "Install it from Steam, then turn this module off and on.");
             return Task.CompletedTask;
         }
-        SetStatus(ModuleState.Ok, "Reading the library");
+        SetStatus(ModuleState.Running, "Reading the library");
         Watch(_we);
         // A file watcher misses the odd change, so poll as well: it's what keeps the Playing
         // state right when WE quits without telling us.
@@ -81,7 +84,10 @@ public sealed class WallpaperEngineModule : HubModule
 
     protected override Task OnStopAsync()
     {
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaysChanged;
+        if (OperatingSystem.IsWindows())
+        {
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaysChanged;
+        }
         // Cancelling first makes Later refuse new debounce timers while the ones below are
         // disposed.
         _cts?.Cancel();
@@ -107,6 +113,9 @@ public sealed class WallpaperEngineModule : HubModule
         _previews?.SaveColors();
         _library = WeLibrary.Empty;
         _scanned = false;
+        // Forgotten so a stopped tile offers neither Start nor Rescan.
+        _we = null;
+        _running = false;
         return Task.CompletedTask;
     }
 
@@ -120,17 +129,17 @@ public sealed class WallpaperEngineModule : HubModule
         }
         if (!_scanned)
         {
-            SetStatus(ModuleState.Ok, "Reading the library");
+            SetStatus(ModuleState.Running, "Reading the library");
             return;
         }
         var count = $"{_library.Items.Count} wallpapers";
         if (_running)
         {
-            SetStatus(ModuleState.Active, "Running", count);
+            SetStatus(ModuleState.Running, "Running", count);
         }
         else
         {
-            SetStatus(ModuleState.Disabled, "Wallpaper Engine isn't running", $"{count}. The widget can start it.");
+            SetStatus(ModuleState.Idle, "Wallpaper Engine isn't running", $"{count}. The widget can start it.");
         }
     }
 
@@ -691,7 +700,11 @@ public sealed class WallpaperEngineModule : HubModule
     {
         if (actionId == "start")
         {
-            Start();
+            // Thrown so the hub shows the reason beside the module.
+            if (Start() is { } error)
+            {
+                throw new InvalidOperationException(error);
+            }
         }
         else if (actionId == "rescan")
         {

@@ -17,7 +17,7 @@ internal sealed class WeLibrary
     public static readonly WeLibrary Empty = new([]);
 
     /// <summary>project.json in the wild is JSON with C-style comments and the odd trailing comma.</summary>
-    private static readonly JsonDocumentOptions Loose = new() { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+    internal static readonly JsonDocumentOptions Loose = new() { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 
     private readonly Dictionary<string, WeItem> _byId;
     private readonly Dictionary<string, WeItem> _byDir;
@@ -49,9 +49,9 @@ internal sealed class WeLibrary
         if (string.IsNullOrWhiteSpace(file)) return null;
         try
         {
-            // Forward slashes are turned into backslashes first; a path that cannot be parsed
-            // finds no item.
-            var dir = Path.GetDirectoryName(file.Replace('/', '\\'));
+            // Forward slashes are turned into backslashes first (both into '/' off Windows); a path
+            // that cannot be parsed finds no item.
+            var dir = Path.GetDirectoryName(file.Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar));
             return dir is not null && _byDir.TryGetValue(Normal(dir), out var i) ? i : null;
         }
         catch
@@ -144,8 +144,8 @@ internal sealed class WeLibrary
         {
             // The trailing separator keeps a sibling from matching as a prefix: base "C:\w\12\"
             // does not match "C:\w\123\a.jpg".
-            var baseDir = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
-            var full = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', '\\')));
+            var baseDir = Path.GetFullPath(dir).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var full = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar)));
             return full.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase) && File.Exists(full) ? full : null;
         }
         catch
@@ -170,8 +170,8 @@ internal sealed class WeLibrary
 
     private static string Normal(string dir)
     {
-        try { return Path.GetFullPath(dir).TrimEnd('\\'); }
-        catch { return dir.TrimEnd('\\'); }
+        try { return Path.GetFullPath(dir).TrimEnd('\\', Path.DirectorySeparatorChar); }
+        catch { return dir.TrimEnd('\\', Path.DirectorySeparatorChar); }
     }
 }
 
@@ -203,8 +203,8 @@ internal sealed class Stills
         if (scene.Contains("..")) return item.Preview;
 
         var props = _config.Properties(we, item);
-        // The leading "v1" is part of every key, so changing it gives all stills new keys.
-        var seed = "v" + 1 + "|" + props.ToJsonString();
+        // The renderer's version leads every key, so changing it gives all stills new keys.
+        var seed = "v" + WeScene.Version + "|" + props.ToJsonString();
         foreach (var f in new[] { "scene.pkg", scene })
         {
             var fi = new FileInfo(Path.Combine(item.Dir, f));
@@ -261,7 +261,9 @@ internal sealed class Stills
         var sw = Stopwatch.StartNew();
         bool ok;
         try { ok = WeScene.Render(item.Dir, scene, we.AssetsDir, props, target, threshold, jpg); }
-        catch (IOException ex)
+        // A missing scene file or a truncated texture fails the same way every time, so it is
+        // remembered below like any other failed render.
+        catch (IOException ex) when (ex is not (FileNotFoundException or EndOfStreamException))
         {
             _log("still of " + item.Id + ": " + ex.Message);
             // No .none marker is written here, so the next request tries again.

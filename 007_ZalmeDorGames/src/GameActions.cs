@@ -60,7 +60,7 @@ internal sealed class GameActions
 
     public async Task<Result> CloseAsync(GameInfo g, IReadOnlyCollection<int> pids, bool force, CancellationToken ct)
     {
-        if (pids.Count == 0) return new Result(true);
+        if (pids.Count == 0) return Result.Fail("That game isn't running.");
         // Duplicate pids collapse so each is terminated or polled once.
         var set = pids.ToHashSet();
         if (DryRun)

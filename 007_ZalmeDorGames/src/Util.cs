@@ -18,9 +18,10 @@ internal static class Util
 	{
 		if (string.IsNullOrWhiteSpace(path)) return null;
 
-		// Strips quotes, turns slashes into backslashes and ends with exactly one backslash:
+		// Strips quotes, turns slashes into the system separator and ends with exactly one:
 		// "C:/Games/X/" gives C:\Games\X\. Returns null when GetFullPath rejects the path.
-		try { return Path.GetFullPath(path.Trim().Trim('"').Replace('/', '\\')).TrimEnd('\\') + "\\"; }
+		var sep = Path.DirectorySeparatorChar;
+		try { return Path.GetFullPath(path.Trim().Trim('"').Replace(Path.AltDirectorySeparatorChar, sep)).TrimEnd(sep) + sep; }
 		catch { return null; }
 	}
 

@@ -215,13 +215,14 @@ public sealed class PlService : IDisposable
         // Library is replaced from other threads. This local keeps one snapshot for the whole
         // scan.
         var lib = Library;
-        // Length > 3 leaves out a bare drive root such as "C:\". The trailing backslash stops
+        // Length > 3 leaves out a bare drive root such as "C:\". The trailing separator stops
         // "C:\Games\Foo" from matching "C:\Games\FooBar\x.exe". Longest dirs come first, so the
         // first hit in the inner loop is the most nested install.
+        var sep = Path.DirectorySeparatorChar;
         var dirs = lib?.Games
             .Where(g => g.Installed && g.InstallDir is { Length: > 3 } d && !d.StartsWith('{')
                         && Path.IsPathRooted(d))
-            .Select(g => (Dir: g.InstallDir!.TrimEnd('\\') + "\\", g.Id))
+            .Select(g => (Dir: g.InstallDir!.TrimEnd(sep) + sep, g.Id))
             .OrderByDescending(d => d.Dir.Length) // deepest match wins
             .ToList();
         var found = new Dictionary<Guid, DateTime>();

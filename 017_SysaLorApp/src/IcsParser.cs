@@ -218,7 +218,7 @@ internal static class IcsParser
             }
         }
         foreach (Raw r in found)
-            if (r.Uid.Length == 0) r.Uid = "ev" + Math.Abs((r.Summary + r.Start?.Wall.Ticks).GetHashCode());
+            if (r.Uid.Length == 0) r.Uid = "ev" + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(Encoding.UTF8.GetBytes(r.Summary + r.Start?.Wall.Ticks)))[..16].ToLowerInvariant();
         return found;
     }
 

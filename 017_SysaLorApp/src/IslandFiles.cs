@@ -110,9 +110,9 @@ internal sealed class IslandFiles
 	public static readonly IslandFiles Instance = new();
 
 	/// <summary>
-	/// Always reports Ok: any exception becomes a payload with both tiles off and empty, so the
-	/// widget shows nothing instead of an error. Any type other than ISLAND_FILE_OPEN is treated as
-	/// a poll.
+	/// A poll always reports Ok: any exception becomes a payload with both tiles off and empty, so
+	/// the widget shows nothing instead of an error. A malformed ISLAND_FILE_OPEN is refused. Any
+	/// type other than ISLAND_FILE_OPEN is treated as a poll.
 	/// </summary>
 	public static (bool Ok, string Error, JsonObject? Payload) Handle(string type, JsonObject msg)
 	{
@@ -127,6 +127,7 @@ internal sealed class IslandFiles
 		catch (Exception ex)
 		{
 			Log.Write("island files: " + ex.Message);
+			if (type == "ISLAND_FILE_OPEN") return (false, "Not a file the island showed.", null);
 			return (true, "", new JsonObject
 			{
 				["now"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),

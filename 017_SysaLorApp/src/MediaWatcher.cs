@@ -15,6 +15,7 @@ internal sealed class MediaWatcher
     private GlobalSystemMediaTransportControlsSessionManager? _mgr;
     private string _lastThumbKey = "";
     private int _thumbTries;
+    private string _lastError = "";
     public event Action<string, string>? ThumbChanged;   // (thumbKey, dataUri)
 
     public sealed record Snapshot(string Title, string Artist, string Album, string Status, string App, double Position, double Duration, string ThumbKey);
@@ -209,9 +210,11 @@ internal sealed class MediaWatcher
         }
         catch (Exception e)
         {
-            // Only a failure while the manager is still null gets logged. Any failure drops the
-            // manager, so the next sample requests a fresh one.
-            if (_mgr is null) Log.Write("media: " + e.Message);
+            // A failure is logged when it differs from the last one, so a missing media service is one
+            // line, not one a second. Any failure drops the manager, so the next sample requests a
+            // fresh one.
+            if (e.Message != _lastError) Log.Write("media: " + e.Message);
+            _lastError = e.Message;
             _mgr = null;
         }
     }

@@ -77,6 +77,16 @@ public sealed class Timers
         return (true, "", new JsonObject { ["timer"] = stored.DeepClone() });
     }
 
+    /// <summary>Writes a save still waiting on its one-second delay, so a stop does not lose it.</summary>
+    public void Flush()
+    {
+        Timer? pending;
+        lock (_lock) { pending = _save; _save = null; }
+        if (pending is null) return;
+        pending.Dispose();
+        Save();
+    }
+
     private void Save()
     {
         string json;

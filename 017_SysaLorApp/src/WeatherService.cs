@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
-using SysaLor.Services;
 
 namespace SysaLor.App;
 

@@ -63,7 +63,7 @@ sealed class RiotSource : IGameSource
                 // converted before being checked and returned.
                 foreach (var k in new[] { "rc_default", "rc_live" })
                     if (doc.RootElement.TryGetProperty(k, out var v) && v.GetString() is { } p &&
-                        Util.FileExists(p.Replace('/', '\\'))) return p.Replace('/', '\\');
+                        Util.FileExists(p.Replace('/', Path.DirectorySeparatorChar))) return p.Replace('/', Path.DirectorySeparatorChar);
             }
             catch { }
             return null;

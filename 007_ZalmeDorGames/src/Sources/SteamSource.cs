@@ -15,6 +15,8 @@ internal sealed class SteamSource : IGameSource
     {
         get
         {
+            // A developer copy may point at a Steam folder (SOLVARO_GAMES_STEAM_ROOT) instead of the registry.
+            if (SolvaRo.Core.Paths.DevEnv("SOLVARO_GAMES_STEAM_ROOT") is { } dev) return Directory.Exists(dev) ? Path.GetFullPath(dev) : null;
             try
             {
                 var p = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") as string;
@@ -177,7 +179,10 @@ internal sealed class SteamSource : IGameSource
             // Uses the signed-in user's folder when the registry names one that has
             // localconfig.vdf. Otherwise it takes the user whose localconfig.vdf was written most
             // recently.
-            if (Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess")?.GetValue("ActiveUser") is int au && au > 0)
+            // The registry read has its own try, so a failing read still leaves the fallback.
+            int au = 0;
+            try { au = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess")?.GetValue("ActiveUser") is int v ? v : 0; } catch { }
+            if (au > 0)
             {
                 var d = Path.Combine(users, ((uint)au).ToString(), "config");
                 if (File.Exists(Path.Combine(d, "localconfig.vdf"))) return d;

@@ -85,7 +85,7 @@ public abstract class HubModule : IHubModule
             ["type"] = "hub.hello",
             ["hub"] = SolvaRo.Core.HubInfo.Version,
             ["module"] = Info.Id,
-            ["version"] = Info.Version,
+            ["version"] = ModuleHost.VersionOf(this),
             ["api"] = ApiVersion,
             ["auth"] = RequiresApproval ? "approval" : "none",
         });

@@ -381,8 +381,8 @@ public sealed class ModuleHost
         if (items.Count > 0)
         {
             var icueRunning = System.Diagnostics.Process.GetProcessesByName("iCUE").Length > 0;
-            // Insert at 0 keeps the newest notice first.
-            Settings.Update(s => s.Notices.Insert(0, new Notice
+            // Put keeps the newest notice first and the list within its cap.
+            Settings.Update(s => Notices.Put(s, new Notice
             {
                 Kind = "replaced",
                 Title = items.Count == 1 ? "Replaced and uninstalled an old helper"

@@ -243,7 +243,7 @@ public sealed class HubServer : IDisposable
                 {
                     ["id"] = m.Info.Id,
                     ["name"] = m.Info.Name,
-                    ["version"] = m.Info.Version,
+                    ["version"] = ModuleHost.VersionOf(m),
                     ["installed"] = s.Installed,
                     ["enabled"] = s.Enabled,
                     ["state"] = m.Status.State.ToString().ToLowerInvariant(),

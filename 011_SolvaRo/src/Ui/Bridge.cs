@@ -220,10 +220,10 @@ public sealed class Bridge
         // Unparsable input is dropped with no reply and no snapshot.
         try { msg = JsonNode.Parse(json); } catch { return; }
 
-        // A missing cmd or id becomes an empty string. An empty cmd matches no case and only
-        // triggers the snapshot.
-        var cmd = msg?["cmd"]?.GetValue<string>() ?? "";
-        var id = msg?["id"]?.GetValue<string>() ?? "";
+        // A missing cmd or id becomes an empty string, as does one that is not a string. An empty
+        // cmd matches no case and only triggers the snapshot.
+        var cmd = (msg as JsonObject)?["cmd"] is JsonValue c && c.TryGetValue<string>(out var cs) ? cs : "";
+        var id = (msg as JsonObject)?["id"] is JsonValue i && i.TryGetValue<string>(out var iv) ? iv : "";
 
         try
         {
@@ -274,6 +274,7 @@ public sealed class Bridge
                     Toast("The old Browser helper was removed", "ok");
                     break;
                 case "rescan":   host.Rescan(); break;
+                case "restoreOld": await host.RestoreOldHelperAsync(id); break;
 
                 // ---- application ----
                 case "setting":

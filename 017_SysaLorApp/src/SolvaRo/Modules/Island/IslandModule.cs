@@ -74,6 +74,7 @@ public sealed class IslandModule : HubModule
         try { _pc?.Stop(); } catch { }
         try { _weather?.Stop(); } catch { }
         try { _game?.Stop(); } catch { }
+        try { _timers?.Flush(); } catch { }
         _stats = null;
         _media = null;
         _audio = null;
@@ -105,20 +106,22 @@ public sealed class IslandModule : HubModule
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;
         try
         {
-            _stats.Sample();
+            // Each sampler has its own guard, so one that throws costs only its own part of the
+            // line and the state is still pushed.
+            Guard("stats", _stats.Sample);
             await _media!.SampleAsync();
-            _pc!.Sample();
+            Guard("pc", _pc!.Sample);
             // The game is sampled only while a GAME_WATCH arrived within the last 30 000 ms of the
             // monotonic clock. With the last ask at 100 000, a tick at 129 999 samples the game
             // and a tick at 130 000 idles it.
             if (_game!.Wanted && Environment.TickCount64 - _gameWantedAt < 30_000)
             {
-                _game.Tick(_pc);
                 // While the game is wanted, its snapshot is pushed on every tick in addition to
                 // the brief in STATE.
-                Push(new JsonObject { ["type"] = "GAME", ["game"] = _game.Snapshot() });
+                if (Guard("game", () => _game.Tick(_pc, null)))
+                    Push(new JsonObject { ["type"] = "GAME", ["game"] = _game.Snapshot() });
             }
-            else _game.Idle();
+            else Guard("game", _game.Idle);
             Push(StateMessage());
         }
         catch (Exception e)
@@ -126,6 +129,20 @@ public sealed class IslandModule : HubModule
             Context.Log("tick: " + e.Message);
         }
         finally { Interlocked.Exchange(ref _busy, 0); }
+    }
+
+    private readonly Dictionary<string, string> _tickErrors = new();
+
+    /// <summary>Runs one sampler; a failure is logged when it differs from that sampler's last one.</summary>
+    private bool Guard(string what, Action sample)
+    {
+        try { sample(); _tickErrors.Remove(what); return true; }
+        catch (Exception e)
+        {
+            if (!_tickErrors.TryGetValue(what, out var last) || last != e.Message) Context.Log("tick: " + what + ": " + e.Message);
+            _tickErrors[what] = e.Message;
+            return false;
+        }
     }
 
     private JsonObject StateMessage()
@@ -173,7 +190,7 @@ public sealed class IslandModule : HubModule
 
     protected override async Task OnConnectedAsync(HubClient client)
     {
-        SetStatus(ModuleState.RunningOk, "Feeding the Dynamic Island");
+        SetStatus(ModuleState.Running, "Feeding the Dynamic Island");
         // Before start or after stop the services are null, and the new widget gets only the
         // status change.
         if (_media == null) return;
@@ -335,7 +352,7 @@ public sealed class IslandModule : HubModule
                     // The stamp is refreshed before Watch, so the next tick sees the panel as
                     // wanted even if Watch throws.
                     _gameWantedAt = Environment.TickCount64;
-                    _game!.Watch(_gameOwner, true, tiles);
+                    _game!.Watch(_gameOwner, true, tiles, false);
                     return (true, "", new JsonObject { ["game"] = _game.Snapshot() });
                 }
                 case "GAME_ICON":
