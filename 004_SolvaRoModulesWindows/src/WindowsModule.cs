@@ -160,6 +160,8 @@ public sealed class WindowsModule : HubModule
     protected override Task OnDisconnectedAsync(HubClient client)
     {
         UpdatePins();
+        // A widget closed by the module's stop leaves the stopped status and starts no countdown.
+        //X
         if (Clients.Count == 0)
         {
             // The timer is created once and reused. Each call to Change below restarts the
@@ -283,7 +285,14 @@ public sealed class WindowsModule : HubModule
         string text;
         var state = ModuleState.Running;
         string? detail = null;
-        if (clients == 0)
+        if (_engine?.Failure is { } failure)
+        {
+            // Without its message window the engine sees no windows, so watching isn't claimed.
+            state = ModuleState.Error;
+            text = "Can't watch windows";
+            detail = failure;
+        }
+        else if (clients == 0)
         {
             state = ModuleState.Idle;
             text = "Waiting for the Taskbar widget";

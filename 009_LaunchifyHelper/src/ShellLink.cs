@@ -36,11 +36,11 @@ internal static class ShellLink
         uint infoFlags = BitConverter.ToUInt32(data, info + 8);
         if ((infoFlags & 0x1) == 0) return ""; // no local path present
 
-        // Unicode path offset sits at LocalBasePathOffsetUnicode (0x20) when the
+        // Unicode path offset sits at LocalBasePathOffsetUnicode (0x1C) when the
         // structure is >= 0x24 bytes.
         if (BitConverter.ToUInt32(data, info + 4) >= 0x24)
         {
-            uint uOff = BitConverter.ToUInt32(data, info + 0x20);
+            uint uOff = BitConverter.ToUInt32(data, info + 0x1C);
             if (uOff != 0 && info + uOff < data.Length)
             {
                 var u = ReadUnicodeZ(data, info + (int)uOff);

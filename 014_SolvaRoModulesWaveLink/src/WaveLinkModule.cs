@@ -118,13 +118,13 @@ public sealed class WaveLinkModule : HubModule
         _shown = key;
         // With no widget, only the installed check decides the line; the engine's status is not
         // used.
-        if (Clients.Count == 0) { SetStatus(ModuleState.Stopped, Engine.WaveLink.Installed() ? "Waiting for the widget" : "Wave Link isn't installed"); return; }
+        if (Clients.Count == 0) { SetStatus(ModuleState.Idle, Engine.WaveLink.Installed() ? "Waiting for the widget" : "Wave Link isn't installed"); return; }
         switch (status)
         {
             case "on":         SetStatus(ModuleState.Running, "Connected to Wave Link " + string.Join('.', version.Split('.').Take(2))); break;
             case "connecting": SetStatus(ModuleState.Starting, "Connecting to Wave Link"); break;
-            case "missing":    SetStatus(ModuleState.Stopped, "Wave Link isn't installed"); break;
-            default:           SetStatus(ModuleState.Stopped, "Wave Link isn't running"); break;
+            case "missing":    SetStatus(ModuleState.Idle, "Wave Link isn't installed"); break;
+            default:           SetStatus(ModuleState.Idle, "Wave Link isn't running"); break;
         }
     }
 
@@ -154,7 +154,10 @@ public sealed class WaveLinkModule : HubModule
 
     public override async Task RunActionAsync(string actionId, ModuleContext context)
     {
-        if (actionId == "open" && _wl is { } wl) await wl.Command("open", new JsonObject());
+        if (actionId != "open" || _wl is not { } wl) return;
+        // Thrown so the hub shows the reason beside the module.
+        var (ok, error) = await wl.Command("open", new JsonObject());
+        if (!ok) throw new InvalidOperationException(error);
     }
 
     // ---- widget traffic -------------------------------------------------------------------------

@@ -22,6 +22,8 @@ internal sealed record SlInstall(string? Exe, string? Version)
 
     public static SlInstall Locate(Action<string>? log = null)
     {
+        // There is no registry to ask off Windows.
+        if (!OperatingSystem.IsWindows()) return None;
         // Each hive is tried in its own try, so a failure reading one is logged and the next is
         // still searched.
         foreach (var (hive, view) in new[]

@@ -52,6 +52,8 @@ internal sealed class SlobsPipe : IDisposable
     /// </summary>
     public static bool Exists(string name)
     {
+        // Off Windows a pipe is a socket file: CoreFxPipe_<name> in the temp folder, or a rooted name.
+        if (!OperatingSystem.IsWindows()) return File.Exists(Path.IsPathRooted(name) ? name : Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name));
         try
         {
             // Any failure while listing pipes counts as absent.

@@ -231,8 +231,8 @@ public sealed class StreamlabsModule : HubModule
         (ModuleState State, string Status, string Detail) shown = _running
             ? (ModuleState.Running, "Running", count == 1 ? "1 widget connected" : $"{count} widgets connected")
             : _install.Installed
-                ? (ModuleState.Waiting, "Streamlabs Desktop isn't running", "The widget can start it.")
-                : (ModuleState.Waiting, "Streamlabs Desktop isn't installed", "Get it from streamlabs.com; SolvaRo finds it once it's installed.");
+                ? (ModuleState.Idle, "Streamlabs Desktop isn't running", "The widget can start it.")
+                : (ModuleState.Idle, "Streamlabs Desktop isn't installed", "Get it from streamlabs.com; SolvaRo finds it once it's installed.");
         // Only interesting when the state changes: the user page shows it.
         if (shown == _shown) return;
         _shown = shown;

@@ -23,6 +23,8 @@ public static class ModuleCatalog
         ("island", "Dynamic Island"),
         ("homeassistant", "Home Assistant"),
         ("streamlabs", "Streamlabs Desktop"),
+        ("broadlink", "Broadlink"),
+        ("playnite", "Playnite"),
     ];
 
     public static IReadOnlyList<IHubModule> Create()

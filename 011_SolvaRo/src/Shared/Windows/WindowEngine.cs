@@ -64,6 +64,8 @@ public sealed class WindowEngine : IDisposable
     public event Action<Snapshot>? Changed;
     public Snapshot Current => Volatile.Read(ref _current)!;
     public bool Watching => _watching;
+    /// <summary>Why the engine could not set up its message window; null once it has one.</summary>
+    public string? Failure { get; private set; }
     private readonly object _waitGate = new();
     private readonly List<TaskCompletionSource<Snapshot>> _waiters = new();
     private readonly ManualResetEventSlim _ready = new(false);
@@ -81,7 +83,15 @@ public sealed class WindowEngine : IDisposable
     {
         if (_thread != null) return;
         _thread = new Thread(Run) { IsBackground = true, Name = "windows engine" };
-        _thread.SetApartmentState(ApartmentState.STA);
+        try { _thread.SetApartmentState(ApartmentState.STA); }
+        catch (Exception ex)
+        {
+            // Without an STA thread there is no message window: the engine stays idle, as after a
+            // failed setup, and says why.
+            _thread = null;
+            Failed(ex.Message);
+            return;
+        }
         _thread.Start();
         // Waits for the window to exist so Watch, Poke and RefreshAsync can post to it. _ready is
         // set in a finally, so a failed setup doesn't hold the caller for three seconds; _hwnd
@@ -257,17 +267,25 @@ public sealed class WindowEngine : IDisposable
             };
             if (WinApi.RegisterClassExW(ref wc) == 0)
             {
-                _log("windows: no window class (" + Marshal.GetLastWin32Error() + ")");
+                Failed("no window class (" + Marshal.GetLastWin32Error() + ")");
                 return;
             }
             _hwnd = WinApi.CreateWindowExW(0, _class, "SolvaRo windows feed", 0,
                 0, 0, 0, 0, 0, 0, wc.hInstance, 0);
             if (_hwnd == 0)
             {
-                _log("windows: no feed window (" + Marshal.GetLastWin32Error() + ")");
+                Failed("no feed window (" + Marshal.GetLastWin32Error() + ")");
                 return;
             }
             _shellMsg = WinApi.RegisterWindowMessageW("SHELLHOOK");
+        }
+        catch (Exception ex)
+        {
+            // An exception on this thread would end the process; a missing entry point is a
+            // failed setup like any other.
+            _hwnd = 0;
+            Failed(ex.Message);
+            return;
         }
         finally { _ready.Set(); }
 
@@ -279,6 +297,12 @@ public sealed class WindowEngine : IDisposable
         // Cleared so later calls stop posting to the destroyed window.
         _hwnd = 0;
         WinApi.UnregisterClassW(_class, WinApi.GetModuleHandleW(null));
+    }
+
+    private void Failed(string why)
+    {
+        Failure = why;
+        _log("windows: " + why);
     }
 
     private nint WndProc(nint hWnd, uint msg, nint wParam, nint lParam)

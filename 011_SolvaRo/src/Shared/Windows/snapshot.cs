@@ -25,3 +25,14 @@ public sealed record Snapshot(
     IReadOnlyDictionary<string, AppEntry> Apps,
     IReadOnlyList<WindowEntry> Windows,
     IReadOnlyDictionary<string, PinEntry> Pins);
+
+/// <summary>A pin as a widget sends it. The engine resolves it by Key, or by Aumid for a packaged
+/// app that has never run.</summary>
+public sealed record PinRef(string Key, string Label, string Path, string Aumid);
+
+/// <summary>The outcome of an action or a launch, as the widget is told it.</summary>
+public sealed record ActResult(bool Ok, string Message)
+{
+    public static readonly ActResult Done = new(true, "");
+    public static ActResult Fail(string message) => new(false, message);
+}

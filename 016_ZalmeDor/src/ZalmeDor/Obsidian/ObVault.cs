@@ -88,7 +88,7 @@ internal sealed class ObVault : IDisposable
 
     private string Rel(string full) => Path.GetRelativePath(Root, full).Replace('\\', '/');
 
-    public void Kick(int ms)
+    public void Kick(int ms = 0)
     {
         lock (_gate)
         {
@@ -405,11 +405,11 @@ internal sealed class ObVault : IDisposable
     public List<Note> Notes() { lock (_gate) return _notes.Values.ToList(); }
     public Note? Get(string rel) { lock (_gate) return _notes.TryGetValue(rel, out var n) ? n : null; }
 
-    public string? Full(string rel, bool md = true)
+    public string? Full(string rel, bool isNote = true)
     {
         rel = (rel ?? "").Replace('\\', '/').Trim().TrimStart('/');
         if (rel.Length == 0 || rel.Length > 400) return null;
-        if (md && !rel.EndsWith(".md", StringComparison.OrdinalIgnoreCase)) return null;
+        if (isNote && !rel.EndsWith(".md", StringComparison.OrdinalIgnoreCase)) return null;
         string full;
         try { full = Path.GetFullPath(Path.Combine(Root, rel)); } catch { return null; }
         // The resolved path must lie strictly under Root, so "../x.md" and Root itself are

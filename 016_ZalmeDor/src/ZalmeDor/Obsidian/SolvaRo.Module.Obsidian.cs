@@ -155,7 +155,7 @@ public class ObLive
     static bool SamePath(string a, string b)
     {
         // GetFullPath resolves "." and ".." before comparing. A path it can't parse never matches.
-        try { return string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase); }
+        try { return string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase); }
         catch { return false; }
     }
 
@@ -388,7 +388,7 @@ public class ObLive
                 // Only an absolute path to an existing folder is accepted.
                 if (p.Length == 0 || !Path.IsPathFullyQualified(p) || !Directory.Exists(p))
                     return (false, "Pick a folder that's there.", null);
-                p = Path.GetFullPath(p).TrimEnd('\\');
+                p = Path.TrimEndingDirectorySeparator(Path.GetFullPath(p)).TrimEnd('\\');
                 // The trailing backslash has already been trimmed, so "C:\" becomes "C:", which
                 // equals its own trimmed root and is refused. "C:\Notes" has root "C:", so it
                 // passes.
@@ -973,11 +973,11 @@ public class ObLive
             var f = List(out _).FirstOrDefault(f => f.Id == v.Id);
             known = f is { Known: true };
         }
-        // Hand-added vaults are opened by absolute path, with backslashes for Windows.
+        // Hand-added vaults are opened by absolute path, with the system's separators.
         if (!known)
             // Chosen by hand, so Obsidian doesn't know this vault's name.
             return OpenUri("obsidian://open?path=" + Esc(rel == null ? v.Root
-                : Path.Combine(v.Root, rel.Replace('/', '\\'))));
+                : Path.Combine(v.Root, rel.Replace('/', Path.DirectorySeparatorChar))));
 
         string uri = "obsidian://open?vault=" + Esc(v.Id);
         // The file parameter goes without its ".md".

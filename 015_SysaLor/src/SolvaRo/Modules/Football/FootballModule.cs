@@ -82,6 +82,13 @@ public sealed class FootballModule : HubModule
         // The version is cut to three parts, for example 1.4.2, giving "SolvaRo/1.4.2". An
         // assembly without a version falls back to "1.0.0".
         _cache = new FbCache($"SolvaRo/{v}") { Log = Context.Log };
+        var base0 = Environment.GetEnvironmentVariable("SOLVARO_FOOTBALL_BASE");
+        // The override is taken only for a loopback address with a port, like the Stripe module's.
+        if (!string.IsNullOrEmpty(base0) && base0.StartsWith("http://127.0.0.1:", StringComparison.Ordinal))
+        {
+            _cache.Origin = base0.TrimEnd('/');
+            Context.Log($"using the stand-in feed at {_cache.Origin}");
+        }
 
         _feed = new FeedProvider();
         _art  = new FbArt(Path.Combine(Context.DataDir, "art"), _cache);

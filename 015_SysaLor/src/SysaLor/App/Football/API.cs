@@ -115,7 +115,7 @@ public sealed class FbWatcher
                 JsonArray list;
                 // Searches one minute either side of kick-off, using "all" when the match has no
                 // league.
-                try { list = await _feed.Matches(_cache, new a<string>(lg == "" ? "all" : lg), t - 60_000, t + 60_000); }
+                try { list = await _feed.Matches(_cache, [lg == "" ? "all" : lg], t - 60_000, t + 60_000); }
                 catch { continue; }
                 var hit = list.OfType<JsonObject>().FirstOrDefault(x => Str(x["id"]) == mid);
                 if (hit != null) Check(hit, goals, kickoff, final, cards);
@@ -217,6 +217,10 @@ public sealed class FbCache
 
     public HttpClient Http => _http;
 
+    /// <summary>A stand-in feed's origin: every address keeps its path and query and goes there instead.</summary>
+    public string? Origin;
+    public string At(string url) => Origin is null ? url : Origin + new Uri(url).PathAndQuery;
+
     // Cached GET → Task<parsed JSON> (null on 404). Concurrent callers for
     // the same URL share one request. ttl() is called with the parsed body
     // so callers can pick short or long freshness from the content.
@@ -241,7 +245,7 @@ public sealed class FbCache
         await _lanes.WaitAsync();
         try
         {
-            using var r = await _http.GetAsync(url);
+            using var r = await _http.GetAsync(At(url));
             if (r.StatusCode == System.Net.HttpStatusCode.NotFound)
                 throw new FbNotFound();
             r.EnsureSuccessStatusCode();

@@ -51,7 +51,7 @@ public sealed class FbArt
                 fi.Refresh();
                 if (fi.Exists && fi.Length > 0 && DateTime.UtcNow - fi.LastWriteTimeUtc < TimeSpan.FromDays(30))
                     return file;     // another task fetched it while we queued
-                using var r = await _cache.Http.GetAsync(src);
+                using var r = await _cache.Http.GetAsync(_cache.At(src));
                 if (!r.IsSuccessStatusCode)
                     return have ? file : null;
                 var b = await r.Content.ReadAsByteArrayAsync();

@@ -175,8 +175,8 @@ public static class FbFollows
         var id = Str(item?["id"]);
         if (id == "" || id.Length > 60)
             return "Nothing to bookmark.";
-        // A missing "on" means add.
-        var on = msg["on"]?.GetValue<bool>() ?? true;
+        // A missing or non-bool "on" means add.
+        var on = msg["on"] is JsonValue ov && ov.TryGetValue<bool>(out var ob) ? ob : true;
         var arr = fb[lm.List] as JsonArray ?? new JsonArray();
         fb[lm.List] = arr;
         // Any entry with the same id is removed first. Re-saving a bookmark therefore replaces its

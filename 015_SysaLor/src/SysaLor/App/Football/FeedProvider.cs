@@ -39,7 +39,7 @@ public sealed class FeedProvider : IFootballProvider
     private readonly ConcurrentDictionary<string, JsonObject> _byNum = new();   // numeric league id → {id,name,…}
     private readonly ConcurrentDictionary<string, JsonObject> _bySlug = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>"https://a.espncdn.com/i/teamlogos/soccer/500/359.png" → "/football-art/t/359".
+    /// <summary>"https://a.espncdn.com/i/teamlogos/soccer/500/359.png" → "/m/football/art/t/359".
     /// Any other https href is handed through as it is; everything else yields "" (the page draws its placeholder).</summary>
     public static string Pic(string href)
     {
@@ -59,7 +59,7 @@ public sealed class FeedProvider : IFootballProvider
             // The same shape PicSource accepts (1–12 ASCII letters or digits), so every id
             // recorded in Known can be turned into a source URL.
             if (id is { Length: > 0 and <= 12 } && id.All(char.IsAsciiLetterOrDigit))
-            { Known[kind + "/" + id] = 0; return "/football-art/" + kind + "/" + id; }
+            { Known[kind + "/" + id] = 0; return "/m/football/art/" + kind + "/" + id; }
         }
         // Any other https href is handed through so a crest the layout
         // hasn't been taught about still renders rather than blanking.

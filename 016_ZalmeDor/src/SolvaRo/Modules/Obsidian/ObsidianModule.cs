@@ -9,14 +9,24 @@ namespace SolvaRo.Modules.Obsidian;
 /// to install on the Obsidian side. Reads, ticking a task and capturing a line are enough for a widget.
 ///
 /// Protocol (widget <-> hub, channel "module.obsidian"):
-///   { type:"obsidian.watch" }                  -> obsidian.result { data }   (state follows via obsidian.state pushes)
-///   { type:"obsidian.vaults" }                 -> obsidian.result { vaults, data }
-///   { type:"obsidian.vault.add"|".remove", url|id } -> obsidian.result { vaults, data }
-///   { type:"obsidian.config.apply", vault, config } -> obsidian.result { data }
-///   { type:"obsidian.note", vault, path }      -> obsidian.result { path, content }
-///   { type:"obsidian.set", vault, path, line, value } -> obsidian.result { data }   tick / retext one line
-///   { type:"obsidian.remove", vault, path, line }     -> obsidian.result { data }   delete a checkbox item's line
-///   { type:"obsidian.append", vault, path, text, heading }  -> obsidian.result { data, line }   quick capture
+///   { type:"obsidian.watch" }                  -> obsidian.result { obsidian }   (state follows via obsidian.state pushes)
+///   { type:"obsidian.vaults" }                 -> obsidian.result { obsidian }
+///   { type:"obsidian.choose", id, on }         -> obsidian.result { obsidian }   follow a vault or stop
+///   { type:"obsidian.add", path } / { type:"obsidian.remove", id } -> obsidian.result { obsidian }   a folder added by hand
+///   { type:"obsidian.rescan", vault }
+///   { type:"obsidian.note", vault, path }      -> obsidian.result { text, truncated, m, path }
+///   { type:"obsidian.list", vault, folder }    -> obsidian.result { folder, folders, notes }
+///   { type:"obsidian.find", vault, q }         -> obsidian.result { hits }
+///   { type:"obsidian.resolve", vault, link, from } -> obsidian.result { path } (or { missing })
+///   { type:"obsidian.templates", vault }       -> obsidian.result { folder, templates }
+///   { type:"obsidian.task", vault, path, line, raw, done, stamp } -> obsidian.result { raw }   tick one line
+///   { type:"obsidian.edit"|"obsidian.due", vault, path, line, raw, text|date } -> obsidian.result { raw }
+///   { type:"obsidian.delete", vault, path, line, raw }  delete one line
+///   { type:"obsidian.capture", vault, text, kind, time, to, path, heading } -> obsidian.result { path, line }   quick capture
+///   { type:"obsidian.create", vault, name, folder, template } -> obsidian.result { path }
+///   { type:"obsidian.daily", vault, open }     -> obsidian.result { path }
+///   { type:"obsidian.open", vault, path } / { type:"obsidian.search", vault, query } / { type:"obsidian.new", vault, name, folder }
+///                                              handed to Obsidian as obsidian:// links
 /// Replies echo `id`.
 /// </summary>
 public sealed class ObsidianModule : HubModule
@@ -133,7 +143,7 @@ public sealed class ObsidianModule : HubModule
         // Only watch is answered here. Every other action, read-only or not, goes through Command.
         if (action == "watch") { await Reply(true, "", new JsonObject { ["obsidian"] = live.Watch() }); return; }
         var (ok, message, extra) = await live.Command(action, msg);
-        await Reply(ok, message, extra);
+        await Reply(ok, message ?? "", extra);
     }
 
     public override ModuleInfo Info { get; } = new()
