@@ -161,7 +161,7 @@ public sealed class WindowsModule : HubModule
     {
         UpdatePins();
         // A widget closed by the module's stop leaves the stopped status and starts no countdown.
-        //X
+        if (_engine is null) return Task.CompletedTask;
         if (Clients.Count == 0)
         {
             // The timer is created once and reused. Each call to Change below restarts the

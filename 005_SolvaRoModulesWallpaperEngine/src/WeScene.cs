@@ -334,7 +334,7 @@ internal static class WeScene
 	private static void Need(byte[] d, long n) { if (d.Length < n) throw new InvalidDataException("tex data"); }
 
 	/// <summary>Decodes DXT blocks to straight RGBA.</summary>
-	private static void Dxt(byte[] d, int w, int h, int format, byte[] rgba)
+	internal static void Dxt(byte[] d, int w, int h, int format, byte[] rgba)
 	{
 		// Blocks are 4 x 4 and rounded up, so a 5 x 5 image uses 2 x 2 blocks.
 		int bw = (w + 3) / 4, bh = (h + 3) / 4;
@@ -417,7 +417,7 @@ internal static class WeScene
 	}
 
 	/// <summary>Standard LZ4 block format. Malformed input throws instead of reading outside the buffer.</summary>
-	private static byte[] Lz4Decompress(byte[] src, int outLen)
+	internal static byte[] Lz4Decompress(byte[] src, int outLen)
 	{
 		var dst = new byte[outLen];
 		int ip = 0, op = 0, ie = src.Length;

@@ -143,7 +143,7 @@ internal static class Native
     [DllImport("user32.dll")] public static extern bool BringWindowToTop(IntPtr hWnd);
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr hWnd);
     [DllImport("user32.dll")] public static extern void SwitchToThisWindow(IntPtr hWnd, bool altTab);
-    [DllImport("user32.dll")] public static extern bool SystemParametersInfoW(uint action, uint param, ref uint value, uint winIni);
+    [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW")] static extern bool SystemParametersInfo(uint action, uint param, IntPtr value, uint winIni);
     [DllImport("user32.dll")] public static extern bool PostMessageW(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
     [DllImport("user32.dll")] public static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
     [DllImport("user32.dll")] public static extern bool GetWindowPlacement(IntPtr hWnd, ref WINDOWPLACEMENT placement);
@@ -186,6 +186,16 @@ internal static class Native
     [DllImport("ole32.dll")] public static extern int OleInitialize(IntPtr reserved);
 
     [DllImport("dwmapi.dll")] static extern int DwmGetWindowAttribute(IntPtr hWnd, int attribute, out int value, int size);
+
+    /// <summary>
+    /// A GET action reads into value; SPI_SETFOREGROUNDLOCKTIMEOUT takes the new value itself in place of
+    /// the pointer.
+    /// </summary>
+    public static unsafe bool SystemParametersInfoW(uint action, uint param, ref uint value, uint winIni)
+    {
+        if (action == SPI_SETFOREGROUNDLOCKTIMEOUT) return SystemParametersInfo(action, param, (IntPtr)value, winIni);
+        fixed (uint* p = &value) return SystemParametersInfo(action, param, (IntPtr)p, winIni);
+    }
 
     /// <summary>The full image path of a process, or "" when it can't be opened.</summary>
     public static string ProcessPath(uint pid)

@@ -148,6 +148,8 @@ internal sealed class MediaWatcher
     {
         try
         {
+            // WinRT is Windows' own; elsewhere a failed start of its runtime ends the process later.
+            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("media sessions need Windows.");
             _mgr ??= await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
             var s = _mgr.GetCurrentSession();
             if (s is null) { Current = new("", "", "", "none", "", 0, 0, ""); Extra = new(); return; }

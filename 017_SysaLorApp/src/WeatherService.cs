@@ -344,6 +344,8 @@ internal sealed class WeatherService
         string status; double olat = 0, olon = 0;
         try
         {
+            // WinRT is Windows' own; elsewhere a failed start of its runtime ends the process later.
+            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("location needs Windows.");
             var access = await Windows.Devices.Geolocation.Geolocator.RequestAccessAsync();
             status = access == Windows.Devices.Geolocation.GeolocationAccessStatus.Denied ? "denied"
                    : access != Windows.Devices.Geolocation.GeolocationAccessStatus.Allowed ? "unavailable" : "";

@@ -37,6 +37,8 @@ public sealed class ConnectStandIn : IAsyncDisposable
 
     public GitHubStandIn GitHub { get; } = new();
     public RelayStandIn Relay { get; } = new();
+    public KickStandIn Kick { get; } = new();
+    public NotionStandIn Notion { get; } = new();
 
     /// <summary>Every request, in order of arrival.</summary>
     public ConcurrentQueue<Seen> Requests { get; } = new();
@@ -49,7 +51,7 @@ public sealed class ConnectStandIn : IAsyncDisposable
 
     public ConnectStandIn(int port = 0) => _port = port;
 
-    IEnumerable<IStandInRoutes> Routes => [GitHub, Relay];
+    IEnumerable<IStandInRoutes> Routes => [GitHub, Relay, Kick, Notion];
 
     public async Task StartAsync()
     {

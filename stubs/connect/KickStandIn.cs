@@ -87,8 +87,8 @@ public sealed class KickStandIn : IStandInRoutes
             Chat[id] = text;
             return Ok(new JsonObject { ["is_sent"] = true, ["message_id"] = id });
         }));
-        app.MapDelete(V1 + "/chat/{id}", (HttpContext ctx, string id) => Api(ctx, "moderation:chat_message:manage", _ =>
-            Chat.TryRemove(id, out _) ? (204, null) : Error(404, "Message not found")));
+        app.MapDelete(V1 + "/chat/{id}", (HttpContext ctx, string id) => Api(ctx, "moderation:chat_message:manage", __ =>
+            Chat.TryRemove(id, out var gone) ? (204, null) : Error(404, "Message not found")));
         app.MapPost(V1 + "/moderation/bans", ctx => Api(ctx, "moderation:ban", b =>
         {
             if (b?["user_id"] is not JsonValue uv || !uv.TryGetValue<int>(out var user) || b["broadcaster_user_id"]?.ToString() != UserId.ToString())

@@ -40,11 +40,17 @@ public sealed class RelayStandIn : IStandInRoutes
         string redirect = q["redirect_uri"].ToString(), state = q["state"].ToString();
         if (!redirect.StartsWith("http://127.0.0.1:") || q["response_type"] != "code" || string.IsNullOrEmpty(q["client_id"]))
             return ConnectStandIn.Json(ctx, new JsonObject { ["error"] = "invalid_request" }, 400);
-        var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-        _codes[code] = new Code(provider, user, redirect, q["code_challenge"].ToString(),
-            q["scope"].ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries), DateTimeOffset.UtcNow.AddMinutes(10));
+        var code = Approve(provider, user, redirect, q["code_challenge"].ToString(), q["scope"].ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
         ctx.Response.Redirect(redirect + "?code=" + code + "&state=" + Uri.EscapeDataString(state));
         return Task.CompletedTask;
+    }
+
+    /// <summary>The user approved at the provider: a code for the relay to exchange, bound to the redirect and the PKCE challenge.</summary>
+    public string Approve(string provider, string user, string redirectUri, string challenge, string[] scopes)
+    {
+        var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
+        _codes[code] = new Code(provider, user, redirectUri, challenge, scopes, DateTimeOffset.UtcNow.AddMinutes(10));
+        return code;
     }
 
     async Task Token(HttpContext ctx, string id)

@@ -262,15 +262,16 @@ public sealed class DiscordStandIn : IAsyncDisposable
                 catch { payload = new JsonObject { ["raw"] = text }; }
                 var record = (JsonObject)payload.DeepClone();
                 record["op"] = op;
-                lock (_gate) _received.Add(record);
 
+                // Recorded once handled, so a test that sees a frame also sees what it did.
                 switch (op)
                 {
                     case 0: Handshake(conn, payload); break;
                     case 1: Command(conn, payload); break;
-                    case 2: conn.Close(); return;
                     case 3: conn.Send(4, payload); break;
                 }
+                lock (_gate) _received.Add(record);
+                if (op == 2) return;
             }
         }
         catch

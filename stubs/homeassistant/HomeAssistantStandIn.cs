@@ -37,6 +37,8 @@ public sealed class HomeAssistantStandIn : IAsyncDisposable
     public ConcurrentQueue<string> Requests { get; } = new();
     /// <summary>The body of every REST service call, in order.</summary>
     public ConcurrentQueue<JsonObject> ServiceCalls { get; } = new();
+    /// <summary>Every call_service command on the socket, as sent.</summary>
+    public ConcurrentQueue<JsonObject> SocketCalls { get; } = new();
 
     HomeAssistantStandIn(WebApplication app, string token)
     {
@@ -359,6 +361,7 @@ public sealed class HomeAssistantStandIn : IAsyncDisposable
                 }
                 if (type == "call_service")
                 {
+                    SocketCalls.Enqueue((JsonObject)m.DeepClone());
                     var ids = m["target"]?["entity_id"] switch
                     {
                         JsonArray a => a.Select(x => x?.ToString() ?? "").ToList(),

@@ -101,8 +101,9 @@ public sealed class HttpsStandIn : IAsyncDisposable
         }
     }
 
+    /// <summary>A tunnel's 200 carries no length: what follows it is the tunnel.</summary>
     static Task Reply(Stream s, string status) =>
-        s.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: 0\r\n\r\n")).AsTask();
+        s.WriteAsync(Encoding.ASCII.GetBytes(status.StartsWith("200") ? $"HTTP/1.1 {status}\r\n\r\n" : $"HTTP/1.1 {status}\r\nContent-Length: 0\r\n\r\n")).AsTask();
 
     /// <summary>The request head up to the blank line, read a byte at a time so no tunnel bytes are taken.</summary>
     static async Task<string?> ReadHead(Stream s)

@@ -5,7 +5,8 @@
 //                                              receives on its own line, and a last {"type":"icue.close",...} line.
 //   iCUE.exe get <module> <path> | iCUE.exe http <METHOD> <path | url> [body]
 //                                              prints "<status> <content-type>" then the body.
-// SOLVARO_PORT picks the hub's port (57100); ICUE_TOKEN is the approval token to present, ICUE_NAME the widget's name.
+// SOLVARO_PORT picks the hub's port (57100); ICUE_TOKEN is the approval token to present, ICUE_NAME the widget's name,
+// ICUE_NO_AUTH=1 keeps it from introducing itself.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -66,7 +67,8 @@ try
         msg.SetLength(0);
         Console.WriteLine(text.Replace('\n', ' '));
         // A widget of a module that asks for approval introduces itself first.
-        if (JsonNode.Parse(text) is JsonObject { } o && o["type"]?.ToString() == "hub.hello" && o["auth"]?.ToString() == "approval")
+        if (JsonNode.Parse(text) is JsonObject { } o && o["type"]?.ToString() == "hub.hello" && o["auth"]?.ToString() == "approval"
+            && Environment.GetEnvironmentVariable("ICUE_NO_AUTH") != "1")
             await Send(new JsonObject
             {
                 ["type"] = "hub.auth",

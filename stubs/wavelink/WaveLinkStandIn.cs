@@ -12,7 +12,7 @@ public sealed class WaveLinkStandIn : IAsyncDisposable
 {
     public const string Package = "Elgato.WaveLink_g54w8ztgkx496";
     public static string WsInfoPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", Package, "LocalState", "ws-info.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Packages", Package, "LocalState", "ws-info.json");
 
     // A 1x1 PNG, the channel icon.
     private const string Icon = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";

@@ -8,8 +8,16 @@ static class Widgets
     public static async Task<Widget> ApprovedAsync(HubHarness hub, string module)
     {
         var ui = await hub.UiAsync();
-        var w = await hub.WidgetAsync(module);
-        await w.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "pending");
+        Widget w;
+        // The hub's process gate can miss a process that has only just connected; a widget then tries again.
+        for (var attempt = 1; ; attempt++)
+        {
+            w = await hub.WidgetAsync(module);
+            var first = await w.WaitAsync(m => m["type"]?.ToString() is "icue.close" || m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "pending");
+            if (first["type"]?.ToString() != "icue.close") break;
+            if (attempt == 3) throw new InvalidOperationException("the widget was refused: " + first.ToJsonString());
+            await w.DisposeAsync();
+        }
         var state = await ui.WaitAsync(m => m["type"]?.ToString() == "state"
             && (m["approvals"] as JsonArray)?.OfType<JsonObject>().Any(a => a["module"]?.ToString() == module) == true);
         var ask = (state["approvals"] as JsonArray)!.OfType<JsonObject>().First(a => a["module"]?.ToString() == module);
@@ -20,11 +28,18 @@ static class Widgets
 
     static int _next;
 
+    public static JsonObject Ok(JsonObject reply)
+    {
+        Assert.True(reply["ok"]?.GetValue<bool>() == true, reply.ToJsonString());
+        return reply;
+    }
+
     /// <summary>Sends {type, id, ...} and returns the result that echoes the id.</summary>
     public static async Task<JsonObject> AskAsync(this Widget w, string type, JsonObject? body = null, int timeoutSeconds = 20)
     {
-        var id = "t" + Interlocked.Increment(ref _next);
+        // Where "id" names what the request is about, the reply echoes that id instead.
         var msg = body ?? new JsonObject();
+        var id = msg["id"]?.ToString() ?? "t" + Interlocked.Increment(ref _next);
         msg["type"] = type; msg["id"] = id;
         await w.SendAsync(msg);
         return await w.WaitAsync(m => m["type"]?.ToString()?.EndsWith(".result") == true && m["id"]?.ToString() == id, timeoutSeconds);

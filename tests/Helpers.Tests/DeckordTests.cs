@@ -47,7 +47,7 @@ public class DeckordTests
     }
 
     /// <summary>A hub with Deckord added, a paired app with a cached token unless told otherwise, and a widget attached.</summary>
-    static async Task<Session> StartAsync(string name, bool paired = true, Action<DiscordStandIn>? setUp = null)
+    static async Task<Session> StartAsync(string name, bool paired = true, Action<DiscordStandIn>? setUp = null, bool expired = false)
     {
         var root = Rig.NewRoot(name);
         var env = Rig.Env(root);
@@ -58,12 +58,15 @@ public class DeckordTests
         Directory.CreateDirectory(Path.GetDirectoryName(config)!);
         if (paired)
         {
-            discord.AddToken("cached-token");
+            // An expired token is one Discord no longer knows; its refresh token still works.
+            if (expired) discord.AddRefreshToken("cached-refresh");
+            else discord.AddToken("cached-token");
             File.WriteAllText(config, new JsonObject
             {
                 ["clientId"] = discord.ClientId,
                 ["clientSecret"] = discord.ClientSecret,
                 ["accessToken"] = "cached-token",
+                ["refreshToken"] = "cached-refresh",
                 ["tokens"] = new JsonObject { [DiscordStandIn.MeId] = "cached-token" },
             }.ToJsonString());
         }
@@ -82,17 +85,20 @@ public class DeckordTests
         state["channel"]!["participants"]!.AsArray().First(p => p!["id"]!.ToString() == id)!.AsObject();
 
     [Fact]
-    public async Task Connects_with_the_cached_token_and_follows_discord_going_away_and_back()
+    public async Task Connects_renewing_an_expired_token_and_follows_discord_going_away_and_back()
     {
-        await using var s = await StartAsync("deckord-connect");
+        await using var s = await StartAsync("deckord-connect", expired: true);
         var state = await s.State(m => m["phase"]?.ToString() == "connected");
         Assert.Equal(DiscordStandIn.MeId, state["user"]!["id"]!.ToString());
         Assert.Equal("1.3.0", state["helperVersion"]!.ToString());
         Assert.Equal(100, (int)state["voice"]!["outputVolume"]!);
         Assert.Equal(2, state["voice"]!["inputDevices"]!.AsArray().Count);
         Assert.True((bool)state["video"]!["cameraOk"]!);
-        // The cached token was enough: nobody was asked to authorize.
+        // The refresh grant renewed the token: nobody was asked to authorize.
         Assert.DoesNotContain(s.Discord.Received(), f => f["cmd"]?.ToString() == "AUTHORIZE");
+        var saved = JsonNode.Parse(File.ReadAllText(s.Config))!;
+        Assert.StartsWith("access-", saved["tokens"]![DiscordStandIn.MeId]!.ToString());
+        Assert.StartsWith("refresh-", saved["refreshTokens"]![DiscordStandIn.MeId]!.ToString());
 
         s.Discord.StopPipe();
         await s.State(m => m["phase"]?.ToString() == "discord-offline");
@@ -199,11 +205,15 @@ public class DeckordTests
         });
         await s.State(m => m["phase"]?.ToString() == "no-creds");
 
+        // A wrong secret fails at the token exchange, and the helper holds there until the credentials change.
+        await s.Widget.SendAsync(new JsonObject { ["type"] = "SET_CREDENTIALS", ["clientId"] = s.Discord.ClientId, ["clientSecret"] = "wrong" });
+        var failed = await s.State(m => m["phase"]?.ToString() == "auth-failed");
+        Assert.StartsWith("Token exchange failed", failed["message"]!.ToString());
         await s.Widget.SendAsync(new JsonObject { ["type"] = "SET_CREDENTIALS", ["clientId"] = s.Discord.ClientId, ["clientSecret"] = s.Discord.ClientSecret });
         var state = await s.State(m => m["phase"]?.ToString() == "connected");
         Assert.False((bool)state["video"]!["cameraOk"]!);
         var asked = s.Discord.Received().Where(f => f["cmd"]?.ToString() == "AUTHORIZE").Select(f => f["args"]!["scopes"]!.AsArray().Count).ToList();
-        Assert.Equal([6, 4], asked);
+        Assert.Equal([6, 4, 6, 4], asked);
         var saved = JsonNode.Parse(File.ReadAllText(s.Config))!;
         Assert.Equal(s.Discord.ClientId, saved["clientId"]!.ToString());
         Assert.StartsWith("access-", saved["tokens"]![DiscordStandIn.MeId]!.ToString());
@@ -215,7 +225,7 @@ public class DeckordTests
         Assert.Contains("re-authorization", refused["message"]!.ToString());
 
         await s.Widget.SendAsync(new JsonObject { ["type"] = "REAUTHORIZE" });
-        await s.WaitCount("AUTHORIZE", 4);
+        await s.WaitCount("AUTHORIZE", 6);
         await s.State(m => m["phase"]?.ToString() == "connected");
 
         await s.Widget.SendAsync(new JsonObject { ["type"] = "FORGET" });
@@ -244,20 +254,25 @@ public class DeckordTests
 
         // A refused subscription never reaches Discord; an allowed one forwards its events, also after a reconnect.
         await s.Widget.SendAsync(new JsonObject { ["type"] = "SUBSCRIBE", ["evt"] = "ACTIVITY_JOIN" });
-        await s.Widget.SendAsync(new JsonObject { ["type"] = "SUBSCRIBE", ["evt"] = "GUILD_STATUS", ["args"] = new JsonObject { ["guild_id"] = DiscordStandIn.GuildId } });
-        await s.Sent("SUBSCRIBE", a => a["guild_id"]?.ToString() == DiscordStandIn.GuildId);
+        await using var other = await s.Hub.WidgetAsync("ws://127.0.0.1:57117");
+        await other.WaitTypeAsync("STATE");
+        var text = new JsonObject { ["channel_id"] = DiscordStandIn.TextId };
+        await s.Widget.SendAsync(new JsonObject { ["type"] = "SUBSCRIBE", ["evt"] = "MESSAGE_CREATE", ["args"] = text.DeepClone() });
+        await s.Sent("SUBSCRIBE", a => a["channel_id"]?.ToString() == DiscordStandIn.TextId);
         Assert.DoesNotContain(s.Discord.Received(), f => f["evt"]?.ToString() == "ACTIVITY_JOIN");
-        s.Discord.Push("GUILD_STATUS", new JsonObject { ["guild"] = new JsonObject { ["id"] = DiscordStandIn.GuildId }, ["online"] = 3 }, DiscordStandIn.GuildId);
+        s.Discord.Push("MESSAGE_CREATE", new JsonObject { ["channel_id"] = DiscordStandIn.TextId, ["message"] = new JsonObject { ["content"] = "hi" } }, DiscordStandIn.TextId);
         var evt = await s.Widget.WaitAsync(m => Rig.Type(m, "EVENT"));
-        Assert.Equal("GUILD_STATUS", evt["evt"]!.ToString());
-        Assert.Equal(3, (int)evt["data"]!["online"]!);
+        Assert.Equal("MESSAGE_CREATE", evt["evt"]!.ToString());
+        Assert.Equal("hi", evt["data"]!["message"]!["content"]!.ToString());
+        await Task.Delay(300);
+        Assert.DoesNotContain(other.Seen, m => Rig.Type(m, "EVENT")); // only to the widget that subscribed
 
         s.Discord.StopPipe();
         await s.State(m => m["phase"]?.ToString() == "discord-offline");
         s.Discord.Start();
         await s.State(m => m["phase"]?.ToString() == "connected");
-        await s.WaitCount("SUBSCRIBE", 2, "GUILD_STATUS");
-        s.Discord.Push("GUILD_STATUS", new JsonObject { ["online"] = 4 }, DiscordStandIn.GuildId);
-        await s.Widget.WaitAsync(m => Rig.Type(m, "EVENT") && (int?)m["data"]!["online"] == 4);
+        await s.WaitCount("SUBSCRIBE", 2, "MESSAGE_CREATE");
+        s.Discord.Push("MESSAGE_CREATE", new JsonObject { ["channel_id"] = DiscordStandIn.TextId, ["message"] = new JsonObject { ["content"] = "again" } }, DiscordStandIn.TextId);
+        await s.Widget.WaitAsync(m => Rig.Type(m, "EVENT") && m["data"]!["message"]!["content"]!.ToString() == "again");
     }
 }

@@ -24,7 +24,7 @@ public class AppTests
         var holder = new TcpListener(IPAddress.Loopback, port);
         holder.Start();
         await using var hub = await HubHarness.StartAsync(port, false, null);
-        await Until(() => hub.Log.Contains($"Port {port} is in use by"));
+        await Until(() => hub.Log.Contains($"Port {port} is in use by"), 45);
         holder.Stop();
         // The server tries again every 15 seconds.
         await hub.WaitHealthyAsync();

@@ -43,6 +43,8 @@ internal sealed class XboxSource : IGameSource
     public string Stamp()
     {
         var sb = new StringBuilder();
+        // Off Windows there is no WinRT: a failed PackageManager leaves a module whose finalizer ends the process.
+        if (!OperatingSystem.IsWindows()) return Util.Hash("");
         try
         {
             // Only the package full names are hashed. The full name includes the version, so
@@ -66,6 +68,7 @@ internal sealed class XboxSource : IGameSource
     {
         var games = new List<GameInfo>();
         IEnumerable<Windows.ApplicationModel.Package> pkgs;
+        if (!OperatingSystem.IsWindows()) return games;
         // ToList forces the enumeration here, so its failure is caught and gives an empty list.
         try { pkgs = new PackageManager().FindPackagesForUser("").ToList(); }
         catch { return games; }

@@ -23,6 +23,7 @@ public sealed class HubClient
     private readonly SemaphoreSlim _send = new(1, 1);
     private readonly TaskCompletionSource _gone = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private int _closed;
+    private Task<string?>? _read;
 
     public HubClient(WebSocket ws, string? host, IReadOnlyDictionary<string, string> query, bool viaDeveloperMode)
     {
@@ -60,7 +61,7 @@ public sealed class HubClient
     {
         for (; ; )
         {
-            var text = await ReadTextAsync(ct);
+            var text = await NextAsync(ct);
             if (text is null) return;
             JsonNode? node;
             try { node = JsonNode.Parse(text); } catch (JsonException) { continue; }
@@ -75,7 +76,7 @@ public sealed class HubClient
         cts.CancelAfter(timeout);
         try
         {
-            var text = await ReadTextAsync(cts.Token);
+            var text = await NextAsync(cts.Token);
             return text is null ? null : JsonNode.Parse(text);
         }
         catch (Exception ex) when (ex is OperationCanceledException or JsonException) { return null; }
@@ -89,7 +90,7 @@ public sealed class HubClient
     {
         try
         {
-            while (!ct.IsCancellationRequested && await ReadTextAsync(ct) is not null) { }
+            while (!ct.IsCancellationRequested && await NextAsync(ct) is not null) { }
         }
         catch (OperationCanceledException) { }
     }
@@ -111,15 +112,26 @@ public sealed class HubClient
         }
     }
 
-    private async Task<string?> ReadTextAsync(CancellationToken ct)
+    /// <summary>
+    /// The next text message. The read itself is never cancelled, since cancelling a WebSocket
+    /// read aborts the socket: a cancelled wait leaves it running for the next call.
+    /// </summary>
+    private async Task<string?> NextAsync(CancellationToken ct)
+    {
+        var read = _read ??= ReadTextAsync();
+        var text = await read.WaitAsync(ct);
+        if (_read == read) _read = null;
+        return text;
+    }
+
+    private async Task<string?> ReadTextAsync()
     {
         var buf = new byte[16 * 1024];
         using var ms = new MemoryStream();
         for (; ; )
         {
             WebSocketReceiveResult r;
-            try { r = await _ws.ReceiveAsync(buf, ct); }
-            catch (OperationCanceledException) { throw; }
+            try { r = await _ws.ReceiveAsync(buf, CancellationToken.None); }
             catch { Gone(); return null; }
             if (r.MessageType == WebSocketMessageType.Close) { Gone(); return null; }
             ms.Write(buf, 0, r.Count);

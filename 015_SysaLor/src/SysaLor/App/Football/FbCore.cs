@@ -27,8 +27,8 @@ public static class FbOps {
         }
     }
     /// <summary>
-    /// Reads as double first, so a fractional value truncates toward zero (1.9 → 1), then as long;
-    /// null or a non-numeric value gives 0.
+    /// Reads as double first, so a fractional value truncates toward zero (1.9 → 1), then as long,
+    /// then as int (a score the feed built in memory); null or a non-numeric value gives 0.
     /// </summary>
     public static long Num(JsonNode? n)
     {
@@ -44,7 +44,7 @@ public static class FbOps {
             }
             catch
             {
-                return 0;
+                return n is JsonValue v && v.TryGetValue<int>(out var i) ? i : 0;
             }
         }
     }

@@ -1,0 +1,139 @@
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace SolvaRo.Tests;
+
+/// <summary>The hub with one module added and the page open; widgets are approved from the page.</summary>
+public sealed class ModRig : IAsyncDisposable
+{
+    public required string Id { get; init; }
+    public required HubHarness Hub { get; init; }
+    public required UiSession Ui { get; init; }
+
+    public static async Task<ModRig> StartAsync(string id, Dictionary<string, string?> env, params string[] args)
+    {
+        var hub = await HubHarness.StartAsync(env, args);
+        var rig = new ModRig { Id = id, Hub = hub, Ui = await hub.UiAsync() };
+        // Added from the page; Stripe Connect reports Stopped ("Waiting for a widget") while it runs, so any
+        // state past Starting will do.
+        await rig.Ui.SendAsync(new JsonObject { ["cmd"] = "add", ["ids"] = new JsonArray(id) });
+        await rig.ModuleAsync(m => (bool?)m["installed"] == true && m["state"]?.ToString() != "starting" && m["message"]?.ToString() is { Length: > 0 } and not "Off", 60);
+        return rig;
+    }
+
+    /// <summary>A widget (the iCUE stand-in) approved from the page, past its handshake.</summary>
+    public async Task<Widget> WidgetAsync()
+    {
+        var w = await Hub.WidgetAsync(Id);
+        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "pending");
+        await ApproveAsync();
+        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "ok");
+        return w;
+    }
+
+    public async Task ApproveAsync()
+    {
+        var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any());
+        await Ui.SendAsync(new JsonObject { ["cmd"] = "approve", ["request"] = Asks(state).First()["id"]!.DeepClone(), ["allow"] = true });
+    }
+
+    IEnumerable<JsonNode> Asks(JsonObject state) =>
+        (state["approvals"] as JsonArray ?? []).OfType<JsonNode>().Where(a => a["module"]?.ToString() == Id);
+
+    public static string? Type(JsonObject m) => m["type"]?.ToString();
+
+    /// <summary>Sends a request and returns the &lt;id&gt;.result that carries its id.</summary>
+    public async Task<JsonObject> AskAsync(MessageQueue w, JsonObject msg, int timeoutSeconds = 20)
+    {
+        // A request names itself by its id, unless the id is already what it's about (a Stripe account).
+        if (!msg.ContainsKey("id")) msg["id"] = Guid.NewGuid().ToString("n");
+        var rid = msg["id"]?.ToString();
+        if (w is Widget widget) await widget.SendAsync(msg); else await ((PreviewClient)w).SendAsync(msg);
+        return await w.WaitAsync(m => Type(m) == Id + ".result" && m["id"]?.ToString() == rid, timeoutSeconds);
+    }
+
+    /// <summary>The module as the page shows it, once a state matches.</summary>
+    public async Task<JsonObject> ModuleAsync(Func<JsonObject, bool> match, int timeoutSeconds = 20)
+    {
+        var m = Ui.Seen.LastOrDefault(s => Type(s) == "state") is { } last && HubHarness.ModuleIn(last, Id) is { } now && match(now)
+            ? last
+            : await Ui.WaitAsync(s => Type(s) == "state" && HubHarness.ModuleIn(s, Id) is { } g && match(g), timeoutSeconds);
+        return HubHarness.ModuleIn(m, Id)!;
+    }
+
+    /// <summary>Signs in through a sign-in page on a stand-in, playing the browser: the page, then the hub's
+    /// loopback callback it redirects to. Returns where the callback sent the browser.</summary>
+    public async Task<string> SignInThroughBrowserAsync(Widget w, Func<string, string> pageOnStandIn, JsonObject? extra = null)
+    {
+        var ask = new JsonObject { ["type"] = Id + ".connect", ["open"] = false };
+        foreach (var (k, v) in extra ?? []) ask[k] = v?.DeepClone();
+        var r = await AskAsync(w, ask);
+        Assert.True((bool)r["ok"]!, r.ToJsonString());
+        Assert.Equal("pending", r["account"]!["status"]!.ToString());
+        using var http = new HttpClient(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false });
+        var page = await http.GetAsync(pageOnStandIn(r["account"]!["code"]!["url"]!.ToString()));
+        Assert.Equal(302, (int)page.StatusCode);
+        var callback = page.Headers.Location!.ToString();
+        Assert.StartsWith("http://127.0.0.1:", callback);
+        var done = await http.GetAsync(callback);
+        await w.WaitAsync(m => Type(m) == Id + ".account" && m["account"]?["status"]?.ToString() == "ready");
+        return done.Headers.Location?.ToString() ?? "";
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Ui.DisposeAsync();
+        await Hub.DisposeAsync();
+    }
+}
+
+/// <summary>A browser preview: a socket from this test process (no widget host), let in by developer mode.</summary>
+public sealed class PreviewClient : MessageQueue, IAsyncDisposable
+{
+    readonly ClientWebSocket _ws = new();
+
+    public static async Task<PreviewClient> ConnectAsync(ModRig rig)
+    {
+        var c = new PreviewClient();
+        c._ws.Options.Proxy = null;
+        c._ws.Options.SetRequestHeader("Origin", $"http://localhost:{rig.Hub.Port}");
+        await c._ws.ConnectAsync(new Uri($"ws://127.0.0.1:{rig.Hub.Port}/m/{rig.Id}"), CancellationToken.None);
+        _ = Task.Run(c.ReadAsync);
+        await c.WaitTypeAsync("hub.hello");
+        await c.SendAsync(new JsonObject { ["type"] = "hub.auth", ["name"] = "Preview" });
+        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "pending");
+        await rig.ApproveAsync();
+        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "ok");
+        return c;
+    }
+
+    async Task ReadAsync()
+    {
+        var buf = new byte[1 << 20];
+        using var ms = new MemoryStream();
+        try
+        {
+            while (_ws.State == WebSocketState.Open)
+            {
+                var r = await _ws.ReceiveAsync(buf, CancellationToken.None);
+                if (r.MessageType == WebSocketMessageType.Close) break;
+                ms.Write(buf, 0, r.Count);
+                if (!r.EndOfMessage) continue;
+                Received(Encoding.UTF8.GetString(ms.ToArray()));
+                ms.SetLength(0);
+            }
+        }
+        catch { }
+        Ended();
+    }
+
+    public Task SendAsync(JsonObject m) =>
+        _ws.SendAsync(Encoding.UTF8.GetBytes(m.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None);
+
+    public async ValueTask DisposeAsync()
+    {
+        try { await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", new CancellationTokenSource(2000).Token); } catch { }
+        _ws.Dispose();
+    }
+}
