@@ -12,9 +12,7 @@ public class FootballTests
         var feed = await FootballStandIn.StartAsync(0, goalAfter);
         var hub = await HubHarness.StartAsync(new() { ["SOLVARO_FOOTBALL_BASE"] = feed.BaseUrl });
         await hub.AddModuleAsync("football");
-        var w = await hub.WidgetAsync("football");
-        await w.WaitTypeAsync("football.follows");
-        return (feed, hub, w);
+        return (feed, hub, await Widgets.OpenAsync(hub, "football", "football.follows"));
     }
 
     static long Ms(DateTimeOffset t) => t.ToUnixTimeMilliseconds();
@@ -95,8 +93,7 @@ public class FootballTests
     {
         var (feed, hub, w) = await StartAsync();
         await using var _ = feed; await using var __ = hub; await using var ___ = w;
-        await using var other = await hub.WidgetAsync("football");
-        await other.WaitTypeAsync("football.follows");
+        await using var other = await Widgets.OpenAsync(hub, "football", "football.follows");
 
         var item = new JsonObject { ["id"] = "101", ["name"] = "Northbridge FC", ["extra"] = new JsonObject() };
         Widgets.Ok(await Read(w, "follow", new() { ["kind"] = "team", ["item"] = item, ["on"] = "yes" }));

@@ -26,6 +26,19 @@ static class Widgets
         return w;
     }
 
+    /// <summary>A widget of a module that asks no approval, once its first message of a type came.</summary>
+    public static async Task<Widget> OpenAsync(HubHarness hub, string module, string first)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            var w = await hub.WidgetAsync(module);
+            var m = await w.WaitAsync(m => m["type"]?.ToString() is "icue.close" || m["type"]?.ToString() == first);
+            if (m["type"]?.ToString() == first) return w;
+            if (attempt == 3) throw new InvalidOperationException("the widget was refused: " + m.ToJsonString());
+            await w.DisposeAsync();
+        }
+    }
+
     static int _next;
 
     public static JsonObject Ok(JsonObject reply)
