@@ -206,10 +206,12 @@ public sealed class HomeAssistantStandIn : IAsyncDisposable
         ["unit_system"] = new JsonObject { ["temperature"] = "°C" }, ["components"] = new JsonArray("light", "switch", "lock"),
     };
 
-    /// <summary>A small picture, different for each entity.</summary>
-    static byte[] Picture(string id)
+    int _frame;
+
+    /// <summary>A small picture, different for each entity and each frame.</summary>
+    byte[] Picture(string id)
     {
-        var tag = Encoding.ASCII.GetBytes(id);
+        var tag = Encoding.ASCII.GetBytes(id + "#" + Interlocked.Increment(ref _frame));
         return [0xFF, 0xD8, 0xFF, 0xE0, 0, (byte)(tag.Length + 2), .. tag, 0xFF, 0xD9];
     }
 

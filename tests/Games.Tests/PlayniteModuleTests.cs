@@ -114,7 +114,10 @@ public class PlayniteModuleTests
 
         var added = Guid.NewGuid();
         using (var db = new LiteDB.LiteDatabase(Path.Combine(s.Library, "games.db")))
+        {
             db.GetCollection("games").Insert(new LiteDB.BsonDocument { ["_id"] = added, ["Name"] = "New Arrival" });
+            db.Checkpoint();
+        }
         await w.SendAsync(new JsonObject { ["type"] = "playnite.refresh", ["req"] = 4 });
         var lib = await Library(w, m => m["games"]!.AsArray().Count == 4);
         Assert.Equal("New Arrival", (string?)Game(lib, added)["name"]);

@@ -73,7 +73,7 @@ public class DeckordTests
         env["SOLVARO_DISCORD_BASE"] = discord.BaseUrl;
         var hub = await HubHarness.StartAsync(env);
         var s = new Session { Hub = hub, Discord = discord, Config = config };
-        await hub.AddModuleAsync("deckord");
+        await Rig.AddRunningAsync(hub, "deckord");
         s.Widget = await hub.WidgetAsync("ws://127.0.0.1:57117");
         return s;
     }

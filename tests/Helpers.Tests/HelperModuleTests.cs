@@ -11,7 +11,7 @@ public class HelperModuleTests
     {
         var root = Rig.NewRoot("deckord-host");
         await using var hub = await HubHarness.StartAsync(Rig.Env(root));
-        var state = await hub.AddModuleAsync("deckord");
+        var state = await Rig.AddRunningAsync(hub, "deckord");
         Assert.Equal("running", state["state"]?.ToString());
         Assert.Equal("1.3.0", state["version"]?.ToString());
 
@@ -109,7 +109,7 @@ public class HelperModuleTests
         var root = Rig.NewRoot("gate");
         await using (var hub = await HubHarness.StartAsync(Rig.Env(root)))
         {
-            await hub.AddModuleAsync("launchify");
+            await Rig.AddRunningAsync(hub, "launchify");
             await using var widget = await hub.WidgetAsync("ws://127.0.0.1:57131");
             await widget.WaitTypeAsync("STATE");
             // The test process is no widget host: refused even from a loopback page.
@@ -119,7 +119,7 @@ public class HelperModuleTests
 
         await using (var dev = await HubHarness.StartAsync(Rig.Env(root), "--developer"))
         {
-            await dev.AddModuleAsync("launchify");
+            await Rig.AddRunningAsync(dev, "launchify");
             var pid = await Rig.WaitPidAsync(Rig.RuntimeExe(dev, "launchify", "LaunchifyHelper.exe"));
             Assert.Equal("1", Rig.Environ(pid)["SOLVARO_DEV"]);
             Assert.Equal(101, await Connect("http://127.0.0.1:5500"));

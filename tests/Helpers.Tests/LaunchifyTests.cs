@@ -12,7 +12,7 @@ public class LaunchifyTests
         var root = Rig.NewRoot(name);
         var env = Rig.Env(root);
         var hub = await HubHarness.StartAsync(env);
-        Assert.Equal("running", (await hub.AddModuleAsync("launchify"))["state"]?.ToString());
+        Assert.Equal("running", (await Rig.AddRunningAsync(hub, "launchify"))["state"]?.ToString());
         var widget = await hub.WidgetAsync("ws://127.0.0.1:57131");
         return (hub, widget, env["HOME"]!, env["XDG_DATA_HOME"]!);
     }

@@ -72,6 +72,18 @@ internal static class Rig
 
     public static int ParentOf(int pid) => int.Parse(File.ReadAllText($"/proc/{pid}/stat").Split(')')[1].Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]);
 
+    /// <summary>
+    /// Adds the module from the page and waits until it runs: on a busy machine a helper may take longer
+    /// than the hub's six seconds of Starting to listen, and shows Idle until it does.
+    /// </summary>
+    public static async Task<JsonObject> AddRunningAsync(HubHarness hub, string id)
+    {
+        var state = await hub.AddModuleAsync(id);
+        if (state["state"]?.ToString() == "idle")
+            state = await WaitModuleAsync(await hub.UiAsync(), id, m => m["state"]?.ToString() != "idle", 60);
+        return state;
+    }
+
     /// <summary>The next state snapshot in which the module matches.</summary>
     public static async Task<JsonObject> WaitModuleAsync(UiSession ui, string id, Func<JsonObject, bool> match, int timeoutSeconds = 30)
     {

@@ -128,4 +128,15 @@ public sealed class RuleTests
         byte[] src = [0x22, (byte)'a', (byte)'b', 0x02, 0x00, 0x10, (byte)'c'];
         Assert.Equal("ababababc", System.Text.Encoding.ASCII.GetString(WeScene.Lz4Decompress(src, 9)));
     }
+
+    [Fact]
+    public void Wave_Link_2_mixers_read_as_mute_then_level()
+    {
+        // API 2 sends a mixer as [muted, level 0-100].
+        Assert.Equal(64, SolvaRo.Modules.WaveLink.Engine.WaveLink.Lvl2(JsonNode.Parse("[false, 64]")));
+        Assert.False(SolvaRo.Modules.WaveLink.Engine.WaveLink.Mute(JsonNode.Parse("[false, 64]")));
+        Assert.True(SolvaRo.Modules.WaveLink.Engine.WaveLink.Mute(JsonNode.Parse("[true, 10]")));
+        Assert.Equal(100, SolvaRo.Modules.WaveLink.Engine.WaveLink.Lvl2(JsonNode.Parse("[false, 150]")));
+        Assert.Equal(0, SolvaRo.Modules.WaveLink.Engine.WaveLink.Lvl2(JsonNode.Parse("[true]")));
+    }
 }
