@@ -42,7 +42,7 @@ public sealed class HaFixture : IAsyncLifetime
     {
         // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
         if ((await Ask(rig, w, "watch", (JsonObject)Watch.DeepClone()))["ha"] is JsonObject now && match(now)) return now;
-        return (JsonObject)(await w.WaitAsync(m => ModRig.Type(m) == "homeassistant.state" && m["ha"] is JsonObject h && match(h)))["ha"]!;
+        return (JsonObject)(await w.WaitAsync(m => ModRig.Type(m) == "homeassistant.state" && m["ha"] is JsonObject h && match(h), 40))["ha"]!;
     }
 
     public Task<JsonObject> StateAsync(Func<JsonObject, bool> match) => StateAsync(Rig, W, match);

@@ -31,7 +31,7 @@ public sealed class KickFixture : IAsyncLifetime
     {
         // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
         if ((await Ask("watch"))["kick"] is JsonObject now && match(now)) return now;
-        return (JsonObject)(await W.WaitAsync(m => ModRig.Type(m) == "kick.state" && m["kick"] is JsonObject k && match(k)))["kick"]!;
+        return (JsonObject)(await W.WaitAsync(m => ModRig.Type(m) == "kick.state" && m["kick"] is JsonObject k && match(k), 40))["kick"]!;
     }
 
     public async Task DisposeAsync()
@@ -66,6 +66,8 @@ public sealed class KickTests(KickFixture f) : IClassFixture<KickFixture>
         var mod = await f.Rig.ModuleAsync(m => m["message"]?.ToString().StartsWith("@Stand_In · Live · ") == true);
         Assert.Equal("running", mod["state"]!.ToString());
         Assert.EndsWith(" watching", mod["message"]!.ToString());
+        // Chat and alerts need Kick's webhooks, which can't reach this PC.
+        Assert.Contains(mod["details"]!.AsArray(), d => d!["label"]!.ToString() == "Chat and alerts" && d["value"]!.ToString() == "Not switched on yet");
     }
 
     [Fact]

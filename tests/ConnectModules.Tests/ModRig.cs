@@ -2,6 +2,9 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
+// Each class starts hubs and stand-ins of its own; two at a time keep a busy machine from timing them out.
+[assembly: CollectionBehavior(MaxParallelThreads = 2)]
+
 namespace SolvaRo.Tests;
 
 /// <summary>The hub with one module added and the page open; widgets are approved from the page.</summary>
@@ -26,15 +29,15 @@ public sealed class ModRig : IAsyncDisposable
     public async Task<Widget> WidgetAsync()
     {
         var w = await Hub.WidgetAsync(Id);
-        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "pending");
+        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "pending", 60);
         await ApproveAsync();
-        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "ok");
+        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "ok", 60);
         return w;
     }
 
     public async Task ApproveAsync()
     {
-        var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any());
+        var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any(), 60);
         await Ui.SendAsync(new JsonObject { ["cmd"] = "approve", ["request"] = Asks(state).First()["id"]!.DeepClone(), ["allow"] = true });
     }
 
@@ -44,7 +47,7 @@ public sealed class ModRig : IAsyncDisposable
     public static string? Type(JsonObject m) => m["type"]?.ToString();
 
     /// <summary>Sends a request and returns the &lt;id&gt;.result that carries its id.</summary>
-    public async Task<JsonObject> AskAsync(MessageQueue w, JsonObject msg, int timeoutSeconds = 20)
+    public async Task<JsonObject> AskAsync(MessageQueue w, JsonObject msg, int timeoutSeconds = 40)
     {
         // A request names itself by its id, unless the id is already what it's about (a Stripe account).
         if (!msg.ContainsKey("id")) msg["id"] = Guid.NewGuid().ToString("n");
@@ -77,7 +80,7 @@ public sealed class ModRig : IAsyncDisposable
         var callback = page.Headers.Location!.ToString();
         Assert.StartsWith("http://127.0.0.1:", callback);
         var done = await http.GetAsync(callback);
-        await w.WaitAsync(m => Type(m) == Id + ".account" && m["account"]?["status"]?.ToString() == "ready");
+        await w.WaitAsync(m => Type(m) == Id + ".account" && m["account"]?["status"]?.ToString() == "ready", 40);
         return done.Headers.Location?.ToString() ?? "";
     }
 
@@ -100,11 +103,11 @@ public sealed class PreviewClient : MessageQueue, IAsyncDisposable
         c._ws.Options.SetRequestHeader("Origin", $"http://localhost:{rig.Hub.Port}");
         await c._ws.ConnectAsync(new Uri($"ws://127.0.0.1:{rig.Hub.Port}/m/{rig.Id}"), CancellationToken.None);
         _ = Task.Run(c.ReadAsync);
-        await c.WaitTypeAsync("hub.hello");
+        await c.WaitTypeAsync("hub.hello", 60);
         await c.SendAsync(new JsonObject { ["type"] = "hub.auth", ["name"] = "Preview" });
-        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "pending");
+        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "pending", 60);
         await rig.ApproveAsync();
-        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "ok");
+        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "ok", 60);
         return c;
     }
 

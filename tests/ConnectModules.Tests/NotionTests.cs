@@ -37,7 +37,7 @@ public sealed class NotionFixture : IAsyncLifetime
     };
 
     /// <summary>Keeps the views polled and waits for a pushed state that matches.</summary>
-    public async Task<JsonObject> StateAsync(Func<JsonObject, bool> match, int timeoutSeconds = 20)
+    public async Task<JsonObject> StateAsync(Func<JsonObject, bool> match, int timeoutSeconds = 40)
     {
         // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
         if ((await Ask("watch", Wants))["notion"] is JsonObject now && match(now)) return now;

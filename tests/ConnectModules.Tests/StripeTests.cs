@@ -35,7 +35,7 @@ public sealed class StripeFixture : IAsyncLifetime
     {
         // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
         if ((await Ask(rig, w, "watch"))["stripe"] is JsonObject now && match(now)) return now;
-        return (JsonObject)(await w.WaitAsync(m => ModRig.Type(m) == "stripe.state" && m["stripe"] is JsonObject s && match(s), 30))["stripe"]!;
+        return (JsonObject)(await w.WaitAsync(m => ModRig.Type(m) == "stripe.state" && m["stripe"] is JsonObject s && match(s), 40))["stripe"]!;
     }
 
     public Task<JsonObject> StateAsync(Func<JsonObject, bool> match) => StateAsync(Rig, W, match);
