@@ -9,4 +9,6 @@ await using var ha = await HomeAssistantStandIn.StartAsync(port, args.Length > 1
 Console.WriteLine($"Home Assistant stand-in at {ha.BaseUrl}, long-lived token {ha.LongLivedToken}. Ctrl+C stops.");
 var done = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
+using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, _ => done.TrySetResult());
+using var interrupt = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, _ => done.TrySetResult());
 await done.Task;

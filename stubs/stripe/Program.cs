@@ -9,4 +9,6 @@ await using var stripe = await StripeStandIn.StartAsync(port);
 Console.WriteLine($"Stripe stand-in at {stripe.BaseUrl}. Ctrl+C stops.");
 var done = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
+using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, _ => done.TrySetResult());
+using var interrupt = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, _ => done.TrySetResult());
 await done.Task;

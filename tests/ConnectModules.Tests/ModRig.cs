@@ -18,8 +18,7 @@ public sealed class ModRig : IAsyncDisposable
     {
         var hub = await HubHarness.StartAsync(env, args);
         var rig = new ModRig { Id = id, Hub = hub, Ui = await hub.UiAsync() };
-        // Added from the page; Stripe Connect reports Stopped ("Waiting for a widget") while it runs, so any
-        // state past Starting will do.
+        // Added from the page; any state past Starting will do.
         await rig.Ui.SendAsync(new JsonObject { ["cmd"] = "add", ["ids"] = new JsonArray(id) });
         await rig.ModuleAsync(m => (bool?)m["installed"] == true && m["state"]?.ToString() != "starting" && m["message"]?.ToString() is { Length: > 0 } and not "Off", 60);
         return rig;

@@ -57,7 +57,7 @@ public sealed class StripeModule : HubModule
         _timer = new System.Threading.Timer(_ => Paint(), null, 2000, 10000);
 
         // No status of its own: the account, and any key being refused, speak for it.
-        SetStatus(ModuleState.Stopped, "Waiting for a widget");
+        SetStatus(ModuleState.Idle, "Waiting for a widget");
         return Task.CompletedTask;
     }
 
@@ -171,7 +171,7 @@ public sealed class StripeModule : HubModule
 
             if (accts.Count == 0)
             {
-                SetStatus(ModuleState.Stopped, "No Stripe account yet: add a key from the widget");
+                SetStatus(ModuleState.Idle, "No Stripe account yet: add a key from the widget");
                 return;
             }
             // A refused key outranks a running state. One bad key is enough to show Error.
@@ -183,7 +183,7 @@ public sealed class StripeModule : HubModule
             }
             // Running is shown only when the status is exactly "on".
             SetStatus(
-                snap?["status"]?.GetValue<string>() == "on" ? ModuleState.Running : ModuleState.Stopped,
+                snap?["status"]?.GetValue<string>() == "on" ? ModuleState.Running : ModuleState.Idle,
                 accts.Count == 1
                     ? "Connected to " + (accts[0]["name"]?.GetValue<string>() ?? "Stripe")
                     : accts.Count + " Stripe accounts");
