@@ -129,30 +129,43 @@ int CloseHandle(void *handle) {
     return 1;
 }
 
-/* Socket inode -> owning pid, from /proc/<pid>/fd. */
-static int owner_of(unsigned long inode) {
-    char path[300], link[128], want[64];
-    snprintf(want, sizeof want, "socket:[%lu]", inode);
+/* Socket inode -> owning pid, from /proc/<pid>/fd, read once per table. */
+typedef struct { unsigned long inode; int pid; } Owner;
+
+static int owners(Owner **out) {
+    char path[300], link[128];
+    int n = 0, cap = 256;
+    Owner *list = malloc(cap * sizeof *list);
     DIR *d = opendir("/proc");
     struct dirent *e;
-    int found = 0;
-    while (!found && d && (e = readdir(d))) {
+    while (d && (e = readdir(d))) {
         int pid = atoi(e->d_name);
         if (pid <= 0) continue;
         snprintf(path, sizeof path, "/proc/%d/fd", pid);
         DIR *fds = opendir(path);
         struct dirent *fe;
-        while (!found && fds && (fe = readdir(fds))) {
+        while (fds && (fe = readdir(fds))) {
             snprintf(path, sizeof path, "/proc/%d/fd/%s", pid, fe->d_name);
-            ssize_t n = readlink(path, link, sizeof link - 1);
-            if (n <= 0) continue;
-            link[n] = 0;
-            if (strcmp(link, want) == 0) found = pid;
+            ssize_t len = readlink(path, link, sizeof link - 1);
+            unsigned long inode;
+            if (len <= 0) continue;
+            link[len] = 0;
+            if (sscanf(link, "socket:[%lu]", &inode) != 1) continue;
+            if (n == cap) list = realloc(list, (cap *= 2) * sizeof *list);
+            list[n].inode = inode;
+            list[n++].pid = pid;
         }
         if (fds) closedir(fds);
     }
     if (d) closedir(d);
-    return found;
+    *out = list;
+    return n;
+}
+
+static int owner_of(const Owner *list, int n, unsigned long inode) {
+    for (int i = 0; inode && i < n; i++)
+        if (list[i].inode == inode) return list[i].pid;
+    return 0;
 }
 
 static void put_u32(uint8_t *p, uint32_t v) { memcpy(p, &v, 4); }
@@ -172,6 +185,8 @@ uint32_t GetExtendedTcpTable(void *buffer, int *size, int order, int af, int tab
     char line[512];
     int count = 0, cap = 64;
     uint8_t *rows = calloc(cap, row);
+    Owner *known = NULL;
+    int nknown = buffer ? owners(&known) : 0;
     fgets(line, sizeof line, f);
     while (fgets(line, sizeof line, f)) {
         char local[64], remote[64];
@@ -186,7 +201,7 @@ uint32_t GetExtendedTcpTable(void *buffer, int *size, int order, int af, int tab
         /* Ports in network byte order in the low 16 bits; addresses as /proc gives them. */
         uint32_t lp = ((lport & 0xff) << 8) | ((lport >> 8) & 0xff);
         uint32_t rp = ((rport & 0xff) << 8) | ((rport >> 8) & 0xff);
-        uint32_t pid = (uint32_t)owner_of(inode);
+        uint32_t pid = (uint32_t)owner_of(known, nknown, inode);
         if (v6) {
             put_u32(p + 20, lp); put_u32(p + 44, rp); put_u32(p + 48, win_state(st)); put_u32(p + 52, pid);
         } else {
@@ -197,8 +212,10 @@ uint32_t GetExtendedTcpTable(void *buffer, int *size, int order, int af, int tab
         count++;
     }
     fclose(f);
+    free(known);
     int need = 4 + count * row;
-    if (!buffer || *size < need) { *size = need; free(rows); return 122; }
+    /* Room for a few more rows, since the table may grow before the next call. */
+    if (!buffer || *size < need) { *size = need + 16 * row; free(rows); return 122; }
     put_u32(buffer, (uint32_t)count);
     memcpy((uint8_t *)buffer + 4, rows, (size_t)count * row);
     free(rows);

@@ -105,7 +105,7 @@ public class FootballTests
         var file = JsonNode.Parse(File.ReadAllText(Path.Combine(hub.DataDir, "data", "football", "follows.json")))!;
         Assert.Equal("101", file["teams"]![0]!["id"]!.ToString());
 
-        var bad = await Read(w, "follow", new() { ["kind"] = "player", ["item"] = item });
+        var bad = await Read(w, "follow", new() { ["kind"] = "player", ["item"] = item.DeepClone() });
         Assert.Equal((false, "Unknown bookmark."), ((bool)bad["ok"]!, bad["message"]!.ToString()));
     }
 

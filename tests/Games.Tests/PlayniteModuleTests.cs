@@ -112,6 +112,7 @@ public class PlayniteModuleTests
         await using var _ = hub;
         await Library(w, m => (string?)m["mode"] == "files");
 
+        File.WriteAllText("/tmp/pdebug", hub.DataDir);
         var added = Guid.NewGuid();
         using (var db = new LiteDB.LiteDatabase(Path.Combine(s.Library, "games.db")))
         {
@@ -119,7 +120,9 @@ public class PlayniteModuleTests
             db.Checkpoint();
         }
         await w.SendAsync(new JsonObject { ["type"] = "playnite.refresh", ["req"] = 4 });
-        var lib = await Library(w, m => m["games"]!.AsArray().Count == 4);
+        JsonObject lib;
+        try { lib = await Library(w, m => m["games"]!.AsArray().Count == 4); }
+        catch (TimeoutException) { throw new Exception(string.Join("\n", w.Seen.Select(m => m.ToJsonString()[..Math.Min(200, m.ToJsonString().Length)])) + "\n" + System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ps", "-eo pid,stat,comm,args") { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd()); }
         Assert.Equal("New Arrival", (string?)Game(lib, added)["name"]);
         Assert.True((bool)(await Result(w, 4))["ok"]!);
     }
