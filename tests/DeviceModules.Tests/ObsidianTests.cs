@@ -89,9 +89,7 @@ public class ObsidianTests
         Assert.Equal((2, 2), ((int)d["streak"]!, (int)d["longest"]!));
         Assert.NotNull(d["days"]);
 
-        JsonObject state;
-        try { state = await ui.WaitAsync(m => HubHarness.ModuleIn(m, "obsidian")?["message"]?.ToString()?.Contains("notes") == true, 30); }
-        catch (TimeoutException) { Assert.Fail("DBG " + string.Join("\n", ui.Seen.Where(m => m["type"]?.ToString() == "state").Select(m => { var o = HubHarness.ModuleIn(m, "obsidian")!; return o["state"] + " " + o["message"] + " " + o["details"]!.ToJsonString(); }))); throw; }
+        var state = await ui.WaitAsync(m => HubHarness.ModuleIn(m, "obsidian")?["message"]?.ToString()?.Contains("notes") == true, 30);
         Assert.Equal(("running", "Notes · 7 notes"), (HubHarness.ModuleIn(state, "obsidian")!["state"]!.ToString(), HubHarness.ModuleIn(state, "obsidian")!["message"]!.ToString()));
     }
 

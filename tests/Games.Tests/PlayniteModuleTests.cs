@@ -32,7 +32,7 @@ public class PlayniteModuleTests
 
         public async ValueTask DisposeAsync()
         {
-            try { Playnite?.Kill(); } catch { }
+            try { Playnite?.Kill(); Playnite?.WaitForExit(5000); } catch { }
             foreach (var p in Process.GetProcessesByName("Playnite.DesktopApp"))
                 using (p) if (File.ReadAllText($"/proc/{p.Id}/environ").Contains("XDG_CONFIG_HOME=" + AppData + "\0")) p.Kill();
             await Task.CompletedTask;
@@ -112,19 +112,20 @@ public class PlayniteModuleTests
         await using var _ = hub;
         await Library(w, m => (string?)m["mode"] == "files");
 
-        File.WriteAllText("/tmp/pdebug", hub.DataDir);
+        // Written beside and moved over, as a whole, so the module's own reads never see it half-written.
         var added = Guid.NewGuid();
-        using (var db = new LiteDB.LiteDatabase(Path.Combine(s.Library, "games.db")))
+        var games = Path.Combine(s.Library, "games.db");
+        File.Copy(games, games + ".new");
+        using (var db = new LiteDB.LiteDatabase(games + ".new"))
         {
             db.GetCollection("games").Insert(new LiteDB.BsonDocument { ["_id"] = added, ["Name"] = "New Arrival" });
             db.Checkpoint();
         }
+        File.Move(games + ".new", games, true);
         await w.SendAsync(new JsonObject { ["type"] = "playnite.refresh", ["req"] = 4 });
-        JsonObject lib;
-        try { lib = await Library(w, m => m["games"]!.AsArray().Count == 4); }
-        catch (TimeoutException) { throw new Exception(string.Join("\n", w.Seen.Select(m => m.ToJsonString()[..Math.Min(200, m.ToJsonString().Length)])) + "\n" + System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ps", "-eo pid,stat,comm,args") { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd()); }
+        var lib = await Library(w, m => m["games"]!.AsArray().Count == 4);
         Assert.Equal("New Arrival", (string?)Game(lib, added)["name"]);
-        Assert.True((bool)(await Result(w, 4))["ok"]!);
+        await GamesUnitTests.Until(() => w.Seen.Any(m => (string?)m["type"] == "playnite.result" && (int?)m["req"] == 4 && (bool?)m["ok"] == true));
     }
 
     [Fact]

@@ -91,7 +91,7 @@ public sealed class ObsidianModule : HubModule
             long notes = 0;
             // Sums note counts over every entry in data, not only chosen vaults.
             foreach (var (_, d) in s?["data"] as JsonObject ?? [])
-                if (d?["notes"] is JsonValue nv && nv.TryGetValue<long>(out var n)) notes += n;
+                if (d?["notes"] is JsonValue nv && nv.TryGetValue<int>(out var n)) notes += n;
             // SetStatus runs only when one of these four counts changes.
             var sig = $"{vaults.Count}|{chosen.Count}|{notes}|{chosen.Count(v => B(v["missing"]))}";
             if (sig == _shown) return; _shown = sig;
