@@ -98,7 +98,8 @@ public sealed class HubApp
         _news.Start();
         _notices.Start();
 
-        var quiet = args.Contains("--startup") || (args.Contains(Updater.AfterUpdateArg) && Settings.Current.StartMinimized);
+        // A start at logon or after an update stays in the tray when the user asked for that.
+        var quiet = (args.Contains("--startup") || args.Contains(Updater.AfterUpdateArg)) && Settings.Current.StartMinimized;
         var own = args.Where(a => a is not ("--startup" or "--developer" or "--show") && a != Updater.AfterUpdateArg && !a.StartsWith("--skip-edition")).ToArray();
         Ui.Post(_ =>
         {
