@@ -192,3 +192,34 @@ public class FeedTests
         Assert.True((bool)read["ok"]!);
     }
 }
+
+/// <summary>GitHub's x-poll-interval, which can ask for a longer wait than a feed's own.</summary>
+public class PollIntervalTests
+{
+    [Fact]
+    public async Task The_pump_waits_as_long_as_github_asks_before_reading_notifications_again()
+    {
+        await using var rig = await Rig.StartAsync();
+        rig.Connect.GitHub.PollInterval = 90;
+        await using var w = await rig.WidgetAsync();
+        await SignInAsync(w);
+        var watch = new JsonObject
+        {
+            ["type"] = "github.watch",
+            ["feeds"] = new JsonArray(new JsonObject { ["feed"] = "notifications", ["every"] = 60 },
+                new JsonObject { ["feed"] = "runs", ["repo"] = GitHubStandIn.Login + "/widgets", ["every"] = 20 }),
+        };
+        await AskAsync(w, (JsonObject)watch.DeepClone());
+        await SinceAsync(w, 0, m => Type(m) == "github.data" && m["entry"]!["key"]!.ToString() == "notifications:a");
+        var first = DateTime.UtcNow;
+
+        // The widget asks for notifications every minute and GitHub for 90 s. The runs feed shows the pump going on.
+        while (DateTime.UtcNow - first < TimeSpan.FromSeconds(72))
+        {
+            await Task.Delay(12_000);
+            await AskAsync(w, (JsonObject)watch.DeepClone());
+        }
+        Assert.Equal(1, rig.Count("GET", "/api.github.com/notifications"));
+        Assert.True(rig.Count("GET", $"/api.github.com/repos/{GitHubStandIn.Login}/widgets/actions/runs") >= 3);
+    }
+}

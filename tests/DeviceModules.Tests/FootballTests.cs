@@ -183,6 +183,37 @@ public class FootballRuleTests
     }
 
     [Fact]
+    public void The_watcher_tells_kick_off_goals_red_cards_and_full_time_from_the_scoreboard_before()
+    {
+        var posts = new List<string>();
+        var w = new FbWatcher(new FeedProvider(), new FbCache("test"), () => new JsonObject(), () => true, (t, x, tag) => posts.Add($"{t}|{x}|{tag}"));
+        JsonObject M(string st, bool live, int h, int a, params (string k, string s, string p, string m)[] ev) => new()
+        {
+            ["id"] = "77", ["st"] = st, ["live"] = live, ["lgName"] = "Test League",
+            ["h"] = new JsonObject { ["short"] = "NOR", ["score"] = h }, ["a"] = new JsonObject { ["name"] = "Eastport", ["score"] = a },
+            ["ev"] = new JsonArray(ev.Select(e => (JsonNode)new JsonObject { ["k"] = e.k, ["s"] = e.s, ["p"] = e.p, ["m"] = e.m }).ToArray()),
+        };
+        var goal = ("goal", "a", "J. Reed", "12'");
+        var red = ("rc", "h", "K. Bell", "50'");
+
+        w.Check(M("in", true, 0, 1, goal), true, true, true, true);
+        Assert.Empty(posts);
+        w.Check(M("pre", false, 0, 0), true, true, true, true);
+        w.Check(M("in", true, 0, 1, goal), true, true, true, true);
+        w.Check(M("in", true, 0, 1, goal, red), false, true, true, true);
+        w.Check(M("in", true, 1, 1, goal, red, ("pen", "h", "A. Cole", "70'")), false, true, true, true);
+        w.Check(M("ft", false, 1, 1, goal, red), true, true, true, true);
+        w.Check(M("ft", false, 1, 1, goal, red), true, true, true, true);
+        Assert.Equal(new[]
+        {
+            "Kick-off|NOR v Eastport|fb-77-ko",
+            "Goal! NOR 0–1 Eastport|J. Reed 12'|fb-77-0-1",
+            "Red card · NOR 0–1 Eastport|K. Bell 50'|fb-77-rc1",
+            "Full time · NOR 1–1 Eastport|Test League|fb-77-ft",
+        }, posts);
+    }
+
+    [Fact]
     public void Follow_keeps_at_most_forty_teams_and_prunes_old_matches()
     {
         var fb = new JsonObject();

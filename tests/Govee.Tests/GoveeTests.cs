@@ -116,7 +116,9 @@ public class GoveeTests
         var wrong = await r.W.AskAsync("govee.key", new() { ["key"] = "not-the-key-at-all" });
         Assert.Equal((false, "Govee didn't accept the API key."), ((bool)wrong["ok"]!, wrong["message"]!.ToString()));
 
-        var ok = Widgets.Ok(await r.W.AskAsync("govee.key", new() { ["key"] = Key }));
+        // Here the key can't be stored (no DPAPI): the reply says so and the key lasts until the hub stops.
+        var ok = await r.W.AskAsync("govee.key", new() { ["key"] = Key });
+        Assert.Equal((false, "Govee accepted the API key, but it can't be stored on this system; it lasts until SolvaRo stops."), ((bool)ok["ok"]!, ok["message"]!.ToString()));
         Assert.True((bool)ok["govee"]!["hasKey"]!);
         Assert.Equal("…6789", ok["govee"]!["keyHint"]!.ToString());
         Assert.Equal(new[] { "Lamp 1", "Strip" }, Devices(ok["govee"]).Select(d => d["name"]!.ToString()));
@@ -135,7 +137,7 @@ public class GoveeTests
     public async Task Cloud_skills_of_one_light_go_through_its_queue_to_the_cloud()
     {
         await using var r = await StartAsync();
-        Widgets.Ok(await r.W.AskAsync("govee.key", new() { ["key"] = Key }));
+        Assert.True((bool)(await r.W.AskAsync("govee.key", new() { ["key"] = Key }))["govee"]!["hasKey"]!);
         const string dev = GoveeCloud.CloudOnlyId;
 
         var scenes = Widgets.Ok(await r.W.AskAsync("govee.scenes", new() { ["device"] = dev }));
@@ -196,7 +198,7 @@ public class GoveeTests
         await using var cloud = await GoveeCloud.StartAsync(0, Key, []);
         var dir = Directory.CreateTempSubdirectory("gv-").FullName;
         var live = new ZalmeDor.Govee.GvLive(dir, _ => { }) { CloudBase = cloud.BaseUrl };
-        Assert.True((await live.Command("key", new JsonObject { ["key"] = Key })).Ok);
+        Assert.Contains("can't be stored", (await live.Command("key", new JsonObject { ["key"] = Key })).Error);
         const string dev = GoveeCloud.CloudOnlyId;
 
         var all = await Task.WhenAll(Enumerable.Range(1, 5).Select(i => live.Command("brightness", new JsonObject { ["target"] = dev, ["value"] = i * 10 })));
@@ -229,4 +231,22 @@ public class GoveeTests
         Assert.False((bool)(await r.W.AskAsync("govee.add", new() { ["host"] = "127.0.3.8" }))["ok"]!);
         Assert.Contains(r.Lights[0].Received, m => m.StartsWith("scan"));
     }
+}
+
+/// <summary>GvLan trusts answers only from private, link-local or loopback IPv4 sources.</summary>
+public class GvLanAddressTests
+{
+    [Theory]
+    [InlineData("10.1.2.3", true)]
+    [InlineData("172.16.0.1", true)]
+    [InlineData("172.31.255.1", true)]
+    [InlineData("172.32.0.1", false)]
+    [InlineData("192.168.1.20", true)]
+    [InlineData("169.254.9.9", true)]
+    [InlineData("127.0.3.2", true)]
+    [InlineData("::ffff:192.168.1.20", true)]
+    [InlineData("8.8.8.8", false)]
+    [InlineData("::1", false)]
+    public void Only_local_sources_are_trusted(string address, bool trusted)
+        => Assert.Equal(trusted, ZalmeDor.Govee.GvLan.Local(IPAddress.Parse(address)));
 }

@@ -148,6 +148,8 @@ public sealed class StreamlabsTests
         await rig.ConnectedAsync();
         await using var second = await rig.ApprovedWidgetAsync();
         await second.WaitAsync(m => (string?)m["type"] == "streamlabs.status" && (bool?)m["connected"] == true, 30);
+        // The widget's pipe may be connected before the stand-in's accept has returned.
+        for (var i = 0; i < 50 && rig.Slobs!.Accepted < 2; i++) await Task.Delay(100);
         Assert.True(rig.Slobs!.Accepted >= 2);
         // The same id from both: each widget gets only its own answer.
         await rig.Widget.SendAsync(new JsonObject { ["type"] = "streamlabs.rpc", ["msg"] = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 7, ["method"] = "getSceneNames", ["params"] = new JsonObject { ["resource"] = "ScenesService" } } });

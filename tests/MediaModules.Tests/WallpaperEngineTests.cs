@@ -183,6 +183,8 @@ public sealed class WallpaperEngineTests
         var module = HubHarness.ModuleIn(tile, Id)!;
         Assert.Equal("running", (string?)module["state"]);
         Assert.DoesNotContain(module["actions"]!.AsArray(), a => (string?)a!["id"] == "start");
+        var details = module["details"]!.AsArray().OfType<JsonObject>().ToDictionary(d => (string)d["label"]!, d => (string?)d["value"]);
+        Assert.Equal(("Running", "3 wallpapers"), (details["Wallpaper Engine"], details["Library"]));
 
         // Off: neither Start nor Rescan is offered by a stopped module.
         await ui.SendAsync(new JsonObject { ["cmd"] = "enable", ["id"] = Id, ["on"] = false });
@@ -214,6 +216,9 @@ public sealed class WallpaperEngineTests
         var still = await rig.Hub.GetAsync(Id, "still/" + Uri.EscapeDataString("workshop:1000001"));
         Assert.Equal(File.ReadAllBytes(Path.Combine(rig.Dir, "steamapps", "workshop", "content", "431960", "1000001", "preview.png")), still.Body);
         Assert.Equal(404, (await rig.Hub.GetAsync(Id, "preview/" + Uri.EscapeDataString("local:nope"))).Status);
+        // No GDI+ here: the thumbnail fails softly, with nothing sent and the module still serving.
+        Assert.Equal(404, (await rig.Hub.GetAsync(Id, "thumb/" + Uri.EscapeDataString("default:clock") + "?w=240")).Status);
+        Assert.Equal(200, (await rig.Hub.GetAsync(Id, "preview/" + Uri.EscapeDataString("default:clock"))).Status);
     }
 
     [Fact]

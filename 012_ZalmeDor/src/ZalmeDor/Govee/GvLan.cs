@@ -144,7 +144,7 @@ internal sealed class GvLan : IDisposable
     private static bool ValidId(string id) =>
         id.Length is >= 11 and <= 32 && id.All(c => c == ':' || Uri.IsHexDigit(c));
 
-    private static bool Local(IPAddress a)
+    internal static bool Local(IPAddress a)
     {
         // Unwraps the mapped form so the IPv4 checks below still apply.
         if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();

@@ -118,16 +118,17 @@ public class GvLive
 
     /// <summary>The key is a secret, so it is stored DPAPI-wrapped and bound to the
     /// Windows account.</summary>
-    private void SaveKey(string key)
+    private bool SaveKey(string key)
     {
         Directory.CreateDirectory(_dir);
         // An empty key means remove it. A missing file or a failed delete is ignored.
-        if (key.Length == 0) { try { File.Delete(_keyFile); } catch { } return; }
+        if (key.Length == 0) { try { File.Delete(_keyFile); } catch { } return true; }
         // Off Windows there is no DPAPI: the key is kept in memory only, until the hub stops.
-        if (!OperatingSystem.IsWindows()) { _log("the API key can't be stored on this system; it lasts until SolvaRo stops."); return; }
+        if (!OperatingSystem.IsWindows()) { _log("the API key can't be stored on this system; it lasts until SolvaRo stops."); return false; }
         var tmp = _keyFile + ".tmp";
         File.WriteAllBytes(tmp, ProtectedData.Protect(Encoding.UTF8.GetBytes(key), Entropy, DataProtectionScope.CurrentUser));
         File.Move(tmp, _keyFile, overwrite: true);
+        return true;
     }
 
     /// <summary>
@@ -724,11 +725,13 @@ public class GvLive
                         return (false, "Paste the API key Govee emailed you.", null);
                     // A rejected key throws here, before the old key is touched.
                     await _cloud.Devices(k);
-                    lock (_gate) { SaveKey(k); _key = k; }
+                    bool stored;
+                    lock (_gate) { stored = SaveKey(k); _key = k; }
                     // A new key forces a fresh listing at once.
                     _listedAt = DateTimeOffset.MinValue; _cloudStatus = "ok"; _cloudMsg = "";
                     await List();
-                    return (true, "", Snap());
+                    return stored ? (true, "", Snap())
+                        : (false, "Govee accepted the API key, but it can't be stored on this system; it lasts until SolvaRo stops.", Snap());
                 }
                 case "key.remove":
                     lock (_gate)

@@ -131,7 +131,7 @@ public sealed class FbWatcher
         }
     }
 
-    private void Check(JsonObject m, bool goals, bool kickoff, bool final, bool cards)
+    internal void Check(JsonObject m, bool goals, bool kickoff, bool final, bool cards)
     {
         var id = Str(m["id"]);
         var st = Str(m["st"]);
