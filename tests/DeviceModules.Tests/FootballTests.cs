@@ -130,11 +130,15 @@ public class FootballTests
     [Fact]
     public async Task A_goal_for_a_followed_team_reaches_the_hubs_notifier()
     {
-        var (feed, hub, w) = await StartAsync(TimeSpan.FromSeconds(40));
+        var (feed, hub, w) = await StartAsync(TimeSpan.FromHours(1));
         await using var _ = feed; await using var __ = hub; await using var ___ = w;
         Widgets.Ok(await Read(w, "follow", new() { ["kind"] = "team", ["item"] = new JsonObject { ["id"] = "101" } }));
 
-        for (var i = 0; i < 120 && !hub.Log.Contains("notify: Goal!"); i++) await Task.Delay(1000);
+        // The goal is scored once the watcher has read its first scoreboard, which only sets the baseline.
+        for (var i = 0; i < 60 && !feed.Requests.Any(r => r.Contains("/scoreboard")); i++) await Task.Delay(1000);
+        await Task.Delay(1000);
+        feed.Score("9001", "h", "L. Marsh", 38);
+        for (var i = 0; i < 90 && !hub.Log.Contains("notify: Goal!"); i++) await Task.Delay(1000);
         Assert.Contains("notify: Goal! Northbridge 1–0 Eastport: L. Marsh 38'", hub.Log);
     }
 }
