@@ -182,13 +182,13 @@ public class FeedTests
         await using (var w = await rig.WidgetAsync()) await SignInAsync(w);
 
         // The test process is no widget host: developer mode lets it in as a preview.
-        await using var preview = await PreviewClient.ConnectAsync(rig);
-        var connect = await preview.AskAsync(new JsonObject { ["type"] = "github.connect", ["token"] = GitHubStandIn.OtherPat });
+        await using var preview = await rig.Hub.PreviewAsync("github", rig.ApproveAsync);
+        var connect = await Rig.AskAsync(preview, new JsonObject { ["type"] = "github.connect", ["token"] = GitHubStandIn.OtherPat });
         Assert.Equal("A browser preview can't sign in to GitHub.", connect["message"]!.ToString());
-        var write = await preview.AskAsync(new JsonObject { ["type"] = "github.markAllRead" });
+        var write = await Rig.AskAsync(preview, new JsonObject { ["type"] = "github.markAllRead" });
         Assert.Equal("A browser preview can't change anything on GitHub.", write["message"]!.ToString());
         Assert.Equal(0, rig.Count("PUT", "/api.github.com/notifications"));
-        var read = await preview.AskAsync(new JsonObject { ["type"] = "github.get", ["path"] = "/user" });
+        var read = await Rig.AskAsync(preview, new JsonObject { ["type"] = "github.get", ["path"] = "/user" });
         Assert.True((bool)read["ok"]!);
     }
 }

@@ -41,7 +41,7 @@ public sealed class Rig : IAsyncDisposable
     public static string? Type(JsonObject m) => m["type"]?.ToString();
 
     /// <summary>Sends a request and returns the github.result that carries its id.</summary>
-    public static async Task<JsonObject> AskAsync(Widget w, JsonObject msg, int timeoutSeconds = 20)
+    public static async Task<JsonObject> AskAsync(MessageQueue w, JsonObject msg, int timeoutSeconds = 20)
     {
         var id = Guid.NewGuid().ToString("n");
         msg["id"] = id;

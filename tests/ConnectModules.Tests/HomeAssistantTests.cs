@@ -158,7 +158,7 @@ public sealed class HomeAssistantTests(HaFixture f) : IClassFixture<HaFixture>
         Ok(await f.Ask("call", new JsonObject { ["entity"] = "lock.front_door", ["service"] = "lock" }));
         Assert.Equal("The widget can't do that.", Message(await f.Ask("call", new JsonObject { ["entity"] = "notify.phone", ["service"] = "send" })));
         Assert.Equal("The widget can't do that.", Message(await f.Ask("call", new JsonObject { ["entity"] = "light.kitchen", ["service"] = "explode" })));
-        await using var p = await PreviewClient.ConnectAsync(f.Rig);
+        await using var p = await f.Rig.PreviewAsync();
         Assert.Equal("A browser preview can't control Home Assistant.", Message(await HaFixture.Ask(f.Rig, p, "call", new JsonObject { ["entity"] = "light.kitchen", ["service"] = "toggle" })));
     }
 
@@ -178,7 +178,7 @@ public sealed class HomeAssistantTests(HaFixture f) : IClassFixture<HaFixture>
         Assert.Equal("Write the service as domain.service, e.g. cover.open_cover.", Message(await f.Ask("service", new JsonObject { ["service"] = "Cover.Open" })));
         Assert.Equal("Home Assistant: Service light.explode not found.", Message(await f.Ask("service", new JsonObject { ["service"] = "light.explode", ["entities"] = new JsonArray("light.kitchen") })));
         Assert.Equal("Unknown request.", Message(await f.Ask("nonsense")));
-        await using var p = await PreviewClient.ConnectAsync(f.Rig);
+        await using var p = await f.Rig.PreviewAsync();
         Assert.Equal("A browser preview can't control Home Assistant.", Message(await HaFixture.Ask(f.Rig, p, "service", new JsonObject { ["service"] = "scene.turn_on" })));
     }
 }

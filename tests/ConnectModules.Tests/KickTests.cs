@@ -136,7 +136,7 @@ public sealed class KickTests(KickFixture f) : IClassFixture<KickFixture>
     [Fact]
     public async Task A_browser_preview_reads_but_changes_nothing()
     {
-        await using var p = await PreviewClient.ConnectAsync(f.Rig);
+        await using var p = await f.Rig.PreviewAsync();
         Ok(await f.Rig.AskAsync(p, new JsonObject { ["type"] = "kick.categories", ["q"] = "chat" }));
         foreach (var what in new[] { "title", "reset", "say", "ban", "category", "delete" })
         {

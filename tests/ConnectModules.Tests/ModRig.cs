@@ -1,5 +1,3 @@
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json.Nodes;
 
 // Each class starts hubs and stand-ins of its own; two at a time keep a busy machine from timing them out.
@@ -34,6 +32,9 @@ public sealed class ModRig : IAsyncDisposable
         return w;
     }
 
+    /// <summary>A browser preview (developer mode) approved from the page.</summary>
+    public Task<SocketClient> PreviewAsync() => Hub.PreviewAsync(Id, ApproveAsync, 60);
+
     public async Task ApproveAsync()
     {
         var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any(), 60);
@@ -51,7 +52,7 @@ public sealed class ModRig : IAsyncDisposable
         // A request names itself by its id, unless the id is already what it's about (a Stripe account).
         if (!msg.ContainsKey("id")) msg["id"] = Guid.NewGuid().ToString("n");
         var rid = msg["id"]?.ToString();
-        if (w is Widget widget) await widget.SendAsync(msg); else await ((PreviewClient)w).SendAsync(msg);
+        await w.SendAsync(msg);
         return await w.WaitAsync(m => Type(m) == Id + ".result" && m["id"]?.ToString() == rid, timeoutSeconds);
     }
 
@@ -87,55 +88,5 @@ public sealed class ModRig : IAsyncDisposable
     {
         await Ui.DisposeAsync();
         await Hub.DisposeAsync();
-    }
-}
-
-/// <summary>A browser preview: a socket from this test process (no widget host), let in by developer mode.</summary>
-public sealed class PreviewClient : MessageQueue, IAsyncDisposable
-{
-    readonly ClientWebSocket _ws = new();
-
-    public static async Task<PreviewClient> ConnectAsync(ModRig rig)
-    {
-        var c = new PreviewClient();
-        c._ws.Options.Proxy = null;
-        c._ws.Options.SetRequestHeader("Origin", $"http://localhost:{rig.Hub.Port}");
-        await c._ws.ConnectAsync(new Uri($"ws://127.0.0.1:{rig.Hub.Port}/m/{rig.Id}"), CancellationToken.None);
-        _ = Task.Run(c.ReadAsync);
-        await c.WaitTypeAsync("hub.hello", 60);
-        await c.SendAsync(new JsonObject { ["type"] = "hub.auth", ["name"] = "Preview" });
-        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "pending", 60);
-        await rig.ApproveAsync();
-        await c.WaitAsync(m => m["type"]?.ToString() == "hub.auth" && m["state"]?.ToString() == "ok", 60);
-        return c;
-    }
-
-    async Task ReadAsync()
-    {
-        var buf = new byte[1 << 20];
-        using var ms = new MemoryStream();
-        try
-        {
-            while (_ws.State == WebSocketState.Open)
-            {
-                var r = await _ws.ReceiveAsync(buf, CancellationToken.None);
-                if (r.MessageType == WebSocketMessageType.Close) break;
-                ms.Write(buf, 0, r.Count);
-                if (!r.EndOfMessage) continue;
-                Received(Encoding.UTF8.GetString(ms.ToArray()));
-                ms.SetLength(0);
-            }
-        }
-        catch { }
-        Ended();
-    }
-
-    public Task SendAsync(JsonObject m) =>
-        _ws.SendAsync(Encoding.UTF8.GetBytes(m.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None);
-
-    public async ValueTask DisposeAsync()
-    {
-        try { await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", new CancellationTokenSource(2000).Token); } catch { }
-        _ws.Dispose();
     }
 }

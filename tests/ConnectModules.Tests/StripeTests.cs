@@ -145,7 +145,7 @@ public sealed class StripeTests(StripeFixture f) : IClassFixture<StripeFixture>
         var m = await Add(writer);
         Assert.StartsWith("This key can change things in your Stripe account (Charges, Refunds, PaymentIntents, Payouts… set to Write).", m);
         // A preview may watch but never add a key.
-        await using var p = await PreviewClient.ConnectAsync(f.Rig);
+        await using var p = await f.Rig.PreviewAsync();
         var r = await StripeFixture.Ask(f.Rig, p, "add", new JsonObject { ["key"] = StripeFixture.Key });
         Assert.Equal("A browser preview can't add keys or change Stripe Connect.", r["message"]!.ToString());
     }
