@@ -23,16 +23,20 @@ public sealed class Rig : IAsyncDisposable
     public async Task<Widget> WidgetAsync()
     {
         var w = await Hub.WidgetAsync("github");
-        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "pending");
-        await ApproveAsync();
+        var pending = await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "pending");
+        await ApproveAsync(pending["code"]!.ToString());
         await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "ok");
         return w;
     }
 
-    public async Task ApproveAsync()
+    /// <summary>
+    /// Allows the request with this code. Matching the code keeps a snapshot still queued from an earlier request,
+    /// already decided, from being taken for this one.
+    /// </summary>
+    public async Task ApproveAsync(string code)
     {
-        var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any());
-        await Ui.SendAsync(new JsonObject { ["cmd"] = "approve", ["request"] = Asks(state).First()["id"]!.DeepClone(), ["allow"] = true });
+        var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any(a => a["code"]?.ToString() == code));
+        await Ui.SendAsync(new JsonObject { ["cmd"] = "approve", ["request"] = Asks(state).First(a => a["code"]?.ToString() == code)["id"]!.DeepClone(), ["allow"] = true });
     }
 
     static IEnumerable<JsonNode> Asks(JsonObject state) =>

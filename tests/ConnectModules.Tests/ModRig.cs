@@ -26,8 +26,8 @@ public sealed class ModRig : IAsyncDisposable
     public async Task<Widget> WidgetAsync()
     {
         var w = await Hub.WidgetAsync(Id);
-        await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "pending", 60);
-        await ApproveAsync();
+        var pending = await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "pending", 60);
+        await ApproveAsync(pending["code"]!.ToString());
         await w.WaitAsync(m => Type(m) == "hub.auth" && m["state"]?.ToString() == "ok", 60);
         return w;
     }
@@ -35,10 +35,14 @@ public sealed class ModRig : IAsyncDisposable
     /// <summary>A browser preview (developer mode) approved from the page.</summary>
     public Task<SocketClient> PreviewAsync() => Hub.PreviewAsync(Id, ApproveAsync, 60);
 
-    public async Task ApproveAsync()
+    /// <summary>
+    /// Allows the request with this code. Matching the code keeps a snapshot still queued from an earlier request,
+    /// already decided, from being taken for this one.
+    /// </summary>
+    public async Task ApproveAsync(string code)
     {
-        var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any(), 60);
-        await Ui.SendAsync(new JsonObject { ["cmd"] = "approve", ["request"] = Asks(state).First()["id"]!.DeepClone(), ["allow"] = true });
+        var state = await Ui.WaitAsync(m => Type(m) == "state" && Asks(m).Any(a => a["code"]?.ToString() == code), 60);
+        await Ui.SendAsync(new JsonObject { ["cmd"] = "approve", ["request"] = Asks(state).First(a => a["code"]?.ToString() == code)["id"]!.DeepClone(), ["allow"] = true });
     }
 
     IEnumerable<JsonNode> Asks(JsonObject state) =>
