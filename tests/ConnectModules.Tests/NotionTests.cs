@@ -231,8 +231,11 @@ public sealed class NotionTests(NotionFixture f) : IClassFixture<NotionFixture>
     [Fact]
     public async Task Append_adds_a_block_to_a_page()
     {
+        await f.StateAsync(n => n["views"]?["p"]?["blocks"] is JsonArray);
         Ok(await f.Ask("append", new JsonObject { ["page"] = NotionStandIn.NotesPageId, ["text"] = "Call the plumber" }));
         Assert.Contains("Call the plumber", f.N.ChildTexts(NotionStandIn.NotesPageId));
+        // A watching widget sees it within seconds, not at the page's next poll.
+        await f.StateAsync(n => n["views"]?["p"]?["blocks"] is JsonArray b && b.Any(x => x!["text"]?.ToString() == "Call the plumber"), 10);
     }
 
     [Fact]

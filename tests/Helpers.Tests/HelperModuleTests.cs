@@ -50,16 +50,17 @@ public class HelperModuleTests
         Rig.Package(hub, "deckord", "9.0.0", "DeckordHelper.exe",
             "echo \"$*\" >> ../../runs.log\ncase \"$*\" in *deckord://*) exec sleep 600;; esac\nexit 3");
         var ui = await hub.UiAsync();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         await ui.SendAsync(new JsonObject { ["cmd"] = "add", ["ids"] = new JsonArray("deckord") });
 
-        foreach (var wait in new[] { 1, 2, 5, 10 })
-        {
-            var m = await Rig.WaitModuleAsync(ui, "deckord", m => m["message"]?.ToString() == $"Restarting in {wait} s");
-            Assert.Equal("It stopped with exit code 3.", m["detail"]?.ToString());
-        }
-        var failed = await Rig.WaitModuleAsync(ui, "deckord", m => m["state"]?.ToString() == "error");
+        var failed = await Rig.WaitModuleAsync(ui, "deckord", m => m["state"]?.ToString() == "error", 60);
         Assert.Equal("Stopped after crashing 5 times", failed["message"]?.ToString());
         Assert.Contains(failed["details"]!.AsArray(), d => d!["label"]?.ToString() == "Restarts" && d["value"]?.ToString() == "4");
+        // Each crash waited longer than the one before, as the hub logged them: 18 s in all.
+        Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(18), clock.Elapsed.ToString());
+        await Rig.WaitForFileAsync(Path.Combine(hub.DataDir, "logs", "hub.log"), t => t.Contains("[deckord] exited with 3; gave up after 5 crashes"));
+        var waits = System.Text.RegularExpressions.Regex.Matches(hub.Log, @"\[deckord\] exited with 3, restarting in (\d+) s").Select(m => m.Groups[1].Value);
+        Assert.Equal(["1", "2", "5", "10"], waits);
         var runs = Path.Combine(hub.DataDir, "runs.log");
         Assert.Equal(5, File.ReadAllLines(runs).Length);
         await Task.Delay(1500);

@@ -98,7 +98,9 @@ public class ModuleTests
         Package(hub, "9.9.9", type: "No.Such.Type");
         await ui.CommandAsync(new JsonObject { ["cmd"] = "checkUpdates" }, Module("github", m => m["update"]?.ToString() == "9.9.9"));
         await ui.SendAsync(new JsonObject { ["cmd"] = "updateModule", ["id"] = "github" });
-        Assert.EndsWith("is now 1.0.0", (await ui.WaitTypeAsync("toast"))["text"]!.ToString());
+        var toast = await ui.WaitTypeAsync("toast");
+        Assert.Equal("error", toast["tone"]!.ToString());
+        Assert.DoesNotContain("is now", toast["text"]!.ToString());
         Assert.Contains("[github] module update 9.9.9 failed and is set aside", hub.Log);
 
         Package(hub, "9.9.10");

@@ -34,6 +34,9 @@ public class UiTests
         var state = await ui.CommandAsync(new JsonObject { ["cmd"] = "checkUpdates" });
         Assert.Equal("dev", state["app"]!["updates"]!["state"]!.ToString());
 
+        await ui.CommandAsync(new JsonObject { ["cmd"] = "sysalor", ["action"] = "install" });
+        for (var i = 0; i < 50 && hub.Opened.Length == 0; i++) await Task.Delay(100);
+        Assert.Equal(["https://getspacedash.com/"], hub.Opened);
         await ui.CommandAsync(new JsonObject { ["cmd"] = "sysalor", ["action"] = "dismiss" }, m => (bool)m["sysalor"]!["dismissed"]!);
         Assert.Contains("\"sysaLorDismissed\": true", File.ReadAllText(Path.Combine(hub.DataDir, "settings.json")));
 

@@ -16,10 +16,14 @@ public sealed class ModuleUpdates(ModuleHost host)
         return Task.CompletedTask;
     }
 
-    /// <summary>Switches the module to its best package, then drops the packages no longer needed.</summary>
-    public async Task ApplyAsync(string id)
+    /// <summary>
+    /// Switches the module to its best package, then drops the packages no longer needed. False when
+    /// the package could not be switched to.
+    /// </summary>
+    public async Task<bool> ApplyAsync(string id)
     {
-        await host.ReloadAsync(id);
+        var ok = await host.ReloadAsync(id);
         if (host.Find(id) is { } m) Packages.Prune(id, ModuleHost.VersionOf(m));
+        return ok;
     }
 }

@@ -20,10 +20,10 @@ public sealed class SysaLorOffer
         };
     }
 
-    /// <summary>No installer source is named in this copy, so this only says so.</summary>
+    /// <summary>Hands the user to the app's page, where it is got.</summary>
     public Task InstallAsync()
     {
-        Log.Write("sysalor: no installer is available in this copy");
+        Ui.Bridge.OpenUrl("https://getspacedash.com");
         return Task.CompletedTask;
     }
 

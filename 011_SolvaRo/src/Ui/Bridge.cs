@@ -311,9 +311,9 @@ public sealed class Bridge
                     _app.ModuleUpdates.CheckAsync();
                     break;
                 case "updateModule":
-                    await _app.ModuleUpdates.ApplyAsync(id);
                     {
-                        var mod = host.Find(id); var err = host.LastError(id);
+                        var applied = await _app.ModuleUpdates.ApplyAsync(id);
+                        var mod = host.Find(id); var err = host.LastError(id) ?? (applied ? null : "the update could not be loaded");
                         if (err != null) Toast($"{mod?.Info.Name}: {err}", "error");
                         else if (mod != null) Toast($"{mod.Info.Name} is now {ModuleHost.VersionOf(mod)}", "ok");
                     }

@@ -1315,7 +1315,7 @@ public class NotionLive
         lock (_gate) { try
         {
             foreach (var w in _wants.Values)
-                if (id == null || SameId(Str(w.Spec, "id"), id) || Str(w.Spec, "k") == "due") w.Fetched = DateTimeOffset.UtcNow - DbEvery + TimeSpan.FromSeconds(2);
+                if (id == null || SameId(Str(w.Spec, "id"), id) || Str(w.Spec, "k") == "due") w.Fetched = DateTimeOffset.UtcNow - Every(w) + TimeSpan.FromSeconds(2);
             // Puts the shared list about 4 s from its next poll (2 min − 4 s already elapsed), so
             // new or renamed pages appear soon after a write.
             _sourcesAt = DateTimeOffset.UtcNow - SourcesEvery + TimeSpan.FromSeconds(4);
