@@ -21,10 +21,13 @@ public sealed class JobTests(IslandHub island) : IClassFixture<IslandHub>
             Assert.Equal(Environment.ProcessorCount, (int)state["system"]!["cores"]!);
             Assert.Equal("none", state["media"]!["status"]?.ToString());
             await w.PushAsync(m => m["type"]?.ToString() == "STATE", 3);
+            // The media service is missing here: said once (by this start of the island or an earlier one), not on every tick.
+            var said = Hub.Log.Split('\n').Count(l => l.Contains("[island] media:"));
+            Assert.True(said > 0);
+            await w.PushAsync(m => m["type"]?.ToString() == "STATE", 3);
             await w.PushAsync(m => m["type"]?.ToString() == "STATE", 3);
             await ui.WaitAsync(s => IslandIn(s)?["message"]?.ToString() == "Feeding the Dynamic Island");
-            // The media service is missing here: said once, not on every tick.
-            Assert.Single(Hub.Log.Split('\n'), l => l.Contains("[island] media:"));
+            Assert.Equal(said, Hub.Log.Split('\n').Count(l => l.Contains("[island] media:")));
         }
         await ui.WaitAsync(s => IslandIn(s)?["message"]?.ToString() == "Waiting for the Dynamic Island widget");
     }
