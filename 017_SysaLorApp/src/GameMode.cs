@@ -117,13 +117,11 @@ internal sealed class GameMode
     private DateTime _refusedAt;
 
     // Load, sampled while the graph is wanted.
-    private Dictionary<string, CounterSample> _gpuPrev = new();
     private long _pIdle, _pKernel, _pUser;
     private double _cpu;
     private int _ram;
     private double? _gpu;
-    private PerformanceCounterCategory? _gpuCat;
-    private bool _gpuCatOff;
+    private readonly GpuEngines _gpuEngines = new();
 
     private string _access = "";
     private DateTime _accessAt;
@@ -524,34 +522,7 @@ internal sealed class GameMode
 
         // A measured GPU load from the sensors wins over the OS render-engine counter.
         if (sensors["gpuLoad"] is JsonValue gl && gl.TryGetValue<double>(out var gv)) { _gpu = gv; return; }
-        // Once the category has thrown, it is never tried again for the life of this object, and
-        // the GPU stays null unless the sensors report it.
-        if (_gpuCatOff) { _gpu = null; return; }
-        try
-        {
-            _gpuCat ??= new PerformanceCounterCategory("GPU Engine");
-            var inst = _gpuCat.ReadCategory()["utilization percentage"];
-            var next = new Dictionary<string, CounterSample>();
-            double sum = 0; bool any = false;
-            if (inst != null)
-                foreach (InstanceData d in inst.Values)
-                {
-                    // Only the 3D engines count; copy and other engines are not part of it.
-                    if (!d.InstanceName.Contains("engtype_3D")) continue;
-                    // next holds only the engines present now, so engines that vanish drop out. An
-                    // engine seen for the first time has no previous sample and adds nothing until
-                    // the next poll.
-                    next[d.InstanceName] = d.Sample;
-                    if (_gpuPrev.TryGetValue(d.InstanceName, out var prev))
-                    {
-                        sum += CounterSample.Calculate(prev, d.Sample);
-                        any = true;
-                    }
-                }
-            _gpuPrev = next;
-            _gpu = any ? Math.Clamp(sum, 0, 100) : null;
-        }
-        catch { _gpuCatOff = true; _gpu = null; }
+        _gpu = _gpuEngines.Sample();
     }
 
     // ---------- access ----------

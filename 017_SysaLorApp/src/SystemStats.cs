@@ -27,9 +27,8 @@ internal sealed class SystemStats
     public string GpuName { get; private set; } = "";
 
     private long _pIdle, _pKernel, _pUser;
-    private Dictionary<string, CounterSample> _gpuPrev = new();
-    private PerformanceCounterCategory? _gpuCat;
-    private bool _gpuCatOff, _namesRead;
+    private readonly GpuEngines _gpu = new();
+    private bool _namesRead;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct PERFORMANCE_INFORMATION
@@ -48,7 +47,9 @@ internal sealed class SystemStats
         if (!_namesRead) { _namesRead = true; ReadNames(); }
         try { SampleCpu(); } catch { Cpu = 0; }
         try { SampleMemory(); } catch { }
-        try { SampleGpu(); } catch { _gpuCatOff = true; GpuAvailable = false; Gpu = 0; }
+        var gpu = _gpu.Sample();
+        GpuAvailable = gpu.HasValue;
+        Gpu = gpu ?? 0;
     }
 
     private void SampleCpu()
@@ -76,30 +77,6 @@ internal sealed class SystemStats
             CachedGb = (double)pi.SystemCache * pi.PageSize / Gb;
     }
 
-    /// <summary>The 3D engines' utilisation summed over every adapter, as Task Manager shows it.</summary>
-    private void SampleGpu()
-    {
-        if (_gpuCatOff) return;
-        _gpuCat ??= new PerformanceCounterCategory("GPU Engine");
-        var inst = _gpuCat.ReadCategory()["utilization percentage"];
-        var next = new Dictionary<string, CounterSample>();
-        double sum = 0; bool any = false;
-        if (inst != null)
-            foreach (InstanceData d in inst.Values)
-            {
-                if (!d.InstanceName.Contains("engtype_3D")) continue;
-                next[d.InstanceName] = d.Sample;
-                if (_gpuPrev.TryGetValue(d.InstanceName, out var prev))
-                {
-                    sum += CounterSample.Calculate(prev, d.Sample);
-                    any = true;
-                }
-            }
-        _gpuPrev = next;
-        GpuAvailable = any;
-        Gpu = any ? Math.Clamp(sum, 0, 100) : 0;
-    }
-
     private void ReadNames()
     {
         try
@@ -116,5 +93,48 @@ internal sealed class SystemStats
             }
         }
         catch { /* not on Windows, or not readable: the names stay empty */ }
+    }
+}
+
+/// <summary>
+/// The 3D engines' utilisation summed over every adapter, from the render-engine counters, as Task
+/// Manager shows it. Each reader keeps its own, since a sample is the change since its last one.
+/// </summary>
+internal sealed class GpuEngines
+{
+    private Dictionary<string, CounterSample> _prev = new();
+    private PerformanceCounterCategory? _cat;
+    private bool _off;
+
+    /// <summary>The load in percent; null when the counters are missing or have no earlier sample yet.</summary>
+    public double? Sample()
+    {
+        // Once the category has thrown, it is never tried again for the life of this object.
+        if (_off) return null;
+        try
+        {
+            _cat ??= new PerformanceCounterCategory("GPU Engine");
+            var inst = _cat.ReadCategory()["utilization percentage"];
+            var next = new Dictionary<string, CounterSample>();
+            double sum = 0; bool any = false;
+            if (inst != null)
+                foreach (InstanceData d in inst.Values)
+                {
+                    // Only the 3D engines count; copy and other engines are not part of it.
+                    if (!d.InstanceName.Contains("engtype_3D")) continue;
+                    // next holds only the engines present now, so engines that vanish drop out. An
+                    // engine seen for the first time has no previous sample and adds nothing until
+                    // the next poll.
+                    next[d.InstanceName] = d.Sample;
+                    if (_prev.TryGetValue(d.InstanceName, out var prev))
+                    {
+                        sum += CounterSample.Calculate(prev, d.Sample);
+                        any = true;
+                    }
+                }
+            _prev = next;
+            return any ? Math.Clamp(sum, 0, 100) : null;
+        }
+        catch { _off = true; return null; }
     }
 }
