@@ -28,22 +28,10 @@ public sealed class HaFixture : IAsyncLifetime
         await StateAsync(h => h["status"]?.ToString() == "on");
     }
 
-    public Task<JsonObject> Ask(string what, JsonObject? args = null) => Ask(Rig, W, what, args);
-
-    public static Task<JsonObject> Ask(ModRig rig, MessageQueue w, string what, JsonObject? args = null)
-    {
-        var m = args ?? new JsonObject();
-        m["type"] = "homeassistant." + what;
-        return rig.AskAsync(w, m);
-    }
+    public Task<JsonObject> Ask(string what, JsonObject? args = null) => Rig.AskAsync(W, what, args);
 
     /// <summary>Keeps the watch and waits for a pushed state that matches.</summary>
-    public static async Task<JsonObject> StateAsync(ModRig rig, Widget w, Func<JsonObject, bool> match)
-    {
-        // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
-        if ((await Ask(rig, w, "watch", (JsonObject)Watch.DeepClone()))["ha"] is JsonObject now && match(now)) return now;
-        return (JsonObject)(await w.WaitAsync(m => ModRig.Type(m) == "homeassistant.state" && m["ha"] is JsonObject h && match(h), 40))["ha"]!;
-    }
+    public static Task<JsonObject> StateAsync(ModRig rig, Widget w, Func<JsonObject, bool> match) => rig.StateAsync(w, "ha", match, (JsonObject)Watch.DeepClone());
 
     public Task<JsonObject> StateAsync(Func<JsonObject, bool> match) => StateAsync(Rig, W, match);
 
@@ -159,7 +147,7 @@ public sealed class HomeAssistantTests(HaFixture f) : IClassFixture<HaFixture>
         Assert.Equal("The widget can't do that.", Message(await f.Ask("call", new JsonObject { ["entity"] = "notify.phone", ["service"] = "send" })));
         Assert.Equal("The widget can't do that.", Message(await f.Ask("call", new JsonObject { ["entity"] = "light.kitchen", ["service"] = "explode" })));
         await using var p = await f.Rig.PreviewAsync();
-        Assert.Equal("A browser preview can't control Home Assistant.", Message(await HaFixture.Ask(f.Rig, p, "call", new JsonObject { ["entity"] = "light.kitchen", ["service"] = "toggle" })));
+        Assert.Equal("A browser preview can't control Home Assistant.", Message(await f.Rig.AskAsync(p, "call", new JsonObject { ["entity"] = "light.kitchen", ["service"] = "toggle" })));
     }
 
     [Fact]
@@ -179,7 +167,7 @@ public sealed class HomeAssistantTests(HaFixture f) : IClassFixture<HaFixture>
         Assert.Equal("Home Assistant: Service light.explode not found.", Message(await f.Ask("service", new JsonObject { ["service"] = "light.explode", ["entities"] = new JsonArray("light.kitchen") })));
         Assert.Equal("Unknown request.", Message(await f.Ask("nonsense")));
         await using var p = await f.Rig.PreviewAsync();
-        Assert.Equal("A browser preview can't control Home Assistant.", Message(await HaFixture.Ask(f.Rig, p, "service", new JsonObject { ["service"] = "scene.turn_on" })));
+        Assert.Equal("A browser preview can't control Home Assistant.", Message(await f.Rig.AskAsync(p, "service", new JsonObject { ["service"] = "scene.turn_on" })));
     }
 }
 
@@ -205,7 +193,7 @@ public sealed class HomeAssistantSignInTests
         await using var rig = await ModRig.StartAsync("homeassistant", new());
         await using var w = await rig.WidgetAsync();
         await rig.SignInThroughBrowserAsync(w, url => url, new JsonObject { ["server"] = ha.BaseUrl });
-        Assert.True((bool)(await HaFixture.Ask(rig, w, "disconnect"))["ok"]!);
+        Assert.True((bool)(await rig.AskAsync(w, "disconnect"))["ok"]!);
         Assert.Contains("POST /auth/revoke", ha.Requests);
         // The account is pushed before the answer.
         Assert.Equal("signedOut", w.Seen.Last(m => ModRig.Type(m) == "homeassistant.account")["account"]!["status"]!.ToString());

@@ -19,20 +19,10 @@ public sealed class KickFixture : IAsyncLifetime
         Done = await Rig.SignInThroughBrowserAsync(W, url => Connect.BaseUrl + "/" + url["https://".Length..]);
     }
 
-    public Task<JsonObject> Ask(string what, JsonObject? args = null)
-    {
-        var m = args ?? new JsonObject();
-        m["type"] = "kick." + what;
-        return Rig.AskAsync(W, m);
-    }
+    public Task<JsonObject> Ask(string what, JsonObject? args = null) => Rig.AskAsync(W, what, args);
 
     /// <summary>Keeps the channel polled and waits for a pushed state that matches.</summary>
-    public async Task<JsonObject> StateAsync(Func<JsonObject, bool> match)
-    {
-        // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
-        if ((await Ask("watch"))["kick"] is JsonObject now && match(now)) return now;
-        return (JsonObject)(await W.WaitAsync(m => ModRig.Type(m) == "kick.state" && m["kick"] is JsonObject k && match(k), 40))["kick"]!;
-    }
+    public Task<JsonObject> StateAsync(Func<JsonObject, bool> match) => Rig.StateAsync(W, "kick", match);
 
     public async Task DisposeAsync()
     {

@@ -60,6 +60,22 @@ public sealed class ModRig : IAsyncDisposable
         return await w.WaitAsync(m => Type(m) == Id + ".result" && m["id"]?.ToString() == rid, timeoutSeconds);
     }
 
+    /// <summary>Sends &lt;id&gt;.&lt;what&gt; with its arguments and returns its answer.</summary>
+    public Task<JsonObject> AskAsync(MessageQueue w, string what, JsonObject? args = null)
+    {
+        var m = args ?? new JsonObject();
+        m["type"] = Id + "." + what;
+        return AskAsync(w, m);
+    }
+
+    /// <summary>Keeps the watch (with its arguments) and waits for a pushed &lt;id&gt;.state whose <paramref name="key"/> matches.</summary>
+    public async Task<JsonObject> StateAsync(MessageQueue w, string key, Func<JsonObject, bool> match, JsonObject? watch = null, int timeoutSeconds = 40)
+    {
+        // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
+        if ((await AskAsync(w, "watch", watch))[key] is JsonObject now && match(now)) return now;
+        return (JsonObject)(await w.WaitAsync(m => Type(m) == Id + ".state" && m[key] is JsonObject s && match(s), timeoutSeconds))[key]!;
+    }
+
     /// <summary>The module as the page shows it, once a state matches.</summary>
     public async Task<JsonObject> ModuleAsync(Func<JsonObject, bool> match, int timeoutSeconds = 20)
     {

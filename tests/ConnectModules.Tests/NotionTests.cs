@@ -21,12 +21,7 @@ public sealed class NotionFixture : IAsyncLifetime
         Done = await Rig.SignInThroughBrowserAsync(W, url => Connect.BaseUrl + "/" + url["https://".Length..]);
     }
 
-    public Task<JsonObject> Ask(string what, JsonObject? args = null)
-    {
-        var m = args ?? new JsonObject();
-        m["type"] = "notion." + what;
-        return Rig.AskAsync(W, m);
-    }
+    public Task<JsonObject> Ask(string what, JsonObject? args = null) => Rig.AskAsync(W, what, args);
 
     public static JsonObject Wants => new()
     {
@@ -37,12 +32,7 @@ public sealed class NotionFixture : IAsyncLifetime
     };
 
     /// <summary>Keeps the views polled and waits for a pushed state that matches.</summary>
-    public async Task<JsonObject> StateAsync(Func<JsonObject, bool> match, int timeoutSeconds = 40)
-    {
-        // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
-        if ((await Ask("watch", Wants))["notion"] is JsonObject now && match(now)) return now;
-        return (JsonObject)(await W.WaitAsync(m => ModRig.Type(m) == "notion.state" && m["notion"] is JsonObject n && match(n), timeoutSeconds))["notion"]!;
-    }
+    public Task<JsonObject> StateAsync(Func<JsonObject, bool> match, int timeoutSeconds = 40) => Rig.StateAsync(W, "notion", match, Wants, timeoutSeconds);
 
     /// <summary>Adds a row through the widget and returns its id in the stand-in.</summary>
     public async Task<string> AddRowAsync(string title)

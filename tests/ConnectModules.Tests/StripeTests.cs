@@ -21,22 +21,10 @@ public sealed class StripeFixture : IAsyncLifetime
         Added = await Ask("add", new JsonObject { ["key"] = Key });
     }
 
-    public Task<JsonObject> Ask(string what, JsonObject? args = null) => Ask(Rig, W, what, args);
-
-    public static Task<JsonObject> Ask(ModRig rig, MessageQueue w, string what, JsonObject? args = null)
-    {
-        var m = args ?? new JsonObject();
-        m["type"] = "stripe." + what;
-        return rig.AskAsync(w, m);
-    }
+    public Task<JsonObject> Ask(string what, JsonObject? args = null) => Rig.AskAsync(W, what, args);
 
     /// <summary>Keeps the account read and waits for a pushed state that matches.</summary>
-    public static async Task<JsonObject> StateAsync(ModRig rig, Widget w, Func<JsonObject, bool> match)
-    {
-        // The watch answer carries the snapshot too, and pushes sent before it are passed over while waiting for it.
-        if ((await Ask(rig, w, "watch"))["stripe"] is JsonObject now && match(now)) return now;
-        return (JsonObject)(await w.WaitAsync(m => ModRig.Type(m) == "stripe.state" && m["stripe"] is JsonObject s && match(s), 40))["stripe"]!;
-    }
+    public static Task<JsonObject> StateAsync(ModRig rig, Widget w, Func<JsonObject, bool> match) => rig.StateAsync(w, "stripe", match);
 
     public Task<JsonObject> StateAsync(Func<JsonObject, bool> match) => StateAsync(Rig, W, match);
 
@@ -146,7 +134,7 @@ public sealed class StripeTests(StripeFixture f) : IClassFixture<StripeFixture>
         Assert.StartsWith("This key can change things in your Stripe account (Charges, Refunds, PaymentIntents, Payouts… set to Write).", m);
         // A preview may watch but never add a key.
         await using var p = await f.Rig.PreviewAsync();
-        var r = await StripeFixture.Ask(f.Rig, p, "add", new JsonObject { ["key"] = StripeFixture.Key });
+        var r = await f.Rig.AskAsync(p, "add", new JsonObject { ["key"] = StripeFixture.Key });
         Assert.Equal("A browser preview can't add keys or change Stripe Connect.", r["message"]!.ToString());
     }
 }
@@ -159,9 +147,9 @@ public sealed class StripeAccountTests
         await using var stripe = await StripeStandIn.StartAsync();
         await using var rig = await ModRig.StartAsync("stripe", new() { ["SOLVARO_STRIPE_BASE"] = stripe.BaseUrl });
         await using var w = await rig.WidgetAsync();
-        var added = await StripeFixture.Ask(rig, w, "add", new JsonObject { ["key"] = StripeFixture.Key });
+        var added = await rig.AskAsync(w, "add", new JsonObject { ["key"] = StripeFixture.Key });
         Assert.True((bool)added["ok"]!, added.ToJsonString());
-        var removed = await StripeFixture.Ask(rig, w, "remove", new JsonObject { ["id"] = StripeFixture.Account });
+        var removed = await rig.AskAsync(w, "remove", new JsonObject { ["id"] = StripeFixture.Account });
         Assert.True((bool)removed["ok"]!, removed.ToJsonString());
         var prefs = JsonNode.Parse(File.ReadAllText(Path.Combine(rig.Hub.DataDir, "data", "stripe", "stripe", "stripe.json")))!;
         Assert.Empty(prefs["accounts"]!.AsArray());
@@ -175,16 +163,16 @@ public sealed class StripeAccountTests
         await using var stripe = await StripeStandIn.StartAsync();
         await using var rig = await ModRig.StartAsync("stripe", new() { ["SOLVARO_STRIPE_BASE"] = stripe.BaseUrl });
         await using var w = await rig.WidgetAsync();
-        Assert.True((bool)(await StripeFixture.Ask(rig, w, "add", new JsonObject { ["key"] = StripeFixture.Key }))["ok"]!);
+        Assert.True((bool)(await rig.AskAsync(w, "add", new JsonObject { ["key"] = StripeFixture.Key }))["ok"]!);
         await StripeFixture.StateAsync(rig, w, s => StripeFixture.Acct(s)?["status"]?.ToString() == "ok");
         stripe.Revoke(StripeFixture.Key);
-        await StripeFixture.Ask(rig, w, "refresh", new JsonObject { ["id"] = null });
+        await rig.AskAsync(w, "refresh", new JsonObject { ["id"] = null });
         var s = await StripeFixture.StateAsync(rig, w, s => StripeFixture.Acct(s)?["status"]?.ToString() == "revoked");
         Assert.StartsWith("Stripe doesn't accept this key any more.", StripeFixture.Acct(s)!["message"]!.ToString());
         var m = await rig.ModuleAsync(m => m["state"]?.ToString() == "error");
         Assert.Equal("Stripe doesn't accept a key any more: paste a new one in the widget", m["message"]!.ToString());
         var reads = stripe.Requests.Count;
-        await StripeFixture.Ask(rig, w, "refresh", new JsonObject { ["id"] = null });
+        await rig.AskAsync(w, "refresh", new JsonObject { ["id"] = null });
         await Task.Delay(3000);
         Assert.Equal(reads, stripe.Requests.Count);
     }
