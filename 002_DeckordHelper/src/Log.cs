@@ -1,14 +1,15 @@
 namespace DeckordHelper;
 
 /// <summary>
-/// The helper's log, %LocalAppData%\Deckord\helper.log: the file the hub names for this helper.
+/// The helper's log, %LocalAppData%\Deckord\helper.log (Launchify's where this file is linked): the file the hub
+/// names for this helper.
 /// </summary>
 static class Log
 {
     static readonly object Lock = new();
 
     static string Dir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Deckord");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), typeof(Log).Assembly.GetName().Name!.Replace("Helper", ""));
 
     public static string FilePath => Path.Combine(Dir, "helper.log");
 
