@@ -467,6 +467,12 @@ internal static class Discord
         };
         try { SendFrame(1, msg.ToJsonString()); }
         catch (Exception e) { lock (Pending) Pending.Remove(nonce); tcs.TrySetException(e); }
+        _ = Task.Delay(15000).ContinueWith(_ =>
+        {
+            lock (Pending)
+                if (Pending.Remove(nonce))
+                    tcs.TrySetException(new TimeoutException($"SUBSCRIBE {evt} timed out"));
+        });
         return tcs.Task;
     }
 
@@ -483,6 +489,12 @@ internal static class Discord
         };
         try { SendFrame(1, msg.ToJsonString()); }
         catch (Exception e) { lock (Pending) Pending.Remove(nonce); tcs.TrySetException(e); }
+        _ = Task.Delay(15000).ContinueWith(_ =>
+        {
+            lock (Pending)
+                if (Pending.Remove(nonce))
+                    tcs.TrySetException(new TimeoutException($"UNSUBSCRIBE {evt} timed out"));
+        });
         return tcs.Task;
     }
 
