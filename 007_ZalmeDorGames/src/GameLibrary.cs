@@ -129,7 +129,13 @@ internal sealed class GameLibrary : IDisposable
 	}
 
 	/// <summary>Schedules a scan after a quiet period; every further call pushes it back.</summary>
-	public void Nudge(int ms = 1500) => _debounce?.Change(ms, Timeout.Infinite);
+	public void Nudge(int ms = 1500)
+	{
+		if (_disposed) return;
+
+		try { _debounce?.Change(ms, Timeout.Infinite); }
+		catch (ObjectDisposedException) { } // Dispose can still land between the check and Change
+	}
 
 	// One scan at a time.
 	public async Task ScanAsync(bool force)
