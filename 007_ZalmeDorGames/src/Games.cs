@@ -96,7 +96,9 @@ internal sealed class ArtCache : IDisposable
 		string flight = token + "/" + kind;
 		// Concurrent callers for the same token and kind get the same task. The entry is removed
 		// when that task ends, so this only merges work that is running at the same time.
-		return _inflight.GetOrAdd(flight, _ => Run(flight, g, kind));
+		Task<string?> task = _inflight.GetOrAdd(flight, _ => Run(flight, g, kind));
+		_ = task.ContinueWith(t => _inflight.TryRemove(new KeyValuePair<string, Task<string?>>(flight, t)), TaskScheduler.Default);
+		return task;
 
 		async Task<string?> Run(string key, GameInfo game, string k)
 		{
@@ -200,7 +202,12 @@ internal sealed class ArtCache : IDisposable
 			// matches exactly and the named file still exists, and that check takes no network
 			// slot.
 			if (parts is { Length: >= 2 } && parts[0] == url && Util.FileExists(Path.Combine(dir, parts[1])))
-				return Path.Combine(dir, parts[1]);
+			{
+				string cached = Path.Combine(dir, parts[1]);
+				return cached.EndsWith(".ico", StringComparison.OrdinalIgnoreCase)
+					? await Task.Run(() => IconPng(cached, dir))
+					: cached;
+			}
 		}
 
 		// Negative cache: if we just asked somewhere and it failed, don't ask again for six hours.
