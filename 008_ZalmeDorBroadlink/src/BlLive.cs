@@ -27,6 +27,7 @@ public class BlLive
     private DateTimeOffset _scanned = DateTimeOffset.MinValue;
     private bool _scanning;
     private bool _loaded;
+    private bool _readFailed;//the file exists but couldn't be read: it is kept aside before the first save
     private CancellationTokenSource? _loopCts;
     private string _sent = "";//the last thing anyone was shown: no push when nothing changed
     /// <summary>The learning dialog's state: what it is doing, for which device, and what it caught.</summary>
@@ -63,6 +64,7 @@ public class BlLive
         {
             _log("couldn't read the library: " + e.Message);
             _lib = new JsonObject();
+            _readFailed = true;
         }
         // After this the three arrays always exist, so Arr's cast never meets null.
         foreach (var k in new[] { "devices", "buttons", "macros" })
@@ -93,6 +95,12 @@ public class BlLive
     {
         try
         {
+            if (_readFailed)
+            {
+                // The unreadable file is kept beside the new one rather than written over.
+                File.Copy(_file, _file + ".bad", true);
+                _readFailed = false;
+            }
             Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
             // Write a temporary file and move it over the real one, so an interrupted write leaves
             // the old file whole.
@@ -158,10 +166,10 @@ public class BlLive
             _loopCts?.Cancel();
             _loopCts = null;
             _learnCts?.Cancel();
-        }
-        foreach (var d in _devices.Values)
-        {
-            d.Dispose();
+            foreach (var d in _devices.Values)
+            {
+                d.Dispose();
+            }
         }
     }
 

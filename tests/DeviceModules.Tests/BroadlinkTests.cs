@@ -12,10 +12,11 @@ public class BroadlinkTests
 
     static IEnumerable<JsonObject> Devices(JsonNode? snap) => (snap?["devices"] as JsonArray ?? []).OfType<JsonObject>();
 
-    static async Task<(HubHarness hub, Widget w)> StartAsync(string? scan = null)
+    static async Task<(HubHarness hub, Widget w)> StartAsync(string? scan = null, string? library = null)
     {
         // A full scan always goes to a loopback address, never to the broadcast address.
         var hub = await HubHarness.StartAsync(new() { ["SOLVARO_BROADLINK_SCAN"] = scan ?? "127.0.1.254" });
+        if (library != null) File.WriteAllText(Directory.CreateDirectory(Path.Combine(hub.DataDir, "data", "broadlink")).FullName + "/broadlink.json", library);
         await hub.AddModuleAsync("broadlink");
         return (hub, await Widgets.ApprovedAsync(hub, "broadlink"));
     }
@@ -30,9 +31,11 @@ public class BroadlinkTests
     public async Task Watch_scans_polls_and_pushes_the_devices_with_status_and_details()
     {
         using var dev = BroadlinkDevice.Start(IPAddress.Parse("127.0.1.2"), "rm4pro");
-        var (hub, w) = await StartAsync("127.0.1.2");
+        // A library that can't be read is kept aside, not written over by the first save.
+        var (hub, w) = await StartAsync("127.0.1.2", "{ not json");
         await using var _ = hub; await using var __ = w;
         var ui = await hub.UiAsync();
+        var lib = Path.Combine(hub.DataDir, "data", "broadlink", "broadlink.json");
 
         Widgets.Ok(await w.AskAsync("broadlink.watch"));
         var push = await w.WaitAsync(m => m["type"]?.ToString() == "broadlink.state"
@@ -42,7 +45,8 @@ public class BroadlinkTests
         Assert.Equal("RM4 pro", row["model"]!.ToString());
         Assert.Equal("remote", row["kind"]!.ToString());
         Assert.Equal(23.4, (double)row["s_temp"]!);
-        Assert.True(File.ReadAllText(Path.Combine(hub.DataDir, "data", "broadlink", "broadlink.json")).Contains(IdOf(dev)));
+        Assert.True(File.ReadAllText(lib).Contains(IdOf(dev)));
+        Assert.Equal("{ not json", File.ReadAllText(lib + ".bad"));
 
         var state = await ui.WaitAsync(m => HubHarness.ModuleIn(m, "broadlink")?["message"]?.ToString() == "1 of 1 Broadlink device online", 30);
         var module = HubHarness.ModuleIn(state, "broadlink")!;
