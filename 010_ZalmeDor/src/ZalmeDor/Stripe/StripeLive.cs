@@ -799,7 +799,7 @@ public class StripeLive
             // read from the start of last month, where from equals MonthStart(-1), replaces the
             // flag with what it saw.
             a.OtherCur = other || (a.OtherCur && from > MonthStart(-1));
-            a.Partial = partial;
+            a.Partial = partial || (a.Partial && from > MonthStart(-1));
             // Replace rather than merge: the window is re-read from scratch
             // each time, so a charge refunded today is already counted in its
             // own day. Days older than the window keep what the cache had
