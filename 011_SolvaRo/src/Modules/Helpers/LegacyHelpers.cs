@@ -157,12 +157,13 @@ public static class LegacyHelpers
         var backup = Directory.Exists(root) ? Directory.GetDirectories(root).OrderByDescending(d => d).FirstOrDefault() : null;
         if (backup == null) { Log.Write("restore: no backup for " + spec.Info.Id); return false; }
         Directory.CreateDirectory(fp.Dir);
+        var moved = true;
         foreach (var f in Directory.GetFiles(backup))
         {
             // registry.json is applied separately and goes with the folder at the end.
             if (Path.GetFileName(f) == "registry.json") continue;
             try { File.Move(f, Path.Combine(fp.Dir, Path.GetFileName(f)), true); }
-            catch (Exception ex) { Log.Write("restore: " + ex.Message); }
+            catch (Exception ex) { moved = false; Log.Write("restore: " + ex.Message); }
         }
         try
         {
@@ -206,8 +207,8 @@ public static class LegacyHelpers
         var back = Path.Combine(fp.Dir, fp.Exe);
         if (File.Exists(back) && fp.RunValue != null && spec.Info.Id != "bmc")
         { try { Process.Start(new ProcessStartInfo(back) { UseShellExecute = false, CreateNoWindow = true }); } catch { } }
-        // The folder is removed whole, so a later Restore falls back to the next older backup.
-        Directory.Delete(backup, true);
+        // The folder is removed whole once every file is back, so a later Restore falls back to the next older backup.
+        if (moved) Directory.Delete(backup, true);
         Log.Write("restore: " + fp.DisplayName + " put back from " + backup);
         return true;
     }
