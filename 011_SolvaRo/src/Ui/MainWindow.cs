@@ -253,6 +253,7 @@ public sealed class MainWindow : Form, Bridge.ISink
     private void SyncFrame()
     {
         if (!IsHandleCreated) return;
+        if (WindowState == FormWindowState.Minimized) return;
         bool zoomed = Native.IsZoomed(Handle);
         // The top padding leaves a strip that the WebView does not cover, so the mouse over it
         // reaches this form's WM_NCHITTEST.
