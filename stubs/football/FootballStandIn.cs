@@ -135,8 +135,8 @@ public sealed class FootballStandIn : IAsyncDisposable
             var events = Matches.Where(m => TimeZoneInfo.ConvertTime(m.KickOff, Eastern).ToString("yyyyMMdd", CultureInfo.InvariantCulture) == day);
             return new JsonObject
             {
-                // The board of every league names none of its own: each event carries its league in its uid.
-                ["leagues"] = slug == "all" ? new JsonArray() : new JsonArray(LeagueJson(false)),
+                // The board of every league lists the leagues it covers: each event carries its own league in its uid.
+                ["leagues"] = slug == "all" ? new JsonArray(new JsonObject { ["id"] = "740", ["slug"] = "esp.1", ["name"] = "Stand-in Second Division" }, LeagueJson(false)) : new JsonArray(LeagueJson(false)),
                 ["events"] = new JsonArray(events.Select(m => (JsonNode)EventJson(m)).ToArray()),
             };
         }

@@ -155,7 +155,7 @@ public sealed class FeedProvider : IFootballProvider
         foreach (var sb in results)
         {
             if (sb == null) continue;
-            var lg = (sb["leagues"] as JsonArray)?.FirstOrDefault() as JsonObject;
+            var lg = sb["leagues"] is JsonArray { Count: 1 } la ? la[0] as JsonObject : null;
             foreach (var ev in (sb["events"] as JsonArray)?.OfType<JsonObject>() ?? [])
             {
                 var m = await FromEvent(c, ev, lg);
