@@ -229,6 +229,7 @@ public class ObsidianRuleTests
     [InlineData("Do MMMM YYYY")]
     [InlineData("YYYY/MM/YYYY-MM-DD")]
     [InlineData("[Journal] ddd D MMM YY")]
+    [InlineData("YYYY-MM-DD [Journal")]
     public void A_formatted_date_parses_back(string fmt)
     {
         var d = new DateTime(2024, 2, 29);

@@ -57,7 +57,7 @@ public static class Moment
             // 12 + 1 = 1. Bracket contents are emitted without their brackets.
             sb.Append(s switch
             {
-                _ when s.StartsWith('[') => s[1..^1],
+                _ when s.StartsWith('[') && s.Length > 1 => s[1..^1],
                 "YYYY" => d.Year.ToString("0000"),
                 "YY"   => (d.Year % 100).ToString("00"),
                 "Q"    => ((d.Month - 1) / 3 + 1).ToString(),
@@ -153,7 +153,7 @@ public static class Moment
                 string s = tk.Value;
                 sb.Append(s switch
                 {
-                    _ when s.StartsWith('[') => System.Text.RegularExpressions.Regex.Escape(s[1..^1]),
+                    _ when s.StartsWith('[') && s.Length > 1 => System.Text.RegularExpressions.Regex.Escape(s[1..^1]),
                     // A token may repeat; only its first occurrence gets the named group.
                     "YYYY" or "GGGG" or "gggg" => bg(ref hasY, "y", @"\d{4}"),
                     "YY" => bg(ref hasY, "yy", @"\d{2}"),
