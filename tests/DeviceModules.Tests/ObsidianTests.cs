@@ -270,6 +270,16 @@ public class ObsidianRuleTests
     }
 
     [Fact]
+    public void Append_goes_under_the_heading_and_not_a_tag_line_of_that_word()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("ob-").FullName, "n.md");
+        File.WriteAllText(path, "#inbox\n# Inbox\n- a\n# Notes\n");
+        ObWrite.Append(path, "- b", "Inbox");
+        Assert.Equal("#inbox\n# Inbox\n- a\n- b\n# Notes\n", File.ReadAllText(path));
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
+    [Fact]
     public async Task The_daily_note_follows_periodic_notes_when_it_is_on()
     {
         var dir = Directory.CreateTempSubdirectory("ob-").FullName;

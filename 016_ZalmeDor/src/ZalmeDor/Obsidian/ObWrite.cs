@@ -160,7 +160,7 @@ internal static class ObWrite
             int depth = heading.StartsWith('#') ? heading.TakeWhile(c => c == '#').Count() : 0;
             // First heading of any depth whose text matches, ignoring case.
             int h = lines.FindIndex(l =>
-                l.Text.StartsWith('#') &&
+                l.Text.StartsWith('#') && l.Text.TrimStart('#').StartsWith(' ') &&
                 l.Text.TrimStart('#').Trim().Equals(want, StringComparison.OrdinalIgnoreCase));
             if (h < 0)
             {
