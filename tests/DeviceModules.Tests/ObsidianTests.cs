@@ -175,6 +175,9 @@ public class ObsidianTests
         Assert.Equal(want, v.Bytes("Projects/Plan.md"));
         Assert.NotEqual(before, want);
         Assert.Empty(Directory.GetFiles(Path.Combine(v.Root, "Projects")).Where(f => !f.EndsWith("Plan.md")));
+        v.Write("Projects/Sub.md", "- [ ] Parent\n    - [ ] Child 📅 2030-01-02\n");
+        var undue = Widgets.Ok(await w.AskAsync("obsidian.due", Ask(Id, new() { ["path"] = "Projects/Sub.md", ["line"] = 1, ["raw"] = "    - [ ] Child 📅 2030-01-02", ["date"] = "" })));
+        Assert.Equal("    - [ ] Child", undue["raw"]!.ToString());
     }
 
     [Fact]

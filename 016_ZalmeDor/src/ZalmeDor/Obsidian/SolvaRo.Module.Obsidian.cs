@@ -882,14 +882,14 @@ public class ObLive
         // written with 📅.
         if (day.IsMatch(line))
             return date.Length == 0
-                ? Regex.Replace(day.Replace(line, "", 1), @"\s{2,}", " ").TrimEnd()
+                ? Regex.Replace(day.Replace(line, "", 1), @"(?<=\S)\s{2,}", " ").TrimEnd()
                 : day.Replace(line, "📅 " + date, 1);
 
         // A line written in the [due:: ] syntax keeps it, rather than getting a
         // second date beside the old one.
         if (bracket.IsMatch(line))
             return date.Length == 0
-                ? Regex.Replace(bracket.Replace(line, "", 1), @"\s{2,}", " ").TrimEnd()
+                ? Regex.Replace(bracket.Replace(line, "", 1), @"(?<=\S)\s{2,}", " ").TrimEnd()
                 : bracket.Replace(line, "[due:: " + date + "]", 1);
 
         // Nothing to clear, so the line comes back unchanged.
