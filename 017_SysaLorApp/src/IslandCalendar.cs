@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 namespace SysaLor.App;
@@ -14,9 +15,11 @@ static class IslandCalendar
 
     static HttpClient MakeClient()
     {
-        var handler = new HttpClientHandler
+        var handler = new SocketsHttpHandler
         {
             AutomaticDecompression = DecompressionMethods.All,
+            // The addresses checked are the addresses connected to.
+            ConnectCallback = ConnectChecked,
             // Redirects are followed by hand in Fetch, so every hop is checked; cookies stay out of
             // the shared host identity.
             AllowAutoRedirect = false,
@@ -26,6 +29,22 @@ static class IslandCalendar
         client.DefaultRequestHeaders.UserAgent.ParseAdd("SysaLor/1 (calendar)");
         client.DefaultRequestHeaders.Accept.ParseAdd("text/calendar, text/plain, */*");
         return client;
+    }
+
+    static async ValueTask<Stream> ConnectChecked(SocketsHttpConnectionContext ctx, CancellationToken ct)
+    {
+        var ep = ctx.DnsEndPoint;
+        var addrs = await Dns.GetHostAddressesAsync(ep.Host, ct);
+        // Through a proxy the endpoint is the proxy, which its CONNECT request names, not the calendar host.
+        bool direct = ctx.InitialRequestMessage.Method != HttpMethod.Connect && string.Equals(ep.Host, ctx.InitialRequestMessage.RequestUri?.Host, StringComparison.OrdinalIgnoreCase);
+        if (direct && addrs.Any(IsPrivate)) throw new HttpRequestException("Private address.");
+        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+        try
+        {
+            await socket.ConnectAsync(addrs, ep.Port, ct);
+            return new NetworkStream(socket, ownsSocket: true);
+        }
+        catch { socket.Dispose(); throw; }
     }
 
     static readonly object Gate = new();
