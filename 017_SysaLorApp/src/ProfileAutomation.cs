@@ -87,6 +87,9 @@ internal sealed class ProfileAutomation
     {
         if (apps == null || _foreground.Length == 0) return false;
 
+        // The sampled path belongs to _foreground only when this sample set it.
+        var fgPath = _fgName == _foreground ? _fgPath : "";
+
         foreach (var a in apps)
         {
             string name = "", path = "";
@@ -105,8 +108,11 @@ internal sealed class ProfileAutomation
             }
 
             // the whole path is exact; a name may or may not carry its .exe
-            if (path.Length > 0 && _fgPath.Length > 0 && path.Equals(_fgPath, StringComparison.OrdinalIgnoreCase))
-                return true;
+            if (path.Length > 0 && fgPath.Length > 0)
+            {
+                if (path.Equals(fgPath, StringComparison.OrdinalIgnoreCase)) return true;
+                continue;
+            }
 
             // A path-only entry still matches by file name when the foreground path is unreadable:
             // "C:\\x\\code.exe" matches "code".
