@@ -477,7 +477,7 @@ internal sealed class WeatherService
             if (e.Steps.Count == 0) { v["status"] = e.Error.Length > 0 ? "error" : "loading"; return v; }
             v["fetchedAt"] = e.FetchedAt.ToUnixTimeMilliseconds();
             v["updatedAt"] = e.Updated.ToUnixTimeMilliseconds();
-            Fill(v, e, key == "auto");
+            Fill(v, e, v["auto"]!.GetValue<bool>());
             return v;
         }
     }

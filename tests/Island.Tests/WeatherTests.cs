@@ -41,7 +41,10 @@ public sealed class WeatherServiceTests
             {
                 ["45.000,0.500"] = WeatherCache.Entry(45, 0.5, now.AddHours(-2), 60, 17.5, later, now),
                 ["46.000,0.500"] = WeatherCache.Entry(46, 0.5, now.AddHours(-30), 20, 9, later, now),
+                ["45.000,45.000"] = WeatherCache.Entry(45, 45, now.AddHours(-2), 60, 17.5, later, now),
             },
+            // The device's own place, three hours of longitude east of its clock.
+            ["auto"] = new JsonObject { ["lat"] = 45, ["lon"] = 45 },
             ["places"] = new JsonObject { ["45.00,0.50"] = new JsonArray("Testville", "fr") },
         }.ToJsonString());
         var weather = new WeatherService();
@@ -65,6 +68,8 @@ public sealed class WeatherServiceTests
 
             var auto = weather.Get((JsonObject)JsonNode.Parse("""{"lat":91,"lon":0.5}""")!);
             Assert.Equal("auto", auto["key"]?.ToString());
+            // The Auto view keeps the device's clock, whatever the place's longitude says.
+            Assert.Equal((long)TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalSeconds, (long)auto["weather"]!["offset"]!);
         }
         finally { weather.Stop(); }
     }
