@@ -149,7 +149,7 @@ public class HaLive
 	{
 		var wait = 2000;
 		try {
-			_flush ??= new Timer(_ => Flush(), null, 250, 250);
+			lock (_gate) _flush ??= new Timer(_ => Flush(), null, 250, 250);
 			while (!ct.IsCancellationRequested && Leased && Allowed()) {
 				if (_ws is not { State: WebSocketState.Open }) {
 					if (!await TryConnect(ct)) { await Task.Delay(wait, ct); wait = Math.Min(30000, wait * 2); continue; }
@@ -161,11 +161,15 @@ public class HaLive
 		} catch (OperationCanceledException) {
 		} catch (Exception ex) { _log(ex.Message); }
 		finally {
-			// Only the task that's still the current one clears _loopCts; a newer task may already have taken its place.
-			lock (_gate) if (_loopCts != null && _loopCts.Token == ct) _loopCts = null;
-			Close();
-			_flush?.Dispose(); _flush = null;
-			SetStatus("off");
+			// Only the task that's still the current one clears _loopCts, the socket and the timer; a newer task may already have taken its place.
+			lock (_gate) {
+				if (_loopCts == null || _loopCts.Token == ct) {
+					_loopCts = null;
+					Close();
+					_flush?.Dispose(); _flush = null;
+					SetStatus("off");
+				}
+			}
 		}
 	}
 
