@@ -430,7 +430,7 @@ internal static class Discord
 
     // --------------------------------------------------------------- requests --
 
-    public static Task<JsonObject?> Request(string cmd, JsonObject? args = null, int timeoutMs = 15000)
+    public static Task<JsonObject?> Request(string cmd, JsonObject? args = null, int timeoutMs = 15000, string? evt = null)
     {
         var nonce = Guid.NewGuid().ToString();
         // Replies are completed on the reader thread. RunContinuationsAsynchronously keeps
@@ -439,6 +439,7 @@ internal static class Discord
         var tcs = new TaskCompletionSource<JsonObject?>(TaskCreationOptions.RunContinuationsAsynchronously);
         lock (Pending) Pending[nonce] = tcs;
         var msg = new JsonObject { ["cmd"] = cmd, ["args"] = args ?? new JsonObject(), ["nonce"] = nonce };
+        if (evt != null) msg["evt"] = evt;
         try { SendFrame(1, msg.ToJsonString()); }
         catch (Exception e) { lock (Pending) Pending.Remove(nonce); tcs.TrySetException(e); }
         // The timer completes the task only if the nonce is still pending. A reply that already
@@ -453,50 +454,10 @@ internal static class Discord
         return tcs.Task;
     }
 
-    private static Task<JsonObject?> Subscribe(string evt, JsonObject? args = null)
-    {
-        // Each subscription gets its own Guid nonce, so Discord's reply pairs
-        // with exactly this request.
-        var nonce = Guid.NewGuid().ToString();
-        var tcs = new TaskCompletionSource<JsonObject?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        lock (Pending) Pending[nonce] = tcs;
-        var msg = new JsonObject
-        {
-            ["cmd"] = "SUBSCRIBE", ["evt"] = evt,
-            ["args"] = args ?? new JsonObject(), ["nonce"] = nonce
-        };
-        try { SendFrame(1, msg.ToJsonString()); }
-        catch (Exception e) { lock (Pending) Pending.Remove(nonce); tcs.TrySetException(e); }
-        _ = Task.Delay(15000).ContinueWith(_ =>
-        {
-            lock (Pending)
-                if (Pending.Remove(nonce))
-                    tcs.TrySetException(new TimeoutException($"SUBSCRIBE {evt} timed out"));
-        });
-        return tcs.Task;
-    }
+    // SUBSCRIBE and UNSUBSCRIBE name their event beside the args; they pair and time out like any request.
+    private static Task<JsonObject?> Subscribe(string evt, JsonObject? args = null) => Request("SUBSCRIBE", args, evt: evt);
 
-    private static Task<JsonObject?> Unsubscribe(string evt, JsonObject? args = null)
-    {
-        // Same as Subscribe: a Guid nonce per request.
-        var nonce = Guid.NewGuid().ToString();
-        var tcs = new TaskCompletionSource<JsonObject?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        lock (Pending) Pending[nonce] = tcs;
-        var msg = new JsonObject
-        {
-            ["cmd"] = "UNSUBSCRIBE", ["evt"] = evt,
-            ["args"] = args ?? new JsonObject(), ["nonce"] = nonce
-        };
-        try { SendFrame(1, msg.ToJsonString()); }
-        catch (Exception e) { lock (Pending) Pending.Remove(nonce); tcs.TrySetException(e); }
-        _ = Task.Delay(15000).ContinueWith(_ =>
-        {
-            lock (Pending)
-                if (Pending.Remove(nonce))
-                    tcs.TrySetException(new TimeoutException($"UNSUBSCRIBE {evt} timed out"));
-        });
-        return tcs.Task;
-    }
+    private static Task<JsonObject?> Unsubscribe(string evt, JsonObject? args = null) => Request("UNSUBSCRIBE", args, evt: evt);
 
     // ---------------------------------------------------------------- auth/boot --
 
