@@ -97,7 +97,8 @@ internal sealed class ArtCache : IDisposable
 		// Concurrent callers for the same token and kind get the same task. The entry is removed
 		// when that task ends, so this only merges work that is running at the same time.
 		Task<string?> task = _inflight.GetOrAdd(flight, _ => Run(flight, g, kind));
-		_ = task.ContinueWith(t => _inflight.TryRemove(new KeyValuePair<string, Task<string?>>(flight, t)), TaskScheduler.Default);
+		// A run that ended before GetOrAdd stored it found nothing to remove in its finally.
+		if (task.IsCompleted) _inflight.TryRemove(new KeyValuePair<string, Task<string?>>(flight, task));
 		return task;
 
 		async Task<string?> Run(string key, GameInfo game, string k)
