@@ -165,6 +165,10 @@ public sealed class HomeAssistantTests(HaFixture f) : IClassFixture<HaFixture>
     {
         Assert.Equal("Write the service as domain.service, e.g. cover.open_cover.", Message(await f.Ask("service", new JsonObject { ["service"] = "Cover.Open" })));
         Assert.Equal("Home Assistant: Service light.explode not found.", Message(await f.Ask("service", new JsonObject { ["service"] = "light.explode", ["entities"] = new JsonArray("light.kitchen") })));
+        await f.StateAsync(h => h["status"]?.ToString() == "on");
+        Assert.Equal("Confirm it on the widget first.", Message(await f.Ask("service", new JsonObject { ["service"] = "lock.unlock", ["entities"] = new JsonArray("lock.front_door") })));
+        Assert.Equal("Confirm it on the widget first.", Message(await f.Ask("service", new JsonObject { ["service"] = "cover.open_cover", ["entities"] = new JsonArray("cover.garage_door") })));
+        Assert.Equal("locked", f.Ha.State("lock.front_door")!["state"]!.ToString());
         Assert.Equal("Unknown request.", Message(await f.Ask("nonsense")));
         await using var p = await f.Rig.PreviewAsync();
         Assert.Equal("A browser preview can't control Home Assistant.", Message(await f.Rig.AskAsync(p, "service", new JsonObject { ["service"] = "scene.turn_on" })));

@@ -585,6 +585,13 @@ public class HaLive
 		var ids = Ids(msg["entities"]).Distinct().Take(50).ToList();
 		if (ids.Count > 0) data["entity_id"] = new System.Text.Json.Nodes.JsonArray(ids.Select(x => (System.Text.Json.Nodes.JsonNode)System.Text.Json.Nodes.JsonValue.Create(x)!).ToArray());
 
+		// An unlock, a disarm or a door opened this way waits for the widget's confirmation, as a call does.
+		var confirmed = msg["confirmed"] is JsonValue cf && cf.TryGetValue<bool>(out var yes) && yes;
+		var door = false;
+		lock (_gate) door = ids.Any(id => _states.TryGetValue(id, out var st) && SensitiveCovers.Contains(st["attributes"]?["device_class"]?.ToString() ?? ""));
+		if ((Sensitive.Contains(svc) || door && svc is "cover.open_cover" or "cover.toggle" or "cover.set_cover_position") && !confirmed)
+			return (false, "Confirm it on the widget first.", null);
+
 		var json = data.ToJsonString();
 		if (json.Length > 16 * 1024) return (false, "The data is too long.", null);
 
