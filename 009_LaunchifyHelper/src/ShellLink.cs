@@ -61,7 +61,8 @@ internal static class ShellLink
     {
         int end = at;
         while (end < b.Length && b[end] != 0) end++;
-        return Encoding.Default.GetString(b, at, end - at);
+        // The system's ANSI code page, which .NET's default (UTF-8) is not on Windows.
+        return (CodePagesEncodingProvider.Instance.GetEncoding(0) ?? Encoding.Default).GetString(b, at, end - at);
     }
 
     static string ReadUnicodeZ(byte[] b, int at)
