@@ -65,7 +65,9 @@ public class PlayniteEngineTests
         Assert.Equal([(SampleLibrary.Lantern, "started"), (SampleLibrary.Orbit, "stopped")], [e1, e2]);
 
         // A library file changing makes the bridge say "changed"; the client asks again.
-        SampleLibrary.Db(library, "tags.db", SampleLibrary.Named(Guid.NewGuid(), "Co-op"));
+        // It is written aside and moved in whole, so the bridge never reads it half-written.
+        SampleLibrary.Db(Path.Combine(dir, "next"), "tags.db", SampleLibrary.Named(Guid.NewGuid(), "Co-op"));
+        File.Move(Path.Combine(dir, "next", "tags.db"), Path.Combine(library, "tags.db"), true);
         Assert.True(libraries.TryTake(out var again, TimeSpan.FromSeconds(15)));
         Assert.Contains(again!.Tags, t => t.Name == "Co-op");
     }
