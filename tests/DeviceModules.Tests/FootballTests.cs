@@ -182,6 +182,12 @@ public class FootballRuleTests
         Assert.NotNull(cache.LastError);
 
         feed.FailWith = 0;
+        // A read that fails before it waits on anything is not kept as the one in flight.
+        var origin = cache.Origin;
+        cache.Origin = "no origin";
+        await Assert.ThrowsAsync<FbDown>(() => cache.Get(url + "?again", _ => TimeSpan.Zero));
+        cache.Origin = origin;
+        Assert.NotNull(await cache.Get(url + "?again", _ => TimeSpan.Zero));
         Assert.Null(await cache.Get("https://site.api.espn.com/apis/site/v2/sports/soccer/eng.1/nothing", _ => TimeSpan.Zero));
         await Assert.ThrowsAsync<FbNotFound>(() => new FeedProvider().Match(cache, "eng.1", "12345"));
     }

@@ -233,8 +233,9 @@ public sealed class FbCache
             if (e.Data != null && DateTime.UtcNow < e.Until) return e.Data;
             // Fetch clears Running under this same lock on both success and failure. Callers
             // arriving while a request is in flight await that one task, and the next caller after
-            // it ends starts a fresh one.
-            t = e.Running ??= Fetch(url, e, ttl);
+            // it ends starts a fresh one. Fetch runs on the pool, so even one that ends without
+            // waiting clears Running only after it is set here.
+            t = e.Running ??= Task.Run(() => Fetch(url, e, ttl));
         }
         return await t;
     }
