@@ -541,12 +541,7 @@ public class HaLive
 			if (dot <= 0 || entity.Length > 255 || entity.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not '.' and not '_')) return (false, "Unknown entity.", null);
 			var domain = entity[..dot];
 			if (!Allowed_.TryGetValue(domain, out var ok) || !ok.Contains(service)) return (false, "The widget can't do that.", null);
-			var confirmed = msg["confirmed"] is JsonValue c && c.TryGetValue<bool>(out var yes) && yes;
-			// The cover's class is read from the state rather than taken from the page.
-			var dc = "";
-			lock (_gate) dc = _states.TryGetValue(entity, out var s) ? s["attributes"]?["device_class"]?.ToString() ?? "" : "";
-			if ((Sensitive.Contains(domain + "." + service) || (domain == "cover" && SensitiveCovers.Contains(dc) && service is "open_cover" or "toggle" or "set_cover_position")) && !confirmed)
-				return (false, "Confirm it on the widget first.", null);
+			if (Unconfirmed(msg, domain, service, [entity])) return (false, "Confirm it on the widget first.", null);
 			// Only data the widget can name, with anything else dropped rather than forwarded under a field someone wrote by hand.
 			var data = new JsonObject();
 			if (msg["data"] is JsonObject dd)
@@ -585,12 +580,7 @@ public class HaLive
 		var ids = Ids(msg["entities"]).Distinct().Take(50).ToList();
 		if (ids.Count > 0) data["entity_id"] = new System.Text.Json.Nodes.JsonArray(ids.Select(x => (System.Text.Json.Nodes.JsonNode)System.Text.Json.Nodes.JsonValue.Create(x)!).ToArray());
 
-		// An unlock, a disarm or a door opened this way waits for the widget's confirmation, as a call does.
-		var confirmed = msg["confirmed"] is JsonValue cf && cf.TryGetValue<bool>(out var yes) && yes;
-		var door = false;
-		lock (_gate) door = ids.Any(id => _states.TryGetValue(id, out var st) && SensitiveCovers.Contains(st["attributes"]?["device_class"]?.ToString() ?? ""));
-		if ((Sensitive.Contains(svc) || door && svc is "cover.open_cover" or "cover.toggle" or "cover.set_cover_position") && !confirmed)
-			return (false, "Confirm it on the widget first.", null);
+		if (Unconfirmed(msg, svc[..dot], svc[(dot + 1)..], ids)) return (false, "Confirm it on the widget first.", null);
 
 		var json = data.ToJsonString();
 		if (json.Length > 16 * 1024) return (false, "The data is too long.", null);
@@ -619,6 +609,16 @@ public class HaLive
 				}, null);
 		} catch (TaskCanceledException) { return (false, "Home Assistant didn't answer.", null); }
 		catch (Exception ex) { _log(svc + ": " + ex.Message); return (false, "Can't reach Home Assistant at " + server + ".", null); }
+	}
+
+	// An unlock, a disarm or a door cover opened, on any of these entities, that the widget hasn't confirmed.
+	// The cover's class is read from the state rather than taken from the page.
+	bool Unconfirmed(JsonNode msg, string domain, string service, IEnumerable<string> entities)
+	{
+		if (msg["confirmed"] is JsonValue c && c.TryGetValue<bool>(out var yes) && yes) return false;
+		if (Sensitive.Contains(domain + "." + service)) return true;
+		if (domain != "cover" || service is not ("open_cover" or "toggle" or "set_cover_position")) return false;
+		lock (_gate) return entities.Any(id => _states.TryGetValue(id, out var s) && SensitiveCovers.Contains(s["attributes"]?["device_class"]?.ToString() ?? ""));
 	}
 
 	// Why a request couldn't be served, in words the widget can put on its own surface.
